@@ -31,9 +31,9 @@ static class Client {
         try {
             string event_name;
             using (WindowsIdentity identity = WindowsIdentity.GetCurrent())
-                event_name = "Local\\Almetia.Open." + identity.User.Value;
+                event_name = "Local\\Almetia.Open." + Platform.Sid(identity);
             EventWaitHandle existing;
-            if (EventWaitHandle.TryOpenExisting(event_name, out existing)) {
+            if (Platform.TryOpenEvent(event_name, out existing)) {
                 // Signalling the existing event asks the running instance to show itself.
                 using (existing) if (!signIn) existing.Set();
                 return;
@@ -42,8 +42,7 @@ static class Client {
             // already passed it.
             if (!update && !StartupUpdate.AllowStartup(signIn)) return;
             bool first;
-            using (EventWaitHandle open = new EventWaitHandle(false,
-                    EventResetMode.AutoReset, event_name, out first)) {
+            using (EventWaitHandle open = Platform.CreateEvent(event_name, out first)) {
                 // Another instance may create the event between the open attempt and this call, so
                 // the creation flag is checked again.
                 if (!first) {

@@ -14,6 +14,7 @@ using System.Text;
 using System.Threading;
 using System.Windows.Forms;
 using Microsoft.Win32;
+using RelayControl;
 
 // The client's single critical secret is the self-issued device certificate. Its private key is
 // only stored wrapped by DPAPI.
@@ -54,7 +55,8 @@ static class ClientStore
             X509Certificate2 fresh = Transport.CreateIdentity("ZenroNia Device", TimeSpan.FromDays(18250));
             try
             {
-                byte[] pfx = fresh.Export(X509ContentType.Pfx);
+                // An empty password rather than none: Mono cannot read back a PFX exported without.
+                byte[] pfx = fresh.Export(X509ContentType.Pfx, "");
                 try
                 {
                     byte[] encrypted = ProtectedData.Protect(pfx, null, DataProtectionScope.CurrentUser);
@@ -95,7 +97,7 @@ static class ClientStore
         using (WindowsIdentity identity = WindowsIdentity.GetCurrent())
         using (RegistryKey key = Registry.LocalMachine.OpenSubKey(AccessPolicyKey))
         {
-            object value = key == null ? null : key.GetValue(identity.User.Value,
+            object value = key == null ? null : key.GetValue(Platform.Sid(identity),
                 null, RegistryValueOptions.DoNotExpandEnvironmentNames);
             // Setup is required only when no policy value exists but a per-user password.dat is
             // present.
@@ -152,7 +154,7 @@ static class ClientStore
             {
                 // Null is stored as DWORD 0 rather than deleting the value, so it reads back as an
                 // explicit "no password".
-                key.SetValue(identity.User.Value, 0, RegistryValueKind.DWord);
+                key.SetValue(Platform.Sid(identity), 0, RegistryValueKind.DWord);
                 return;
             }
             byte[] serialized = password.Serialize();
@@ -160,7 +162,7 @@ static class ClientStore
             {
                 byte[] encrypted = ProtectedData.Protect(serialized, null,
                     DataProtectionScope.CurrentUser);
-                key.SetValue(identity.User.Value, encrypted, RegistryValueKind.Binary);
+                key.SetValue(Platform.Sid(identity), encrypted, RegistryValueKind.Binary);
             }
             finally
             {
@@ -298,7 +300,7 @@ static class ClientStore
     static T Locked<T>(Func<T> action)
     {
         using (WindowsIdentity identity = WindowsIdentity.GetCurrent())
-        using (Mutex mutex = new Mutex(false, @"Local\ZenroNia.Data." + identity.User.Value))
+        using (Mutex mutex = new Mutex(false, @"Local\ZenroNia.Data." + Platform.Sid(identity)))
         {
             try
             {
@@ -394,8 +396,8 @@ static class PresenceProbe
             {
                 // Any state byte other than 1 or 2 is shown as offline.
                 result[entries[i].Code] =
-                    reply[i] == 1 ? PeerPresence.Online :
-                    reply[i] == 2 ? PeerPresence.Connecting :
+                    reply[i] == 1 ? PeerPresence.Available :
+                    reply[i] == 2 ? PeerPresence.Busy :
                     PeerPresence.Offline;
             }
         }

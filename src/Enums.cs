@@ -18,7 +18,7 @@ internal enum ApprovalChoice
 
 internal enum CaptureResult
 {
-    Updated = 0,
+    Captured = 0,
     Unchanged = 1,
     Unavailable = 2,
 }

@@ -98,7 +98,7 @@ internal sealed class LicenseDialog : Form {
             if (width <= 0 || height <= 0) return;
             using (GraphicsPath path = AppTheme.RoundedRectangle(
                     new Rectangle(0, 0, width, height),
-                    statusPanel.LogicalToDeviceUnits(16)))
+                    Platform.DeviceUnits(statusPanel, 16)))
             using (SolidBrush brush = new SolidBrush(statusFill)) {
                 args.Graphics.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.AntiAlias;
                 args.Graphics.FillPath(brush, path);

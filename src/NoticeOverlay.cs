@@ -169,7 +169,7 @@ internal sealed class NoticeOverlay : NativeWindow, System.IDisposable
             CreateHandle(create);
         }
 
-        float scale = parent.DeviceDpi / 96.0f;
+        float scale = Platform.DeviceDpi(parent) / 96.0f;
         // The pill is capped at 640 logical pixels and at the parent width less a 32 px margin,
         // but never made narrower than 200. At 144 DPI the scale is 1.5, so the range is 300..960.
         int maxWidth = System.Math.Min((int)(640 * scale), parentSize.Width - (int)(32 * scale));

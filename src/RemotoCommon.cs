@@ -53,6 +53,10 @@ static class Transport {
   internal const int HandshakeTimeout = 10000;
 
   internal static X509Certificate2 CreateIdentity(string name, TimeSpan lifetime) {
+    return Platform.IsMono ? Platform.CreateIdentity(name, lifetime) : CreateRequestedIdentity(name, lifetime);
+  }
+  // Kept apart so that Mono, which lacks CertificateRequest, never compiles it.
+  static X509Certificate2 CreateRequestedIdentity(string name, TimeSpan lifetime) {
     using (RSA rsa = RSA.Create(2048)) {
       var request = new CertificateRequest("CN=" + name, rsa, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
       request.CertificateExtensions.Add(new X509KeyUsageExtension(X509KeyUsageFlags.DigitalSignature | X509KeyUsageFlags.KeyEncipherment, true));

@@ -5,6 +5,7 @@ using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
 using System.Threading;
+using RemoteAccessTool;
 
 internal sealed class ScreenCapture:IDisposable{
     private bool[] dirty=new bool[0],lossy=new bool[0],taken=new bool[0];

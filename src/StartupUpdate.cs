@@ -16,9 +16,9 @@ using System.Windows.Forms;
 /// <summary>Installs a newer executable before the current process continues.</summary>
 internal static class StartupUpdate
 {
-    internal static readonly Version InstalledVersion = ClientAssembly.GetName().Version;
+    internal static readonly Version InstalledVersion = typeof(StartupUpdate).Assembly.GetName().Version;
 
-    const string UploadUri = "https://updates.example/client/";
+    static readonly string UploadUri = UpdateConfig.BaseUrl;
     const string RestartArgument = "--after-update";
     const int MaximumExecutableBytes = 32 * 1024 * 1024;
     static readonly Assembly ClientAssembly = typeof(StartupUpdate).Assembly;
@@ -222,8 +222,8 @@ internal static class StartupUpdate
             {
                 key.ImportParameters(new RSAParameters
                 {
-                    Modulus = Convert.FromBase64String("zvIxC+NjHCmV/LJWFuGT8wk2aC2NlygzZqyPBApJGuyzo2MesW8I+ctWTI3j2/t2edN9z/JG0hyWyZYIahYBU+NgVWh2srJ7xTPIQuZ8k80FyXky/a6gXvMniveAZoUns1OJHYDnWJ9GAB5H5o2+xs0Ft/biwCcf2KOo0xb2JRviU9GyiQEZ2PSVgVoCxabU+qoXUYK3HnLJbqCT6kgcriUvOtCC9MgMh39zWIekqYBvAlvTG4A1FFtMAm1ZYTfL4egBMUyolklbrPqhVfydsfE+5pqpgsJ8idCMtqcl9ccjxLXeD+AHY8QxpPA7bYtoVPgo41ZkmPqr6pEXTPU1MG3OTZXfrY7CAhNnXJzaozky1WvQn4fftuAXU8/P1xn3xvPK9wlK1h8glr4xl0u8+9sA277C2Q10bayz+Mz5Do1SFb1Lck5UHbDYjJi7v7Rwj30LIhxpxffxB/NLDPH03sCfc8hN/vCpc6PQHpH+Cp+W7mSuIB9JjANPPhdVh4A5"),
-                    Exponent = Convert.FromBase64String("AQAB"),
+                    Modulus = Convert.FromBase64String(UpdateConfig.Modulus),
+                    Exponent = Convert.FromBase64String(UpdateConfig.Exponent),
                 });
                 if (!key.VerifyData(signed, Convert.FromBase64String(lines[3]), HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1))
                     throw new CryptographicException("Invalid update signature.");

@@ -1,6 +1,13 @@
+using System;
+
 internal static class UpdateConfig
 {
-    internal const string BaseUrl = "https://download.updates.example/client/";
+    /// <summary>
+    /// The update server; ALMETIA_UPDATE_URL replaces it for a run, and an empty value means no
+    /// update server.
+    /// </summary>
+    internal static readonly string BaseUrl =
+        Environment.GetEnvironmentVariable("ALMETIA_UPDATE_URL") ?? "https://download.updates.example/client/";
 
     /// <summary>
     /// Base64 RSA public key modulus used to verify downloaded updates; changing it rejects every

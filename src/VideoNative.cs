@@ -370,7 +370,7 @@ internal sealed class GpuCapture : IDisposable
         double waitMilliseconds;
         // A zero timeout polls; anything other than a new frame leaves the bitmap untouched and
         // returns false.
-        if (Acquire(0, out waitMilliseconds) != CaptureResult.Frame) return false;
+        if (Acquire(0, out waitMilliseconds) != CaptureResult.Captured) return false;
         Readback(frame);
         return true;
     }

@@ -40,7 +40,7 @@ sealed class VideoReceiver : IDisposable
             // The old decoder is released before its replacement is created, so two never hold
             // resources at once.
             Dispose();
-            decoder = VideoDecoder.TryCreate(update.Desktop, allowHardware: true, codec: codec);
+            decoder = VideoDecoder.TryCreate(update.Desktop, hardware: true, codec: codec);
             if (decoder == null)
             {
                 throw new VideoException(
@@ -64,7 +64,7 @@ sealed class VideoReceiver : IDisposable
                 "Hardware decoding is unavailable; using CPU: " + exception.Message);
             // The failed hardware decoder is released before the CPU one is built.
             Dispose();
-            decoder = VideoDecoder.TryCreate(update.Desktop, allowHardware: false, codec: VideoCodec.H264);
+            decoder = VideoDecoder.TryCreate(update.Desktop, hardware: false, codec: VideoCodec.H264);
             if (decoder == null)
             {
                 // A bare throw rethrows the original hardware failure, not a new error about the

@@ -9,6 +9,7 @@ using System.IO;
 using System.Runtime.InteropServices;
 using System.Threading;
 using System.Windows.Forms;
+using RemoteAccessTool;
 
 // Sends keyboard and mouse input and displays the host image.
 internal sealed class ViewerWindow : Form, IMessageFilter {
@@ -439,7 +440,7 @@ internal sealed class ViewerWindow : Form, IMessageFilter {
     }
     private static void DrawFullScreenIcon(object sender, PaintEventArgs e) {
         var button = (Button)sender;
-        float scale = button.DeviceDpi / 96F;
+        float scale = Platform.DeviceDpi(button) / 96F;
         float size = 12F * scale, corner = 4F * scale;
         float left = (button.Width - size) / 2, top = (button.Height - size) / 2;
         float right = left + size, bottom = top + size;
@@ -647,6 +648,8 @@ internal sealed class ViewerWindow : Form, IMessageFilter {
         RefreshDesktopStatus();
     }
 
+    private new int LogicalToDeviceUnits(int value) { return Platform.DeviceUnits(this, value); }
+
     private void UpdateMonitorButtons() {
         monitors.SuspendLayout();
         try {
@@ -698,7 +701,7 @@ internal sealed class ViewerWindow : Form, IMessageFilter {
 
     private static void DrawMonitorIcon(object sender, PaintEventArgs e) {
         var button = (CheckBox)sender;
-        float scale = button.DeviceDpi / 96F;
+        float scale = Platform.DeviceDpi(button) / 96F;
         float left = 8 * scale, top = (button.Height - 14 * scale) / 2;
         Color color = !button.Enabled ? BarMuted : button.Checked ? BarAccent : BarText;
         using (var pen = new Pen(color, 1.4F * scale)) {

@@ -95,7 +95,7 @@ internal static class WindowsStartup
 
     private static string UserSid()
     {
-        using (WindowsIdentity identity = WindowsIdentity.GetCurrent()) return identity.User.Value;
+        using (WindowsIdentity identity = WindowsIdentity.GetCurrent()) return Platform.Sid(identity);
     }
 
     private static string InstallExecutable(string stagedExecutable)

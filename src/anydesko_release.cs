@@ -295,7 +295,7 @@ internal sealed class ClipboardListener : NativeWindow, IDisposable
 }
 internal static class ClipboardNative
 {
-    private static readonly uint RemoteFormat = RegisterClipboardFormat("AnyDesko.RemoteClipboard.1");
+    internal static readonly uint RemoteFormat = RegisterClipboardFormat("AnyDesko.RemoteClipboard.1");
     [DllImport("user32.dll", SetLastError = true)] internal static extern bool AddClipboardFormatListener(IntPtr window);
     [DllImport("user32.dll", SetLastError = true)] internal static extern bool RemoveClipboardFormatListener(IntPtr window);
     [DllImport("user32.dll")] internal static extern uint GetClipboardSequenceNumber();

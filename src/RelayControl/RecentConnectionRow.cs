@@ -34,6 +34,8 @@ namespace RelayControl
         private PeerPresence presence;
         private bool hot;
 
+        private new int LogicalToDeviceUnits(int value) { return Platform.DeviceUnits(this, value); }
+
         internal string Code
         {
             get { return entry.Code; }
