@@ -41,7 +41,7 @@ static class RtcLink {
 		var socket = new TcpClient();
 		try {
 			using (stopped.Register(() => { try { socket.Close(); } catch { } })) {
-				var client = socket.ConnectAsync("relay.example", 8447);
+				var client = socket.ConnectAsync(RelayConfig.Host, RelayConfig.Port);
 				// Returns null on timeout so the session continues STUN-only instead of failing;
 				// cancellation also ends the delay and closes the socket.
 				if (Task.WhenAny(client, Task.Delay(TurnFetchTimeout, stopped)).GetAwaiter().GetResult() != client)
@@ -49,8 +49,8 @@ static class RtcLink {
 				client.GetAwaiter().GetResult();
 				DirectLink.Tune(socket);
 				Transport.SetTimeout(socket, TurnFetchTimeout);
-				using (var stream = Transport.OpenClient(socket.GetStream(), "relay.example",
-					Transport.ParseHex("C7D89CBFA65BD929B1E48E40452222F0D228A40008EDB35D14D81BDE6641455C"))) {
+				using (var stream = Transport.OpenClient(socket.GetStream(), RelayConfig.Host,
+					Transport.ParseHex(RelayConfig.Pin))) {
 					Transport.Route(stream, 5, code, null);
 					stream.Flush();
 					if (Transport.ReadByte(stream) != 1) return null;
@@ -523,7 +523,7 @@ sealed class DirectListener : IDisposable {
 }
 
 sealed class TurnCredential {
-	internal string Host { get { return "relay.example"; } }
+	internal string Host { get { return RelayConfig.Host; } }
 	internal int Port;
 	internal string Username, Password;
 	internal static TurnCredential Read(Stream stream) {

@@ -14,10 +14,12 @@ using System.Text;
 using System.Threading;
 using System.Windows.Forms;
 
+// ALMETIA_RELAY_HOST, ALMETIA_RELAY_PORT and ALMETIA_RELAY_PIN (the hex SHA-256 of the relay's
+// certificate) point a run at another relay, such as the stand-in on this machine.
 static class RelayConfig {
-  internal const string Host = "relay.example";
-  internal const int Port = 8447;
-  internal const string Pin = "C7D89CBFA65BD929B1E48E40452222F0D228A40008EDB35D14D81BDE6641455C";
+  internal static string Host = Environment.GetEnvironmentVariable("ALMETIA_RELAY_HOST") ?? "relay.example";
+  internal static int Port = int.Parse(Environment.GetEnvironmentVariable("ALMETIA_RELAY_PORT") ?? "8447", CultureInfo.InvariantCulture);
+  internal static string Pin = Environment.GetEnvironmentVariable("ALMETIA_RELAY_PIN") ?? "C7D89CBFA65BD929B1E48E40452222F0D228A40008EDB35D14D81BDE6641455C";
   internal static readonly bool LicensePreview = true;
 }
 static class Transport {

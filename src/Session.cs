@@ -167,7 +167,7 @@ sealed class Session : IDisposable {
         Stop();
     }
     internal SslStream Connect() {
-        Task resolved = Socket.ConnectAsync("gateway.service.example", 8447);
+        Task resolved = Socket.ConnectAsync(RelayConfig.Host, RelayConfig.Port);
         // A 10 second connect limit; a cancelled stop token also ends the wait and closes the
         // socket.
         if (Task.WhenAny(resolved, Task.Delay(10000, Stopped.Token))
@@ -184,8 +184,8 @@ sealed class Session : IDisposable {
         Transport.SetTimeout(Socket, 10000);
         // The server certificate is pinned to this hex hash rather than trusted through a chain
         // alone.
-        return Transport.OpenClient(Socket.GetStream(), "gateway.service.example",
-            Transport.ParseHex("C7D89CBFA65BD929B1E48E40452222F0D228A40008EDB35D14D81BDE6641455C"));
+        return Transport.OpenClient(Socket.GetStream(), RelayConfig.Host,
+            Transport.ParseHex(RelayConfig.Pin));
     }
     internal void Stop() {
         // Only the first call does the work, so Stop is safe to call from cancellation callbacks
