@@ -187,7 +187,7 @@ internal sealed class ClipboardPayload : IDisposable
             // Pasted files stay in the temporary folder after the payload is gone.
             folder = null;
         }
-        value.SetData(DataFormats.GetFormat((int)ClipboardNative.RemoteFormat).Name, new MemoryStream(new byte[] { 1 }));
+        value.SetData(ClipboardNative.RemoteFormatName, new MemoryStream(new byte[] { 1 }));
         Clipboard.SetDataObject(value, true);
     }
 

@@ -70,6 +70,8 @@ internal sealed class DesktopImages : IDisposable {
         using (var graphics = Graphics.FromImage(image)) {
             // SourceCopy replaces pixels rather than blending any alpha.
             graphics.CompositingMode = CompositingMode.SourceCopy;
+            // The clip keeps Mono's SourceCopy, which clears outside the drawn image, to the tile.
+            graphics.SetClip(update.Area);
             graphics.DrawImageUnscaled(decoded, update.Area.Location);
         }
     }
@@ -94,6 +96,8 @@ internal sealed class DesktopImages : IDisposable {
         if (image != null && image.Size == size) return;
         if (image != null) image.Dispose();
         image = new Bitmap(size.Width, size.Height, PixelFormat.Format32bppRgb);
+        // Mono gives a new bitmap no resolution at all, which no tile can be set to match.
+        if (Platform.IsMono) image.SetResolution(96, 96);
     }
 
     public void Dispose() {

@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.Drawing;
 using System.Security.Cryptography.X509Certificates;
 using System.Threading;
@@ -19,6 +20,12 @@ internal sealed class MainWindow : Form
     {
         AutoSize = true, Font = new Font("Segoe UI Semibold", 22F), ForeColor = AppTheme.Ink, UseMnemonic = false
     };
+    private readonly Label hostStatus = AppTheme.Caption("Connecting to the server…");
+    private readonly Button endSession = new Button { Text = "End session", Visible = false };
+    private readonly TextBox partner = new TextBox();
+    private readonly Button connect = new Button { Text = "Connect" };
+    private readonly Label partnerError = new Label { AutoSize = true, ForeColor = AppTheme.Error, UseMnemonic = false };
+    private readonly HostSession host;
 
     internal MainWindow(PrivilegedDesktop desktop, bool signIn, EventWaitHandle open)
     {
@@ -42,8 +49,25 @@ internal sealed class MainWindow : Form
         AddRow(new Label { AutoSize = true, Text = "This device", Font = AppTheme.Title }, 4);
         AddRow(AppTheme.Caption("Give this code to the person who will connect to this PC."), 10);
         AddRow(codeLabel, 2);
-        AddRow(copy, 18);
+        AddRow(copy, 6);
+        AppTheme.StyleButton(endSession, false, true);
+        endSession.Click += delegate { host.EndSession(); };
+        AddRow(hostStatus, 4);
+        AddRow(endSession, 18);
+        AddRow(new Label { AutoSize = true, Text = "Control a partner", Font = AppTheme.Title }, 4);
+        AppTheme.SetPlaceholder(partner, "Partner's code");
+        AppTheme.StyleButton(connect, true, false);
+        connect.Click += delegate { ConnectTo(partner.Text); };
+        AcceptButton = connect;
+        AddRow(partner, 6);
+        AddRow(connect, 4);
+        AddRow(partnerError, 18);
         Controls.Add(root);
+        host = new HostSession(this, identity, Approve, (text, running) => Post(delegate
+        {
+            hostStatus.Text = text;
+            endSession.Visible = running;
+        }));
         // A second start signals the event; the wait runs on the thread pool and hands over to
         // the UI thread.
         openRequests = ThreadPool.RegisterWaitForSingleObject(open, delegate
@@ -62,6 +86,115 @@ internal sealed class MainWindow : Form
         root.Controls.Add(control, 0, root.RowCount++);
     }
 
+    private void Post(Action action)
+    {
+        if (IsHandleCreated && !IsDisposed) BeginInvoke(action);
+    }
+
+    // Starts a viewer session for a code as the user typed it; the session runs on its own
+    // thread and reports its failure here.
+    internal void ConnectTo(string text)
+    {
+        string target;
+        try { target = Transport.ParseCode(text); }
+        catch (FormatException)
+        {
+            partnerError.Text = "Enter the partner's 9-digit code.";
+            return;
+        }
+        partnerError.Text = "";
+        ViewerSession viewer = new ViewerSession(this, identity, target, AskPassword, ShowWaiting, Remember);
+        new Thread(delegate ()
+        {
+            string failure = viewer.Run();
+            if (failure != null) Post(delegate { MessageBox.Show(this, failure, "Almetia | Connection ended", MessageBoxButtons.OK, MessageBoxIcon.Warning); });
+        }) { IsBackground = true, Name = "Viewer" }.Start();
+    }
+
+    private void Remember(RecentConnection entry)
+    {
+        ClientStore.Remember(entry);
+    }
+
+    // A small dialog with a message and buttons; the buttons' DialogResult closes it.
+    private static Form Prompt(string title, Control body, params Button[] buttons)
+    {
+        Form dialog = new Form
+        {
+            Text = title, Icon = AppTheme.Icon, Font = AppTheme.Body, BackColor = AppTheme.Background, FormBorderStyle = FormBorderStyle.FixedDialog,
+            MaximizeBox = false, MinimizeBox = false, StartPosition = FormStartPosition.CenterScreen, AutoSize = true,
+            AutoSizeMode = AutoSizeMode.GrowAndShrink, TopMost = true
+        };
+        FlowLayoutPanel content = new FlowLayoutPanel { FlowDirection = FlowDirection.TopDown, AutoSize = true, Padding = new Padding(18) };
+        FlowLayoutPanel actions = new FlowLayoutPanel { AutoSize = true, Margin = new Padding(0, 12, 0, 0) };
+        foreach (Button button in buttons) { AppTheme.StyleButton(button, button == buttons[0], false); actions.Controls.Add(button); }
+        content.Controls.Add(body);
+        content.Controls.Add(actions);
+        dialog.Controls.Add(content);
+        dialog.AcceptButton = buttons[0];
+        return dialog;
+    }
+
+    // Runs on the host thread: asks the local user whether the named viewer may connect, until
+    // the approval times out or the viewer leaves.
+    private ApprovalChoice Approve(string name, Func<bool> withdrawn)
+    {
+        int answer = -1;
+        Form dialog = null;
+        Invoke(new Action(delegate
+        {
+            Button allow = new Button { Text = "Allow" }, deny = new Button { Text = "Deny" };
+            dialog = Prompt("Almetia | Connection request", new Label { AutoSize = true, MaximumSize = new Size(360, 0), UseMnemonic = false,
+                Text = name + " wants to see and control this PC." }, allow, deny);
+            allow.Click += delegate { answer = (int)ApprovalChoice.Allowed; dialog.Close(); };
+            deny.Click += delegate { answer = (int)ApprovalChoice.Denied; dialog.Close(); };
+            dialog.FormClosed += delegate { if (answer < 0) answer = (int)ApprovalChoice.Denied; };
+            dialog.Show(this);
+        }));
+        Stopwatch waited = Stopwatch.StartNew();
+        ApprovalChoice choice = ApprovalChoice.Expired;
+        while (waited.Elapsed < Transport.ApprovalTimeout)
+        {
+            if (Volatile.Read(ref answer) >= 0) { choice = (ApprovalChoice)answer; break; }
+            if (withdrawn()) { choice = ApprovalChoice.Withdrawn; break; }
+            Thread.Sleep(200);
+        }
+        Post(delegate { if (!dialog.IsDisposed) dialog.Close(); });
+        return choice;
+    }
+
+    private string AskPassword(string name)
+    {
+        TextBox entry = new TextBox { UseSystemPasswordChar = true, Width = 280 };
+        Label text = new Label { AutoSize = true, UseMnemonic = false, Text = name + " asks for its access password." };
+        FlowLayoutPanel body = new FlowLayoutPanel { FlowDirection = FlowDirection.TopDown, AutoSize = true };
+        body.Controls.Add(text);
+        body.Controls.Add(entry);
+        using (Form dialog = Prompt("Almetia | Access password", body,
+            new Button { Text = "Connect", DialogResult = DialogResult.OK }, new Button { Text = "Cancel", DialogResult = DialogResult.Cancel }))
+        {
+            while (dialog.ShowDialog(this) == DialogResult.OK)
+            {
+                try { AccessPassword.Encode(entry.Text); return entry.Text; }
+                catch (FormatException) { text.Text = string.Format("Enter {0} to {1} characters.", AccessPassword.MinCharacters, AccessPassword.MaxCharacters); }
+            }
+            return null;
+        }
+    }
+
+    // The wait for the partner's approval; Cancel or closing it ends the session, the returned
+    // action closes it once the partner answered.
+    private Action ShowWaiting(Session session)
+    {
+        bool answered = false;
+        Button cancel = new Button { Text = "Cancel" };
+        Form dialog = Prompt("Almetia | Waiting", new Label { AutoSize = true, Text = "Waiting for the partner to accept the connection…" }, cancel);
+        cancel.Click += delegate { dialog.Close(); };
+        dialog.FormClosed += delegate { if (!answered) session.Stop(); };
+        dialog.Show(this);
+        return delegate { answered = true; if (!dialog.IsDisposed) dialog.Close(); };
+    }
+
     private void ShowFromSignal()
     {
         if (WindowState == FormWindowState.Minimized) WindowState = FormWindowState.Normal;
@@ -72,6 +205,7 @@ internal sealed class MainWindow : Form
     protected override void OnFormClosed(FormClosedEventArgs e)
     {
         openRequests.Unregister(null);
+        host.Dispose();
         identity.Dispose();
         base.OnFormClosed(e);
     }

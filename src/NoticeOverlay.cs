@@ -157,8 +157,9 @@ internal sealed class NoticeOverlay : NativeWindow, System.IDisposable
             return;
         }
         if (Handle == IntPtr.Zero) {
+            // Mono needs a caption, even an empty one, for every window it creates.
             CreateParams create = new CreateParams {
-                ClassName = "STATIC",
+                ClassName = "STATIC", Caption = "",
                 Parent = parent.Handle,
                 Style = unchecked((int)0x40000000) /*WS_CHILD*/,
                 ExStyle = 0x80000 /*WS_EX_LAYERED*/

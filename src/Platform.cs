@@ -18,6 +18,28 @@ internal static class Platform
     internal static readonly bool IsMono = Type.GetType("Mono.Runtime") != null;
     const string MonoSecurity = ", Mono.Security, Version=4.0.0.0, Culture=neutral, PublicKeyToken=0738eb9f132ed756";
 
+    // Mono's X11 keyboard puts the X keycode where Windows has the scan code. X keycodes of the
+    // evdev keymap are Linux key codes plus 8, which equal the PC scan codes for the main block;
+    // the extended keys (bit 24) have codes of their own.
+    static readonly int[] ExtendedKeys = { 96, 97, 98, 99, 100, 102, 103, 104, 105, 106, 107, 108, 109, 110, 111, 125, 126, 127 };
+    static readonly int[] ExtendedScans = { 0x1C, 0x1D, 0x35, 0x37, 0x38, 0x47, 0x48, 0x49, 0x4B, 0x4D, 0x4F, 0x50, 0x51, 0x52, 0x53, 0x5B, 0x5C, 0x5D };
+    internal static long KeyData(long lparam)
+    {
+        if (!IsMono) return lparam;
+        int code = (int)(lparam >> 16 & 0xFF) - 8, index = Array.IndexOf(ExtendedKeys, code);
+        long scan = index >= 0 ? ExtendedScans[index] | 0x100 : code > 0 && code < 0x59 ? code : 0;
+        return lparam & ~0x1FF0000L | scan << 16;
+    }
+
+    // UnicastIPAddressInformation.PrefixLength is not implemented in Mono; its IPv4Mask is.
+    internal static int PrefixLength(System.Net.NetworkInformation.UnicastIPAddressInformation address)
+    {
+        if (!IsMono) return address.PrefixLength;
+        int bits = 0;
+        foreach (byte part in address.IPv4Mask.GetAddressBytes()) for (int rest = part; rest != 0; rest >>= 1) bits += rest & 1;
+        return bits;
+    }
+
     /// <summary>
     /// Mono has no WindowsIdentity.User. Its stand-in names the account and the profile, because
     /// a profile (its HOME) is what separates two users on one machine there.

@@ -444,7 +444,7 @@ static class DirectLink {
         // Link-local 169.254/16 addresses are skipped, as are prefixes outside 8 to 30 bits, which
         // are too broad or have no room for peers.
         if (bytes[0] == 169 && bytes[1] == 254) continue;
-        int prefix = address.PrefixLength;
+        int prefix = Platform.PrefixLength(address);
         if (prefix < 8 || prefix > 30) continue;
         result.Add(Tuple.Create(value, prefix));
         if (result.Count == MaxCandidates) return result;

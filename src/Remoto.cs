@@ -306,7 +306,7 @@ sealed class CursorView : IDisposable
         internal void Show(Control parent, Bitmap image, Rectangle destination, Rectangle clip)
         {
             if (Handle == IntPtr.Zero)
-                CreateHandle(new CreateParams { ClassName = "STATIC", Parent = parent.Handle,
+                CreateHandle(new CreateParams { ClassName = "STATIC", Caption = "", Parent = parent.Handle,
                     Style = CursorNative.WsChild,
                     ExStyle = CursorNative.ExLayered | CursorNative.ExTransparent | CursorNative.ExNoActivate,
                     Width = 1, Height = 1 });

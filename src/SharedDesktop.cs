@@ -146,6 +146,13 @@ internal sealed class SharedDesktop
         }
     }
 
+    // The same displays under a new revision, so the stream restarts with a whole frame, as the
+    // viewer expects after a quality change.
+    internal void Renew()
+    {
+        lock (gate) if (layout != null) layout = new DisplayLayout(layout.Revision + 1, layout.Displays, layout.Selected);
+    }
+
     internal void NoteInjectedInput() { Volatile.Write(ref lastInjected, Environment.TickCount); }
 
     internal void Pause() { lock (gate) paused = true; }

@@ -826,7 +826,7 @@ internal sealed class ViewerWindow : Form, IMessageFilter {
         if (message.Msg != WmKeyDown && message.Msg != WmKeyUp &&
             message.Msg != WmSysKeyDown && message.Msg != WmSysKeyUp) return false;
         var key = (Keys)message.WParam.ToInt32();
-        long lparam = message.LParam.ToInt64();
+        long lparam = Platform.KeyData(message.LParam.ToInt64());
         // F11 is checked before the focus test so full screen can be toggled even when input is
         // unavailable. Bit 0 of the message id is clear for both key-down messages.
         if (key == Keys.F11 && HandleFullScreenKey(((uint)message.Msg & 1) == 0, lparam)) return true;
@@ -986,7 +986,9 @@ internal sealed class ViewerWindow : Form, IMessageFilter {
         forwardedKeys.Clear();
         buttons = 0;
         surface.Capture = false;
-        Send(new[] { CommandRelease });
+        // Like every desktop command, the release names the layout it was aimed at; before the
+        // first layout nothing can be held.
+        if (layout != null) SendDesktopInput(new[] { CommandRelease });
     }
 
     /// <summary>
@@ -1089,6 +1091,9 @@ internal sealed class ViewerWindow : Form, IMessageFilter {
             }
             using (var graphics = Graphics.FromImage(image)) {
                 graphics.CompositingMode = CompositingMode.SourceCopy;
+                // The clip keeps Mono's SourceCopy, which clears outside the drawn image, to the
+                // update.
+                graphics.SetClip(update.Area);
                 graphics.DrawImageUnscaled(frame, update.Area.Location);
             }
             if (resized) {

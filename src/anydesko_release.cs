@@ -274,10 +274,11 @@ internal sealed class ClipboardListener : NativeWindow, IDisposable
     {
         this.copied = copied;
         // A parent of -3 (HWND_MESSAGE) makes this a message-only window. It receives clipboard
-        // notifications without ever being shown.
-        CreateHandle(new CreateParams { Caption = "Remoto clipboard", Parent = new IntPtr(-3) });
+        // notifications without ever being shown. Mono has no message-only windows; there a
+        // top-level window that is never shown does the same.
+        CreateHandle(new CreateParams { Caption = "Remoto clipboard", Parent = Platform.IsMono ? IntPtr.Zero : new IntPtr(-3) });
         if (!ClipboardNative.AddClipboardFormatListener(Handle))
-        { int error = Marshal.GetLastWin32Error(); DestroyHandle(); throw new Win32Exception(error, "Cannot listen for clipboard changes."); }
+        { int error = Marshal.GetLastWin32Error(); Destroy(); throw new Win32Exception(error, "Cannot listen for clipboard changes."); }
     }
     protected override void WndProc(ref Message message)
     {
@@ -290,12 +291,19 @@ internal sealed class ClipboardListener : NativeWindow, IDisposable
         if (Handle == IntPtr.Zero) return;
         if (!ClipboardNative.RemoveClipboardFormatListener(Handle))
             Trace.TraceError("Cannot remove clipboard listener: " + new Win32Exception(Marshal.GetLastWin32Error()).Message);
-        DestroyHandle();
+        Destroy();
+    }
+    // Mono destroys only the windows of controls; there the handle is let go and the window,
+    // never shown, goes with the process.
+    private void Destroy()
+    {
+        if (Platform.IsMono) ReleaseHandle(); else DestroyHandle();
     }
 }
 internal static class ClipboardNative
 {
-    internal static readonly uint RemoteFormat = RegisterClipboardFormat("AnyDesko.RemoteClipboard.1");
+    internal const string RemoteFormatName = "AnyDesko.RemoteClipboard.1";
+    internal static readonly uint RemoteFormat = RegisterClipboardFormat(RemoteFormatName);
     [DllImport("user32.dll", SetLastError = true)] internal static extern bool AddClipboardFormatListener(IntPtr window);
     [DllImport("user32.dll", SetLastError = true)] internal static extern bool RemoveClipboardFormatListener(IntPtr window);
     [DllImport("user32.dll")] internal static extern uint GetClipboardSequenceNumber();
