@@ -275,8 +275,9 @@ internal sealed class DesktopInput : IDisposable
         short value = BitConverter.ToInt16(data, 5);
         MouseInput mouse = new MouseInput
         {
-            X = (x - screen.X) * 65535 / Math.Max(1, screen.Width - 1),
-            Y = (y - screen.Y) * 65535 / Math.Max(1, screen.Height - 1),
+            // Rounded to the nearest step, so the pixel survives the way back.
+            X = ((x - screen.X) * 65535 + (screen.Width - 1) / 2) / Math.Max(1, screen.Width - 1),
+            Y = ((y - screen.Y) * 65535 + (screen.Height - 1) / 2) / Math.Max(1, screen.Height - 1),
             Flags = MouseMove | Absolute | VirtualDesk
         };
         switch (data[0])

@@ -93,9 +93,11 @@ internal sealed class ViewerSession
         bool statistics, clipboard, localControl, direct;
         ControllerProof.Prove(peer, fingerprint, identity, true, out statistics, out clipboard, out localControl, out direct);
         Transport.SendName(peer, Environment.MachineName + Transport.StreamingNameTrailer(Transport.DeviceCode(Transport.Fingerprint(identity))));
-        string name = Transport.ReceiveName(peer);
-        modern = name.EndsWith(Transport.StreamingNameSuffix, StringComparison.Ordinal);
-        if (modern) name = name.Substring(0, name.Length - Transport.StreamingNameSuffix.Length);
+        // A host that streams the newer way appends its code and the streaming suffix to its
+        // name; the name alone is what the user sees.
+        string name = Transport.ReceiveName(peer), trailer = Transport.StreamingNameTrailer(code);
+        modern = name.EndsWith(trailer, StringComparison.Ordinal);
+        if (modern) name = name.Substring(0, name.Length - trailer.Length);
         peer.WriteByte(Transport.RequestWithPassword);
         byte answer = Transport.ReadByte(peer);
         bool password = answer == Transport.PasswordRequired;
@@ -117,7 +119,7 @@ internal sealed class ViewerSession
         }
         if (answer != Transport.Allow) throw new AuthenticationException(Refusal(answer, password));
         Transport.SetTimeout(session.Socket, 10000);
-        connected(new RecentConnection { Code = code, Name = name, Fingerprint = Transport.Hex(fingerprint) });
+        connected(new RecentConnection { Code = code, Name = name, Fingerprint = Transport.Hex(fingerprint), LastConnected = DateTimeOffset.UtcNow.ToUnixTimeSeconds() });
         using (DirectConnection link = direct ? session.NegotiateDirect(peer, true) : null)
         {
             Stream stream = link == null ? peer : link.Stream;

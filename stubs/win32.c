@@ -223,8 +223,8 @@ uint32_t SendInput(uint32_t count, const Input *inputs, int size) {
             uint32_t f = input->u.mouse.flags;
             int screen = x_screen(display);
             if ((f & 0x8001) == 0x8001)
-                x_motion(display, screen, (int)((int64_t)input->u.mouse.dx * (x_width(display, screen) - 1) / 65535),
-                    (int)((int64_t)input->u.mouse.dy * (x_height(display, screen) - 1) / 65535), 0);
+                x_motion(display, screen, (int)(((int64_t)input->u.mouse.dx * (x_width(display, screen) - 1) + 32767) / 65535),
+                    (int)(((int64_t)input->u.mouse.dy * (x_height(display, screen) - 1) + 32767) / 65535), 0);
             static const uint32_t down[] = { 0x2, 0x20, 0x8 }, up[] = { 0x4, 0x40, 0x10 };
             for (int b = 0; b < 3; b++) { if (f & down[b]) x_button(display, b + 1, 1, 0); if (f & up[b]) x_button(display, b + 1, 0, 0); }
             if (f & 0x180) x_button(display, input->u.mouse.data == 2 ? 9 : 8, (f & 0x80) != 0, 0);
