@@ -33,15 +33,17 @@ internal sealed class ClipboardPayload : IDisposable
     /// </summary>
     internal static ClipboardPayload Capture()
     {
-        if (Clipboard.ContainsFileDropList()) return new ClipboardPayload(Files, null, Clipboard.GetFileDropList());
+        // Mono answers yes to every Contains for any clipboard, so each form is also read.
+        StringCollection files = Clipboard.ContainsFileDropList() ? Clipboard.GetFileDropList() : null;
+        if (files != null && files.Count > 0) return new ClipboardPayload(Files, null, files);
         if (Clipboard.ContainsImage())
             using (System.Drawing.Image image = Clipboard.GetImage())
             using (MemoryStream png = new MemoryStream())
-            {
-                if (image == null) return null;
-                image.Save(png, ImageFormat.Png);
-                return new ClipboardPayload(Image, png.ToArray(), null);
-            }
+                if (image != null)
+                {
+                    image.Save(png, ImageFormat.Png);
+                    return new ClipboardPayload(Image, png.ToArray(), null);
+                }
         if (Clipboard.ContainsText()) return new ClipboardPayload(Text, Encoding.UTF8.GetBytes(Clipboard.GetText()), null);
         return null;
     }

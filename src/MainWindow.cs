@@ -1,8 +1,12 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
+using System.IO;
+using System.Runtime.Serialization;
 using System.Drawing;
 using System.Security.Cryptography.X509Certificates;
 using System.Threading;
+using System.Threading.Tasks;
 using System.Windows.Forms;
 
 // The program's one window per user: this device's code, from which the other parts start.
@@ -26,6 +30,11 @@ internal sealed class MainWindow : Form
     private readonly Button connect = new Button { Text = "Connect" };
     private readonly Label partnerError = new Label { AutoSize = true, ForeColor = AppTheme.Error, UseMnemonic = false };
     private readonly HostSession host;
+    private readonly RecentConnectionList recent = new RecentConnectionList();
+    private readonly Label recentError = new Label { AutoSize = true, ForeColor = AppTheme.Error, UseMnemonic = false };
+    private readonly System.Windows.Forms.Timer presence = new System.Windows.Forms.Timer { Interval = 15000 };
+    private readonly TextBox password = new TextBox { UseSystemPasswordChar = true };
+    private readonly Label passwordStatus = AppTheme.Caption("");
 
     internal MainWindow(PrivilegedDesktop desktop, bool signIn, EventWaitHandle open)
     {
@@ -38,7 +47,8 @@ internal sealed class MainWindow : Form
         BackColor = AppTheme.Background;
         ForeColor = AppTheme.Ink;
         StartPosition = FormStartPosition.CenterScreen;
-        ClientSize = new Size(460, 560);
+        ClientSize = new Size(460, 680);
+        AutoScroll = true;
         MinimumSize = new Size(380, 360);
         // A start at sign-in stays out of the way until the user opens it.
         if (signIn) WindowState = FormWindowState.Minimized;
@@ -62,6 +72,30 @@ internal sealed class MainWindow : Form
         AddRow(partner, 6);
         AddRow(connect, 4);
         AddRow(partnerError, 18);
+        AddRow(new Label { AutoSize = true, Text = "Recent connections", Font = AppTheme.Title }, 4);
+        AddRow(recent, 4);
+        AddRow(recentError, 18);
+        recent.ConnectRequested += entry => ConnectTo(entry.Code);
+        recent.RemoveRequested += entry => ShowHistory(() => ClientStore.Forget(entry.Code));
+        ShowHistory(ClientStore.ReadHistory);
+        presence.Tick += delegate { RefreshPresence(); };
+        presence.Start();
+        RefreshPresence();
+        AddRow(new Label { AutoSize = true, Text = "Access password", Font = AppTheme.Title }, 4);
+        AddRow(AppTheme.Caption("With a password, a viewer that gives it connects without asking you."), 6);
+        AppTheme.SetPlaceholder(password, "New access password");
+        Button savePassword = new Button { Text = "Set password" }, clearPassword = new Button { Text = "Clear password" };
+        AppTheme.StyleButton(savePassword, false, true);
+        AppTheme.StyleButton(clearPassword, false, true);
+        savePassword.Click += delegate { SavePassword(password.Text); };
+        clearPassword.Click += delegate { SavePassword(null); };
+        FlowLayoutPanel passwordActions = new FlowLayoutPanel { AutoSize = true };
+        passwordActions.Controls.Add(savePassword);
+        passwordActions.Controls.Add(clearPassword);
+        AddRow(password, 6);
+        AddRow(passwordActions, 4);
+        AddRow(passwordStatus, 18);
+        ShowPasswordState();
         Controls.Add(root);
         host = new HostSession(this, identity, Approve, (text, running) => Post(delegate
         {
@@ -111,9 +145,69 @@ internal sealed class MainWindow : Form
         }) { IsBackground = true, Name = "Viewer" }.Start();
     }
 
+    // A partner that has changed its identity is refused by Remember, which ends that session.
     private void Remember(RecentConnection entry)
     {
-        ClientStore.Remember(entry);
+        List<RecentConnection> history = ClientStore.Remember(entry);
+        Post(delegate { recent.SetEntries(history); RefreshPresence(); });
+    }
+
+    private void ShowHistory(Func<List<RecentConnection>> read)
+    {
+        try { recent.SetEntries(read()); recentError.Text = ""; }
+        catch (Exception error) when (error is IOException || error is InvalidDataException || error is SerializationException || error is FormatException)
+        {
+            recentError.Text = "Recent connections are unavailable: " + error.Message;
+        }
+    }
+
+    // Presence of the listed partners, asked of the relay off the UI thread.
+    private void RefreshPresence()
+    {
+        List<RecentConnection> entries = recent.Entries;
+        if (entries.Count == 0) return;
+        Task.Run(delegate
+        {
+            try
+            {
+                Dictionary<string, PeerPresence> states = PresenceProbe.Query(entries, CancellationToken.None);
+                Post(delegate { recent.SetPresence(states); });
+            }
+            catch (Exception error) { Trace.TraceInformation("Presence unavailable: " + error.Message); }
+        });
+    }
+
+    // Sets the access password from the entry, or clears it with null.
+    private void SavePassword(string text)
+    {
+        AccessPassword value = null;
+        if (text != null)
+        {
+            try { value = AccessPassword.Create(AccessPassword.Encode(text)); }
+            catch (FormatException)
+            {
+                passwordStatus.ForeColor = AppTheme.Error;
+                passwordStatus.Text = string.Format("Use {0} to {1} characters.", AccessPassword.MinCharacters, AccessPassword.MaxCharacters);
+                return;
+            }
+        }
+        try { ClientStore.SaveAccessPassword(value); password.Text = ""; ShowPasswordState(); }
+        catch (Exception error) when (error is IOException || error is UnauthorizedAccessException || error is System.Security.SecurityException)
+        {
+            passwordStatus.ForeColor = AppTheme.Error;
+            passwordStatus.Text = "The access password could not be saved: " + error.Message;
+        }
+    }
+
+    private void ShowPasswordState()
+    {
+        passwordStatus.ForeColor = AppTheme.Muted;
+        try { passwordStatus.Text = ClientStore.ReadAccessPassword() == null ? "No access password: you allow or deny each connection." : "An access password is set."; }
+        catch (Exception error) when (error is InvalidOperationException || error is InvalidDataException || error is System.Security.Cryptography.CryptographicException)
+        {
+            passwordStatus.ForeColor = AppTheme.Error;
+            passwordStatus.Text = error.Message;
+        }
     }
 
     // A small dialog with a message and buttons; the buttons' DialogResult closes it.
@@ -205,6 +299,7 @@ internal sealed class MainWindow : Form
     protected override void OnFormClosed(FormClosedEventArgs e)
     {
         openRequests.Unregister(null);
+        presence.Dispose();
         host.Dispose();
         identity.Dispose();
         base.OnFormClosed(e);

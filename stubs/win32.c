@@ -242,8 +242,9 @@ uint32_t SendInput(uint32_t count, const Input *inputs, int size) {
 }
 
 /* Clipboard: a format is the X atom of its name, as in Mono's Windows Forms. A thread follows
- * the owner of the CLIPBOARD selection (XFixes); each change counts one sequence number and
- * reaches every listener window as WM_CLIPBOARDUPDATE, posted the way Mono posts messages. */
+ * the owner of the CLIPBOARD selection (XFixes); each change by another program counts one
+ * sequence number and reaches every listener window as WM_CLIPBOARDUPDATE, posted the way
+ * Mono posts messages. */
 typedef struct { int type; unsigned long serial; int send_event; void *display; unsigned long window, message_type; int format; long data[5]; } ClientMessage;
 typedef union { int type; ClientMessage client; long pad[24]; } XEvent;
 static volatile uint32_t sequence;
@@ -268,9 +269,17 @@ static void *watch(void *unused) {
         next(watcher, &event);
         if (event.type == 33 && event.client.message_type == marker_atom) { marks_seen = (uint32_t)event.client.data[1]; continue; }
         if (event.type == 33) continue;
-        sequence++;
+        /* A clipboard that this process's own windows took (the same X client as a listener
+         * window) is not counted: that is how a clipboard written from the peer is told apart
+         * here, since the program's UI thread cannot answer its own TARGETS request. */
+        unsigned long owner = (unsigned long)event.pad[6];
+        int own = 0;
         pthread_mutex_lock(&x_lock);
-        for (int i = 0; i < 16; i++) if (listeners[i]) post(display, listeners[i], 0x031D);
+        for (int i = 0; i < 16; i++) if (listeners[i] && owner && (listeners[i] & ~0x1FFFFFul) == (owner & ~0x1FFFFFul)) own = 1;
+        if (!own) {
+            sequence++;
+            for (int i = 0; i < 16; i++) if (listeners[i]) post(display, listeners[i], 0x031D);
+        }
         pthread_mutex_unlock(&x_lock);
     }
     return NULL;
@@ -371,3 +380,29 @@ int IsClipboardFormatAvailable(uint32_t format) {
     pthread_mutex_unlock(&x_lock);
     return found;
 }
+
+/* The session and token calls with which the program reads copied files as the signed-in
+ * user: one session (0) with this process's user, its shell being this process, unelevated. */
+#include <pwd.h>
+#include <unistd.h>
+void *GetShellWindow(void) { return (void *)1; }
+uint32_t GetWindowThreadProcessId(void *window, uint32_t *process) { *process = (uint32_t)getpid(); return (uint32_t)getpid(); }
+void *OpenProcess(uint32_t access, int inherit, uint32_t process) { if (process != (uint32_t)getpid()) { errno = 5; return NULL; } return (void *)2; }
+int OpenProcessToken(void *process, uint32_t access, void **token) { *token = (void *)3; return 1; }
+int GetTokenInformation(void *token, int kind, int32_t *value, int length, int *returned) {
+    if (length < 4 || (kind != 12 && kind != 20)) { errno = 87; return 0; }
+    *value = 0; *returned = 4;
+    return 1;
+}
+int WTSQuerySessionInformationW(void *server, int session, int kind, wchar16 **buffer, int *bytes) {
+    char host[256] = "";
+    struct passwd *user = getpwuid(getuid());
+    const char *text = kind == 5 && user ? user->pw_name : kind == 7 && gethostname(host, sizeof host) == 0 ? host : NULL;
+    if (!text) { errno = 87; return 0; }
+    size_t n = strlen(text);
+    *buffer = calloc(n + 1, sizeof(wchar16));
+    for (size_t i = 0; i < n; i++) (*buffer)[i] = (unsigned char)text[i];
+    *bytes = (int)((n + 1) * sizeof(wchar16));
+    return 1;
+}
+void WTSFreeMemory(void *buffer) { free(buffer); }
