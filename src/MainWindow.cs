@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Net.Security;
 using System.Runtime.Serialization;
 using System.Drawing;
 using System.Security.Cryptography.X509Certificates;
@@ -35,6 +36,7 @@ internal sealed class MainWindow : Form
     private readonly System.Windows.Forms.Timer presence = new System.Windows.Forms.Timer { Interval = 15000 };
     private readonly TextBox password = new TextBox { UseSystemPasswordChar = true };
     private readonly Label passwordStatus = AppTheme.Caption("");
+    private readonly Label licenseSummary = AppTheme.Caption("Checking license…");
 
     internal MainWindow(PrivilegedDesktop desktop, bool signIn, EventWaitHandle open)
     {
@@ -96,6 +98,19 @@ internal sealed class MainWindow : Form
         AddRow(passwordActions, 4);
         AddRow(passwordStatus, 18);
         ShowPasswordState();
+        AddRow(new Label { AutoSize = true, Text = "License", Font = AppTheme.Title }, 4);
+        LinkLabel license = new LinkLabel { AutoSize = true, Text = "Open License", LinkColor = AppTheme.Accent, LinkBehavior = LinkBehavior.HoverUnderline };
+        license.LinkClicked += delegate { OpenLicense(); };
+        AddRow(licenseSummary, 4);
+        AddRow(license, 18);
+        Task.Run(delegate
+        {
+            OperatorLicense status = null;
+            bool loaded = false;
+            try { status = LoadLicense(null, false); loaded = true; }
+            catch (Exception error) { Trace.TraceInformation("License status unavailable: " + error.Message); }
+            Post(delegate { ShowLicense(loaded, status); });
+        });
         Controls.Add(root);
         host = new HostSession(this, identity, Approve, (text, running) => Post(delegate
         {
@@ -287,6 +302,47 @@ internal sealed class MainWindow : Form
         dialog.FormClosed += delegate { if (!answered) session.Stop(); };
         dialog.Show(this);
         return delegate { answered = true; if (!dialog.IsDisposed) dialog.Close(); };
+    }
+
+    private void OpenLicense()
+    {
+        using (LicenseDialog dialog = new LicenseDialog(LoadLicense, VerifyFreeEmail))
+        {
+            dialog.ShowDialog(this);
+            ShowLicense(dialog.Loaded, dialog.License);
+        }
+    }
+
+    private void ShowLicense(bool loaded, OperatorLicense license)
+    {
+        licenseSummary.Text = LicenseDialog.Summarize(loaded, license);
+        licenseSummary.ForeColor = LicenseDialog.NeedsAttention(loaded, license) ? AppTheme.Error : AppTheme.Muted;
+    }
+
+    // The License dialog's status: a new activation code is checked with the relay and kept when
+    // recognised; otherwise the saved code's status, or this profile's Free status without one.
+    internal OperatorLicense LoadLicense(string code, bool deactivate)
+    {
+        if (deactivate) ClientStore.RemoveLicenseToken();
+        byte[] token = code != null ? Transport.ParseHex(code) : ClientStore.ReadLicenseToken();
+        using (Session session = new Session())
+        using (SslStream relay = session.Connect())
+        {
+            if (token == null) return Transport.ReadFreeLicense(relay, identity);
+            OperatorLicense license = Transport.ReadOperatorLicense(relay, token);
+            if (code != null && license != null) ClientStore.SaveLicenseToken(token);
+            return license;
+        }
+    }
+
+    internal void VerifyFreeEmail(string address, string code)
+    {
+        using (Session session = new Session())
+        using (SslStream relay = session.Connect())
+        {
+            if (code == null) Transport.RequestFreeEmail(relay, identity, address);
+            else Transport.ConfirmFreeEmail(relay, identity, address, code);
+        }
     }
 
     private void ShowFromSignal()

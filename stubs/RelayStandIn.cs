@@ -186,7 +186,9 @@ sealed class RelayStandIn : IDisposable
     {
         bool licence = role == Transport.LicenseStatus || role == Transport.FreeStatus || role == Transport.FreeSessionViewer
             || role == 18 || role == 19;
-        stream.WriteByte(licence ? Transport.LicenseUnknown : Transport.Unavailable);
+        // A Free status request learns only that this profile is not enrolled, so the client
+        // offers e-mail verification, which is refused in turn.
+        stream.WriteByte(role == Transport.FreeStatus ? Transport.FreeEnrollmentRequired : licence ? Transport.LicenseUnknown : Transport.Unavailable);
         stream.Flush();
         // The rest of the request is read and dropped, so closing does not reset the connection
         // before the client has read the answer.

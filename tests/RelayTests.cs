@@ -95,7 +95,7 @@ public class RelayTests
             Assert.Null(Transport.ReadOperatorLicense(relay, new byte[Transport.LicenseTokenBytes]));
         using (Session session = new Session())
         using (SslStream relay = session.Connect())
-            Assert.Throws<InvalidDataException>(() => Transport.ReadFreeLicense(relay, Identity));
+            Assert.Same(OperatorLicense.UnverifiedFree, Transport.ReadFreeLicense(relay, Identity));
     }
 
     [Fact]
