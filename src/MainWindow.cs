@@ -37,6 +37,9 @@ internal sealed class MainWindow : Form
     private readonly TextBox password = new TextBox { UseSystemPasswordChar = true };
     private readonly Label passwordStatus = AppTheme.Caption("");
     private readonly Label licenseSummary = AppTheme.Caption("Checking license…");
+    private readonly CheckBox signInStart = new CheckBox { AutoSize = true, Text = "Start at sign-in" };
+    private bool restoringSignIn;
+    private readonly Label signInError = new Label { AutoSize = true, ForeColor = AppTheme.Error, UseMnemonic = false };
 
     internal MainWindow(PrivilegedDesktop desktop, bool signIn, EventWaitHandle open)
     {
@@ -103,6 +106,11 @@ internal sealed class MainWindow : Form
         license.LinkClicked += delegate { OpenLicense(); };
         AddRow(licenseSummary, 4);
         AddRow(license, 18);
+        AddRow(signInStart, 2);
+        AddRow(signInError, 18);
+        try { signInStart.Checked = WindowsStartup.IsEnabled(); }
+        catch (Exception error) { signInError.Text = "Start at sign-in is unavailable: " + error.Message; }
+        signInStart.CheckedChanged += delegate { SetSignInStart(signInStart.Checked); };
         Task.Run(delegate
         {
             OperatorLicense status = null;
@@ -302,6 +310,25 @@ internal sealed class MainWindow : Form
         dialog.FormClosed += delegate { if (!answered) session.Stop(); };
         dialog.Show(this);
         return delegate { answered = true; if (!dialog.IsDisposed) dialog.Close(); };
+    }
+
+    // The scheduled task starts the installed copy of this executable at sign-in; a failure puts
+    // the box back and says why.
+    private void SetSignInStart(bool enabled)
+    {
+        if (restoringSignIn) return;
+        try
+        {
+            WindowsStartup.SetEnabled(enabled, Application.ExecutablePath);
+            signInError.Text = "";
+        }
+        catch (Exception error)
+        {
+            signInError.Text = (enabled ? "Could not turn on start at sign-in: " : "Could not turn off start at sign-in: ") + error.Message;
+            restoringSignIn = true;
+            signInStart.Checked = !enabled;
+            restoringSignIn = false;
+        }
     }
 
     private void OpenLicense()
