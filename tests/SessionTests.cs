@@ -5,6 +5,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Security;
+using System.Security.Authentication;
 using System.Security.Cryptography.X509Certificates;
 using System.Threading;
 using System.Threading.Tasks;
@@ -215,6 +216,19 @@ public class SessionTests
             Assert.IsType<InvalidDataException>(Feed(desktop, window, Command(Transport.StreamOptions, 3, 4)));
             Assert.IsType<InvalidDataException>(Feed(desktop, window, new[] { Transport.Ack }));
             Assert.IsType<InvalidDataException>(Feed(desktop, window, new byte[] { 99 }));
+        }
+    }
+
+    [Fact]
+    public void LicenseDialogCallbacksAskTheRelayWhichRefuses()
+    {
+        using (MainWindow window = new MainWindow(PrivilegedDesktop.Start(), false, new EventWaitHandle(false, EventResetMode.AutoReset)))
+        {
+            Assert.Null(window.LoadLicense(new string('a', 64), false));
+            Assert.Null(ClientStore.ReadLicenseToken());
+            Assert.Same(OperatorLicense.UnverifiedFree, window.LoadLicense(null, true));
+            Assert.Throws<FormatException>(() => window.VerifyFreeEmail("bad address", null));
+            Assert.Throws<AuthenticationException>(() => window.VerifyFreeEmail("user@example.org", null));
         }
     }
 }
