@@ -72,7 +72,7 @@ internal sealed class ViewerSession
             {
                 Trace.TraceInformation("Viewer session ended: " + error);
                 session.Fail(error is IOException || error is System.Net.Sockets.SocketException || error is TimeoutException
-                    ? "The connection was lost: " + error.Message : error.Message);
+                    ? "The connection was lost: " + error.GetBaseException().Message : error.Message);
             }
         }
         finally
@@ -191,7 +191,7 @@ internal sealed class ViewerSession
         }
         catch (OperationCanceledException) { }
         catch (ObjectDisposedException) { }
-        catch (Exception error) { session.Fail("The connection was lost: " + error.Message); }
+        catch (Exception error) { session.Fail("The connection was lost: " + error.GetBaseException().Message); }
     }
 
     void Send(params byte[] packet)
