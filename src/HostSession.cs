@@ -22,6 +22,7 @@ internal sealed class HostSession : IDisposable
     readonly string code;
     readonly Func<string, Func<bool>, ApprovalChoice> approve;
     readonly Action<string, bool> status;
+    readonly PrivilegedDesktop helper;
     readonly PasswordAccess access = new PasswordAccess();
     readonly CancellationTokenSource stopped = new CancellationTokenSource();
     readonly Thread worker;
@@ -30,9 +31,9 @@ internal sealed class HostSession : IDisposable
     // approve asks the local user about the named viewer and may poll the second argument, which
     // turns true once the viewer has left; status tells the window what runs (true while a
     // viewer is connected).
-    internal HostSession(Control ui, X509Certificate2 identity, Func<string, Func<bool>, ApprovalChoice> approve, Action<string, bool> status)
+    internal HostSession(Control ui, X509Certificate2 identity, PrivilegedDesktop helper, Func<string, Func<bool>, ApprovalChoice> approve, Action<string, bool> status)
     {
-        this.ui = ui; this.identity = identity; this.approve = approve; this.status = status;
+        this.ui = ui; this.identity = identity; this.helper = helper; this.approve = approve; this.status = status;
         code = Transport.DeviceCode(Transport.Fingerprint(identity));
         worker = new Thread(Run) { IsBackground = true, Name = "Host" };
         worker.Start();
@@ -104,12 +105,19 @@ internal sealed class HostSession : IDisposable
             using (ClipboardSync sync = channel == null ? null : ClipboardSync.Start(ui, channel, true, session.Stopped.Token,
                 text => Trace.TraceInformation(text), session.ClipboardBudget))
             using (new SessionWakeLock())
+            using (Stream desktopHelper = helper.Connect())
             {
-                try { Stream(session, link, peer, video, statistics, localControl, modern); }
+                if (desktopHelper != null)
+                {
+                    byte parts = (byte)((video ? PrivilegedDesktop.WithVideo : 0) | (statistics ? PrivilegedDesktop.WithStatistics : 0) |
+                        (localControl ? PrivilegedDesktop.WithLocalControl : 0) | (modern ? PrivilegedDesktop.Modern : 0));
+                    Forward(session, desktopHelper, stream, link == null ? peer : link.ControlStream, parts);
+                }
+                else try { Stream(session, link, peer, video, statistics, localControl, modern, false); }
                 // A broken direct link hands the stream back to the relay when the viewer asks.
                 catch (Exception error) when (session.IsDirectInterruption(error) && session.TryResumeOnRelay(peer))
                 {
-                    Stream(session, null, peer, video, statistics, localControl, modern);
+                    Stream(session, null, peer, video, statistics, localControl, modern, false);
                 }
             }
         }
@@ -147,7 +155,27 @@ internal sealed class HostSession : IDisposable
         return choice == ApprovalChoice.Allowed;
     }
 
-    void Stream(Session session, DirectConnection link, SslStream peer, bool video, bool statistics, bool localControl, bool modern)
+    // With the desktop helper running, it streams and applies the input; the host passes the
+    // bytes both ways until either side ends.
+    static void Forward(Session session, Stream helper, Stream stream, Stream control, byte parts)
+    {
+        helper.WriteByte(parts);
+        helper.Flush();
+        using (session.Stopped.Token.Register(helper.Dispose))
+            Task.WaitAny(Task.Run(() => control.CopyTo(helper)), Task.Run(() => helper.CopyTo(stream)));
+        session.Stop();
+    }
+
+    // The desktop helper's side of a session handed on by the host: the stream follows the input
+    // desktop.
+    internal static void Share(Stream host, byte parts, bool followInputDesktop)
+    {
+        using (Session session = new Session())
+            Stream(session, null, host, (parts & PrivilegedDesktop.WithVideo) != 0, (parts & PrivilegedDesktop.WithStatistics) != 0,
+                (parts & PrivilegedDesktop.WithLocalControl) != 0, (parts & PrivilegedDesktop.Modern) != 0, followInputDesktop);
+    }
+
+    static void Stream(Session session, DirectConnection link, Stream peer, bool video, bool statistics, bool localControl, bool modern, bool followInputDesktop)
     {
         Stream stream = link == null ? peer : link.Stream, control = link == null ? peer : link.ControlStream;
         SharedDesktop desktop = new SharedDesktop();
@@ -170,7 +198,7 @@ internal sealed class HostSession : IDisposable
             try
             {
                 ScreenCapture.StreamFrames(new DesktopTrafficStream(stream, session.ClipboardBudget), window, desktop, true, video,
-                    session.Stopped.Token, statistics, false, localControl, modern, session.ClipboardBudget.ReportPressure,
+                    session.Stopped.Token, statistics, followInputDesktop, localControl, modern, session.ClipboardBudget.ReportPressure,
                     control, link == null ? null : link.CursorStream);
             }
             // Once the viewer has left or the session was ended, a failed write only follows from that.

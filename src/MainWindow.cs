@@ -13,7 +13,6 @@ using System.Windows.Forms;
 // The program's one window per user: this device's code, from which the other parts start.
 internal sealed class MainWindow : Form
 {
-    private readonly PrivilegedDesktop desktop;
     private readonly X509Certificate2 identity;
     private readonly string code;
     private readonly RegisteredWaitHandle openRequests;
@@ -43,7 +42,6 @@ internal sealed class MainWindow : Form
 
     internal MainWindow(PrivilegedDesktop desktop, bool signIn, EventWaitHandle open)
     {
-        this.desktop = desktop;
         identity = ClientStore.OpenIdentity();
         code = Transport.DeviceCode(Transport.Fingerprint(identity));
         Text = "Almetia";
@@ -120,7 +118,7 @@ internal sealed class MainWindow : Form
             Post(delegate { ShowLicense(loaded, status); });
         });
         Controls.Add(root);
-        host = new HostSession(this, identity, Approve, (text, running) => Post(delegate
+        host = new HostSession(this, identity, desktop, Approve, (text, running) => Post(delegate
         {
             hostStatus.Text = text;
             endSession.Visible = running;

@@ -47,7 +47,7 @@ public class SessionTests
     static HostSession StartHost(UiThread ui, ApprovalChoice choice, AutoResetEvent ready = null)
     {
         ready = ready ?? new AutoResetEvent(false);
-        var host = new HostSession(Ui.Form, HostIdentity, (name, withdrawn) => choice, (text, running) => { if (text == "Ready for connections") ready.Set(); });
+        var host = new HostSession(Ui.Form, HostIdentity, PrivilegedDesktop.Start(), (name, withdrawn) => choice, (text, running) => { if (text == "Ready for connections") ready.Set(); });
         Assert.True(ready.WaitOne(20000));
         return host;
     }
@@ -157,6 +157,9 @@ public class SessionTests
             WaitFor(() => Ui.Run(() => Application.OpenForms.OfType<ViewerWindow>().Any()));
             Assert.Equal(HostCode, partner.Code);
             Assert.Equal(Transport.Hex(Transport.Fingerprint(HostIdentity)), partner.Fingerprint);
+            // Host and viewer share one display here: the viewer window is moved out of the
+            // pointer's way so that it sends no moves of its own.
+            Ui.Run(() => { Form window = Application.OpenForms.OfType<ViewerWindow>().Single(); window.WindowState = FormWindowState.Normal; window.Location = new Point(-4000, -4000); return true; });
             // The first layout of a host has revision 1.
             Assert.True(viewer.Session.Input.TryAdd(PointerMove(1, 45000, 10000)));
             WaitFor(() => Cursor.Position == Expected(45000, 10000));
