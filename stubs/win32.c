@@ -73,6 +73,10 @@ int GetUserObjectInformationW(void *handle, int index, wchar16 *value, uint32_t 
 /* No message reaches a native window here; Windows Forms under Mono draws its own controls. */
 intptr_t SendMessageW(void *window, uint32_t message, intptr_t wparam, const void *lparam) { return 0; }
 void *GetForegroundWindow(void) { return NULL; }
+/* No system-wide keyboard hook exists here: capturing Windows shortcuts is refused. */
+void *SetWindowsHookExW(int kind, void *callback, void *module, uint32_t thread) { errno = 50; /* not supported */ return NULL; }
+int UnhookWindowsHookEx(void *hook) { return 1; }
+intptr_t CallNextHookEx(void *hook, int code, intptr_t message, void *info) { return 0; }
 typedef struct { uint32_t size, time; } LastInput;
 /* No input arrives here other than what the program itself applies. */
 int GetLastInputInfo(LastInput *info) { info->time = 0; return 1; }
