@@ -6,6 +6,7 @@ using System.Linq;
 using System.Net;
 using System.Net.Security;
 using System.Security.Authentication;
+using System.Text;
 using System.Security.Cryptography.X509Certificates;
 using System.Threading;
 using System.Threading.Tasks;
@@ -232,6 +233,36 @@ public class SessionTests
             Assert.Same(OperatorLicense.UnverifiedFree, window.LoadLicense(null, true));
             Assert.Throws<FormatException>(() => window.VerifyFreeEmail("bad address", null));
             Assert.Throws<AuthenticationException>(() => window.VerifyFreeEmail("user@example.org", null));
+        }
+    }
+
+    [Fact]
+    public void ClipboardTextFromTheHostLandsOnTheViewersClipboardAndIsConfirmed()
+    {
+        var listener = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        using (var hostSide = new Session())
+        using (var viewerSide = new Session())
+        using (var viewerDesktop = new System.Net.Sockets.TcpClient("127.0.0.1", ((IPEndPoint)listener.LocalEndpoint).Port))
+        using (var hostDesktop = listener.AcceptTcpClient())
+        {
+            listener.Stop();
+            Task<ClipboardChannel> opening = Task.Run(() => ClipboardChannel.Open(hostDesktop.GetStream(), true, hostSide, HostCode, null));
+            using (ClipboardChannel viewer = ClipboardChannel.Open(viewerDesktop.GetStream(), false, viewerSide, HostCode, null))
+            using (ClipboardChannel host = opening.Result)
+            using (ClipboardSync sync = ClipboardSync.Start(Ui.Form, viewer, false, viewerSide.Stopped.Token, text => { }, viewerSide.ClipboardBudget))
+            {
+                // The host's side as ClipboardSync frames a copy: kind 1, version, then the payload.
+                byte[] text = Encoding.UTF8.GetBytes("copied on the host");
+                var writer = new BinaryWriter(host.Peer);
+                writer.Write((byte)1); writer.Write(1L); writer.Write((byte)1); writer.Write((long)text.Length); writer.Write(text);
+                var reader = new BinaryReader(host.Peer);
+                Assert.Equal(2, reader.ReadByte());
+                Assert.Equal(1L, reader.ReadInt64());
+                Assert.Equal(1, reader.ReadByte());
+                Assert.Equal("copied on the host", Ui.Run(() => Clipboard.GetText()));
+                Assert.True(sync.CanPasteRemotely);
+            }
         }
     }
 }
