@@ -90,6 +90,8 @@ public class SessionTests
         Transport.ReceiveName(peer);
         peer.WriteByte(Transport.RequestWithPassword);
         Assert.Equal(Transport.PasswordRequired, Transport.ReadByte(peer));
+        // As the viewer does: the host's check of the password may take its time.
+        Transport.SetTimeout(session.Socket, Transport.PasswordEntryTimeout);
         PasswordAccess.Send(peer, AccessPassword.Encode(password));
         return Transport.ReadByte(peer);
     }
