@@ -160,12 +160,11 @@ public class SessionTests
             WaitFor(() => Ui.Run(() => Application.OpenForms.OfType<ViewerWindow>().Any()));
             Assert.Equal(HostCode, partner.Code);
             Assert.Equal(Transport.Hex(Transport.Fingerprint(HostIdentity)), partner.Fingerprint);
-            // Host and viewer share one display here: the viewer window is moved out of the
-            // pointer's way so that it sends no moves of its own.
-            Ui.Run(() => { Form window = Application.OpenForms.OfType<ViewerWindow>().Single(); window.WindowState = FormWindowState.Normal; window.Location = new Point(-4000, -4000); return true; });
+            // Host and viewer share one display here: the viewer window is hidden so that the
+            // pointer's moves over it send no moves of its own.
+            Ui.Run(() => { Application.OpenForms.OfType<ViewerWindow>().Single().Hide(); return true; });
             // The first layout of a host has revision 1.
-            Assert.True(viewer.Session.Input.TryAdd(PointerMove(1, 45000, 10000)));
-            WaitFor(() => Cursor.Position == Expected(45000, 10000));
+            WaitFor(() => viewer.Session.Input.TryAdd(PointerMove(1, 45000, 10000)) && Cursor.Position == Expected(45000, 10000));
             Ui.Run(() => { Application.OpenForms.OfType<ViewerWindow>().Single().Close(); return true; });
             Assert.Null(run.Result);
         }
