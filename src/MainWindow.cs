@@ -377,12 +377,16 @@ internal sealed class MainWindow : Form
         Activate();
     }
 
-    protected override void OnFormClosed(FormClosedEventArgs e)
+    // A closed window is disposed as well, so the host and the signal wait end here either way.
+    protected override void Dispose(bool disposing)
     {
-        openRequests.Unregister(null);
-        presence.Dispose();
-        host.Dispose();
-        identity.Dispose();
-        base.OnFormClosed(e);
+        if (disposing && !IsDisposed)
+        {
+            openRequests.Unregister(null);
+            presence.Dispose();
+            host.Dispose();
+            identity.Dispose();
+        }
+        base.Dispose(disposing);
     }
 }
