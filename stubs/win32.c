@@ -255,15 +255,24 @@ static volatile uint32_t sequence;
 static unsigned long listeners[16], watcher_window, marker_atom;
 static void *watcher;
 static unsigned long atom(void *d, const char *name) { unsigned long (*intern)(void *, const char *, int) = dlsym(x11, "XInternAtom"); return intern(d, name, 0); }
-static void post(void *d, unsigned long window, long message) {
+/* A client message of the given type to a window, carrying the window and a value. */
+static void post(void *d, unsigned long window, unsigned long type, long value) {
     int (*send)(void *, unsigned long, int, long, XEvent *) = dlsym(x11, "XSendEvent");
     XEvent event; memset(&event, 0, sizeof event);
     event.client.type = 33; /* ClientMessage */
     event.client.window = window; event.client.format = 32;
-    event.client.message_type = atom(d, message ? "_SWF_PostMessageAtom" : "ALMETIA_CLIPBOARD_MARK");
-    event.client.data[0] = (long)window; event.client.data[1] = message;
+    event.client.message_type = type;
+    event.client.data[0] = (long)window; event.client.data[1] = value;
     send(d, window, 0, 0, &event);
     x_flush(d);
+}
+/* A connection of its own with a 1x1 window to receive on, or NULL. */
+static void *open_connection(unsigned long *window) {
+    void *(*x_open)(const char *) = dlsym(x11, "XOpenDisplay");
+    unsigned long (*create)(void *, unsigned long, int, int, unsigned, unsigned, unsigned, unsigned long, unsigned long) = dlsym(x11, "XCreateSimpleWindow");
+    void *d = x_open(NULL);
+    if (d) *window = create(d, x_root(d), 0, 0, 1, 1, 0, 0, 0);
+    return d;
 }
 static volatile uint32_t marks_seen;
 static void *watch(void *unused) {
@@ -282,7 +291,7 @@ static void *watch(void *unused) {
         for (int i = 0; i < 16; i++) if (listeners[i] && owner && (listeners[i] & ~0x1FFFFFul) == (owner & ~0x1FFFFFul)) own = 1;
         if (!own) {
             sequence++;
-            for (int i = 0; i < 16; i++) if (listeners[i]) post(display, listeners[i], 0x031D);
+            for (int i = 0; i < 16; i++) if (listeners[i]) post(display, listeners[i], atom(display, "_SWF_PostMessageAtom"), 0x031D);
         }
         pthread_mutex_unlock(&x_lock);
     }
@@ -293,12 +302,9 @@ static int start_watcher(void) {
     if (watcher) return 1;
     void *xfixes = dlopen("libXfixes.so.3", RTLD_NOW);
     if (!open_display() || !xfixes) return 0;
-    void *(*x_open)(const char *) = dlsym(x11, "XOpenDisplay");
-    unsigned long (*create)(void *, unsigned long, int, int, unsigned, unsigned, unsigned, unsigned long, unsigned long) = dlsym(x11, "XCreateSimpleWindow");
     void (*select)(void *, unsigned long, unsigned long, unsigned long) = dlsym(xfixes, "XFixesSelectSelectionInput");
-    void *d = x_open(NULL);
+    void *d = open_connection(&watcher_window);
     if (!d) return 0;
-    watcher_window = create(d, x_root(d), 0, 0, 1, 1, 0, 0, 0);
     marker_atom = atom(d, "ALMETIA_CLIPBOARD_MARK");
     select(d, x_root(d), atom(d, "CLIPBOARD"), 1 /* XFixesSetSelectionOwnerNotifyMask */);
     x_flush(d);
@@ -337,14 +343,7 @@ uint32_t GetClipboardSequenceNumber(void) {
     pthread_mutex_lock(&x_lock);
     uint32_t mark = ++marks;
     int watching = watcher != NULL;
-    if (watching) {
-        int (*send)(void *, unsigned long, int, long, XEvent *) = dlsym(x11, "XSendEvent");
-        XEvent event; memset(&event, 0, sizeof event);
-        event.client.type = 33; event.client.window = watcher_window; event.client.format = 32;
-        event.client.message_type = marker_atom; event.client.data[1] = mark;
-        send(display, watcher_window, 0, 0, &event);
-        x_flush(display);
-    }
+    if (watching) post(display, watcher_window, marker_atom, mark);
     pthread_mutex_unlock(&x_lock);
     for (int i = 0; watching && marks_seen != mark && i < 200; i++) { struct timespec pause = { 0, 5000000 }; nanosleep(&pause, NULL); }
     return sequence;
@@ -355,11 +354,7 @@ int IsClipboardFormatAvailable(uint32_t format) {
     static void *d; static unsigned long window;
     int found = 0;
     pthread_mutex_lock(&x_lock);
-    if (open_display() && !d) {
-        void *(*x_open)(const char *) = dlsym(x11, "XOpenDisplay");
-        unsigned long (*create)(void *, unsigned long, int, int, unsigned, unsigned, unsigned, unsigned long, unsigned long) = dlsym(x11, "XCreateSimpleWindow");
-        if ((d = x_open(NULL))) window = create(d, x_root(d), 0, 0, 1, 1, 0, 0, 0);
-    }
+    if (open_display() && !d) d = open_connection(&window);
     if (d) {
         int (*convert)(void *, unsigned long, unsigned long, unsigned long, unsigned long, unsigned long) = dlsym(x11, "XConvertSelection");
         int (*check)(void *, unsigned long, int, XEvent *) = dlsym(x11, "XCheckTypedWindowEvent");
