@@ -59,6 +59,15 @@ internal static class Platform
     /// </summary>
     internal static X509Certificate2 CreateIdentity(string name, TimeSpan lifetime)
     {
+        // Mono loads no private key from a PFX when one of the key's numbers begins with a zero
+        // byte (about one key in a hundred); such a key is made again.
+        X509Certificate2 identity;
+        while (!(identity = CreateMonoIdentity(name, lifetime)).HasPrivateKey) identity.Dispose();
+        return identity;
+    }
+
+    static X509Certificate2 CreateMonoIdentity(string name, TimeSpan lifetime)
+    {
         using (RSA rsa = new RSACryptoServiceProvider(2048))
         {
             dynamic builder = Activator.CreateInstance(Type.GetType("Mono.Security.X509.X509CertificateBuilder" + MonoSecurity), (byte)3);

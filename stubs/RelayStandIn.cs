@@ -36,7 +36,9 @@ sealed class RelayStandIn : IDisposable
         lifetime = invitationLifetime ?? Transport.InvitationLifetime;
         listener = new TcpListener(IPAddress.Loopback, port);
         listener.Start();
-        Task.Run((Action)Accept);
+        // Each connection blocks a thread of its own: on the thread pool, Mono starts new threads
+        // too slowly for the waits of a session.
+        Dedicated(Accept);
     }
 
     internal int Port { get { return ((IPEndPoint)listener.LocalEndpoint).Port; } }
@@ -51,6 +53,8 @@ sealed class RelayStandIn : IDisposable
         }
     }
 
+    static Task Dedicated(Action action) { return Task.Factory.StartNew(action, TaskCreationOptions.LongRunning); }
+
     void Accept()
     {
         while (true)
@@ -59,7 +63,7 @@ sealed class RelayStandIn : IDisposable
             try { client = listener.AcceptTcpClient(); }
             catch (SocketException) { return; }
             catch (ObjectDisposedException) { return; }
-            Task.Run(() => Serve(client));
+            Dedicated(() => Serve(client));
         }
     }
 
@@ -140,7 +144,7 @@ sealed class RelayStandIn : IDisposable
         }
         catch (IOException) { host.Stream.Dispose(); host.Client.Close(); throw; }
         // Either side closing ends both.
-        Task.WhenAny(Task.Run(() => Pipe(viewer, host.Stream)), Task.Run(() => Pipe(host.Stream, viewer)))
+        Task.WhenAny(Dedicated(() => Pipe(viewer, host.Stream)), Dedicated(() => Pipe(host.Stream, viewer)))
             .ContinueWith(delegate
             {
                 lock (hosts) { Waiting current; if (hosts.TryGetValue(key, out current) && current == host) hosts.Remove(key); }

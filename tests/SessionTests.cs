@@ -55,7 +55,7 @@ public class SessionTests
 
     static void WaitFor(Func<bool> condition)
     {
-        for (int i = 0; i < 200 && !condition(); i++) Thread.Sleep(50);
+        for (int i = 0; i < 600 && !condition(); i++) Thread.Sleep(50);
         Assert.True(condition());
     }
 
