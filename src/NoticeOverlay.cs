@@ -123,7 +123,7 @@ internal sealed class NoticeOverlay : NativeWindow, System.IDisposable
     private void OnParentHandleDestroyed(object sender, System.EventArgs args)
     {
         if (Handle != IntPtr.Zero)
-            DestroyHandle();
+            Platform.DestroyHandle(this);
     }
 
     private void OnParentLayoutChanged(object sender, System.EventArgs args)
@@ -366,7 +366,7 @@ internal sealed class NoticeOverlay : NativeWindow, System.IDisposable
         // The window is destroyed before the GDI objects are freed, so no further update can
         // reference the DC.
         if (Handle != IntPtr.Zero)
-            DestroyHandle();
+            Platform.DestroyHandle(this);
         ReleaseBitmap();
     }
 }

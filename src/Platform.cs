@@ -90,6 +90,15 @@ internal static class Platform
     }
 
     /// <summary>
+    /// Mono destroys only the windows of controls and throws for any other NativeWindow; there the
+    /// handle is let go, and the window, never shown, goes with its parent or the process.
+    /// </summary>
+    internal static void DestroyHandle(NativeWindow window)
+    {
+        if (IsMono) window.ReleaseHandle(); else window.DestroyHandle();
+    }
+
+    /// <summary>
     /// Mono's Windows Forms has no per-monitor DPI members; there the system DPI applies.
     /// </summary>
     internal static int DeviceUnits(Control control, int value)

@@ -300,7 +300,7 @@ sealed class CursorView : IDisposable
 
         internal void Destroy()
         {
-            if (Handle != IntPtr.Zero) DestroyHandle();
+            if (Handle != IntPtr.Zero) Platform.DestroyHandle(this);
         }
 
         internal void Show(Control parent, Bitmap image, Rectangle destination, Rectangle clip)

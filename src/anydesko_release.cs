@@ -278,7 +278,7 @@ internal sealed class ClipboardListener : NativeWindow, IDisposable
         // top-level window that is never shown does the same.
         CreateHandle(new CreateParams { Caption = "Remoto clipboard", Parent = Platform.IsMono ? IntPtr.Zero : new IntPtr(-3) });
         if (!ClipboardNative.AddClipboardFormatListener(Handle))
-        { int error = Marshal.GetLastWin32Error(); Destroy(); throw new Win32Exception(error, "Cannot listen for clipboard changes."); }
+        { int error = Marshal.GetLastWin32Error(); Platform.DestroyHandle(this); throw new Win32Exception(error, "Cannot listen for clipboard changes."); }
     }
     protected override void WndProc(ref Message message)
     {
@@ -291,13 +291,7 @@ internal sealed class ClipboardListener : NativeWindow, IDisposable
         if (Handle == IntPtr.Zero) return;
         if (!ClipboardNative.RemoveClipboardFormatListener(Handle))
             Trace.TraceError("Cannot remove clipboard listener: " + new Win32Exception(Marshal.GetLastWin32Error()).Message);
-        Destroy();
-    }
-    // Mono destroys only the windows of controls; there the handle is let go and the window,
-    // never shown, goes with the process.
-    private void Destroy()
-    {
-        if (Platform.IsMono) ReleaseHandle(); else DestroyHandle();
+        Platform.DestroyHandle(this);
     }
 }
 internal static class ClipboardNative
