@@ -16,12 +16,13 @@ using System.Windows.Forms;
 /// <summary>Installs a newer executable before the current process continues.</summary>
 internal static class StartupUpdate
 {
-    internal static readonly Version InstalledVersion = typeof(StartupUpdate).Assembly.GetName().Version;
+    // Read by InstalledVersion, so it is set first.
+    static readonly Assembly ClientAssembly = typeof(StartupUpdate).Assembly;
+    internal static readonly Version InstalledVersion = ClientAssembly.GetName().Version;
 
     static readonly string UploadUri = UpdateConfig.BaseUrl;
     const string RestartArgument = "--after-update";
     const int MaximumExecutableBytes = 32 * 1024 * 1024;
-    static readonly Assembly ClientAssembly = typeof(StartupUpdate).Assembly;
 
     static string InstallDirectory =>
         Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), "AnyCalrefen");

@@ -297,7 +297,7 @@ internal sealed class ClipboardListener : NativeWindow, IDisposable
 internal static class ClipboardNative
 {
     internal const string RemoteFormatName = "AnyDesko.RemoteClipboard.1";
-    internal static readonly uint RemoteFormat = RegisterClipboardFormat(RemoteFormatName);
+    private static readonly uint RemoteFormat = RegisterClipboardFormat(RemoteFormatName);
     [DllImport("user32.dll", SetLastError = true)] internal static extern bool AddClipboardFormatListener(IntPtr window);
     [DllImport("user32.dll", SetLastError = true)] internal static extern bool RemoveClipboardFormatListener(IntPtr window);
     [DllImport("user32.dll")] internal static extern uint GetClipboardSequenceNumber();
