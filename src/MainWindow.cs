@@ -28,17 +28,17 @@ internal sealed class MainWindow : Form
     private readonly Button endSession = new Button { Text = "End session", Visible = false };
     private readonly TextBox partner = new TextBox();
     private readonly Button connect = new Button { Text = "Connect" };
-    private readonly Label partnerError = new Label { AutoSize = true, ForeColor = AppTheme.Error, UseMnemonic = false };
+    private readonly Label partnerError = ErrorLine();
     private readonly HostSession host;
     private readonly RecentConnectionList recent = new RecentConnectionList();
-    private readonly Label recentError = new Label { AutoSize = true, ForeColor = AppTheme.Error, UseMnemonic = false };
+    private readonly Label recentError = ErrorLine();
     private readonly System.Windows.Forms.Timer presence = new System.Windows.Forms.Timer { Interval = 15000 };
     private readonly TextBox password = new TextBox { UseSystemPasswordChar = true };
     private readonly Label passwordStatus = AppTheme.Caption("");
     private readonly Label licenseSummary = AppTheme.Caption("Checking license…");
     private readonly CheckBox signInStart = new CheckBox { AutoSize = true, Text = "Start at sign-in" };
     private bool restoringSignIn;
-    private readonly Label signInError = new Label { AutoSize = true, ForeColor = AppTheme.Error, UseMnemonic = false };
+    private readonly Label signInError = ErrorLine();
 
     internal MainWindow(PrivilegedDesktop desktop, bool signIn, EventWaitHandle open)
     {
@@ -57,17 +57,15 @@ internal sealed class MainWindow : Form
         if (signIn) WindowState = FormWindowState.Minimized;
         root.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100));
         codeLabel.Text = Transport.DisplayCode(code);
-        LinkLabel copy = new LinkLabel { AutoSize = true, Text = "Copy code", LinkColor = AppTheme.Accent, LinkBehavior = LinkBehavior.HoverUnderline };
-        copy.LinkClicked += delegate { Clipboard.SetText(Transport.DisplayCode(code)); };
-        AddRow(new Label { AutoSize = true, Text = "This device", Font = AppTheme.Title }, 4);
+        AddRow(Heading("This device"), 4);
         AddRow(AppTheme.Caption("Give this code to the person who will connect to this PC."), 10);
         AddRow(codeLabel, 2);
-        AddRow(copy, 6);
+        AddRow(Link("Copy code", delegate { Clipboard.SetText(Transport.DisplayCode(code)); }), 6);
         AppTheme.StyleButton(endSession, false, true);
         endSession.Click += delegate { host.EndSession(); };
         AddRow(hostStatus, 4);
         AddRow(endSession, 18);
-        AddRow(new Label { AutoSize = true, Text = "Control a partner", Font = AppTheme.Title }, 4);
+        AddRow(Heading("Control a partner"), 4);
         AppTheme.SetPlaceholder(partner, "Partner's code");
         AppTheme.StyleButton(connect, true, false);
         connect.Click += delegate { ConnectTo(partner.Text); };
@@ -75,7 +73,7 @@ internal sealed class MainWindow : Form
         AddRow(partner, 6);
         AddRow(connect, 4);
         AddRow(partnerError, 18);
-        AddRow(new Label { AutoSize = true, Text = "Recent connections", Font = AppTheme.Title }, 4);
+        AddRow(Heading("Recent connections"), 4);
         AddRow(recent, 4);
         AddRow(recentError, 18);
         recent.ConnectRequested += entry => ConnectTo(entry.Code);
@@ -84,7 +82,7 @@ internal sealed class MainWindow : Form
         presence.Tick += delegate { RefreshPresence(); };
         presence.Start();
         RefreshPresence();
-        AddRow(new Label { AutoSize = true, Text = "Access password", Font = AppTheme.Title }, 4);
+        AddRow(Heading("Access password"), 4);
         AddRow(AppTheme.Caption("With a password, a viewer that gives it connects without asking you."), 6);
         AppTheme.SetPlaceholder(password, "New access password");
         Button savePassword = new Button { Text = "Set password" }, clearPassword = new Button { Text = "Clear password" };
@@ -99,11 +97,9 @@ internal sealed class MainWindow : Form
         AddRow(passwordActions, 4);
         AddRow(passwordStatus, 18);
         ShowPasswordState();
-        AddRow(new Label { AutoSize = true, Text = "License", Font = AppTheme.Title }, 4);
-        LinkLabel license = new LinkLabel { AutoSize = true, Text = "Open License", LinkColor = AppTheme.Accent, LinkBehavior = LinkBehavior.HoverUnderline };
-        license.LinkClicked += delegate { OpenLicense(); };
+        AddRow(Heading("License"), 4);
         AddRow(licenseSummary, 4);
-        AddRow(license, 18);
+        AddRow(Link("Open License", OpenLicense), 18);
         AddRow(signInStart, 2);
         AddRow(signInError, 18);
         try { signInStart.Checked = WindowsStartup.IsEnabled(); }
@@ -139,6 +135,18 @@ internal sealed class MainWindow : Form
         control.Anchor = AnchorStyles.Left | AnchorStyles.Right;
         root.RowStyles.Add(new RowStyle(SizeType.AutoSize));
         root.Controls.Add(control, 0, root.RowCount++);
+    }
+
+    // A section's title, a line for its errors, and a link, as the window's sections have them.
+    private static Label Heading(string text) { return new Label { AutoSize = true, Text = text, Font = AppTheme.Title }; }
+
+    private static Label ErrorLine() { return new Label { AutoSize = true, ForeColor = AppTheme.Error, UseMnemonic = false }; }
+
+    private static LinkLabel Link(string text, Action clicked)
+    {
+        LinkLabel link = new LinkLabel { AutoSize = true, Text = text, LinkColor = AppTheme.Accent, LinkBehavior = LinkBehavior.HoverUnderline };
+        link.LinkClicked += delegate { clicked(); };
+        return link;
     }
 
     private void Post(Action action)
