@@ -27,6 +27,21 @@ internal sealed class ViewerSession
         }
     }
 
+    // What the relay answers to a licence that does not let this profile connect, in the words of
+    // the License dialog; null for an answer that is not about the licence.
+    internal static string LicenseRefusal(byte answer, bool free)
+    {
+        switch (answer)
+        {
+            case Transport.FreeEnrollmentRequired: return "Verify your email in License to start sessions.";
+            case Transport.LicenseUnknown: return free ? "The relay could not verify this Windows profile." : "The code saved for this profile is no longer valid. Activate a new code or switch to Remoto Free to connect.";
+            case Transport.LicenseEmpty: return free ? "Monthly session allowance used up. Activate Remoto Pack or Remoto Pro to connect now." : "No sessions available. Top up your pack or switch to Remoto Free to connect.";
+            case Transport.LicenseProExpired: return "Remoto Pro subscription expired. Renew your subscription, or switch to Remoto Free to connect.";
+            case Transport.LicenseRequired: return "A license is required. Activate Remoto Pack or Remoto Pro to connect now.";
+            default: return null;
+        }
+    }
+
     readonly Form owner;
     readonly X509Certificate2 identity;
     readonly string code;
@@ -54,14 +69,17 @@ internal sealed class ViewerSession
 
     // Runs the whole session on the calling (worker) thread and returns the reason it failed, or
     // null when it ended normally.
-    internal string Run()
+    internal string Run() { return Run(RequestPartner); }
+
+    // request asks the relay for the partner and returns its answer; the session goes on when it
+    // is Paired, with the host's fingerprint next.
+    internal string Run(Func<Stream, byte> request)
     {
         try
         {
             using (SslStream relay = session.Connect())
             {
-                Transport.Route(relay, Transport.Viewer, code);
-                if (Transport.ReadByte(relay) != Transport.Paired) throw new InvalidOperationException("The partner is not available. Check the code and that the app runs on that PC.");
+                if (request(relay) != Transport.Paired) throw new InvalidOperationException("The partner is not available. Check the code and that the app runs on that PC.");
                 byte[] fingerprint = Transport.Read(relay, 32);
                 using (SslStream peer = Transport.OpenClient(relay, code, fingerprint)) Connect(peer, fingerprint);
             }
@@ -86,6 +104,20 @@ internal sealed class ViewerSession
             video.Dispose();
         }
         return session.FailureReason;
+    }
+
+    // The relay reaches the partner only under this profile's licence: the saved activation code,
+    // or else the Free plan of this identity. A refusal ends here, before the partner hears of it.
+    byte RequestPartner(Stream relay)
+    {
+        byte[] token = ClientStore.ReadLicenseToken();
+        byte answer;
+        if (token == null) answer = Transport.RequestFreeAccess(relay, identity, code);
+        else { Transport.Route(relay, Transport.SessionViewer, code, token); answer = Transport.ReadByte(relay); }
+        string refusal = LicenseRefusal(answer, token == null);
+        if (refusal != null) throw new InvalidOperationException(refusal);
+        // A Free grant goes on as a paid one does.
+        return token == null && answer == Transport.FreePaired ? Transport.Paired : answer;
     }
 
     void Connect(SslStream peer, byte[] fingerprint)

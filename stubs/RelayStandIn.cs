@@ -188,11 +188,12 @@ sealed class RelayStandIn : IDisposable
     // never gets to a challenge or a grant.
     static void Refuse(SslStream stream, byte role)
     {
-        bool licence = role == Transport.LicenseStatus || role == Transport.FreeStatus || role == Transport.FreeSessionViewer
-            || role == 18 || role == 19;
-        // A Free status request learns only that this profile is not enrolled, so the client
-        // offers e-mail verification, which is refused in turn.
-        stream.WriteByte(role == Transport.FreeStatus ? Transport.FreeEnrollmentRequired : licence ? Transport.LicenseUnknown : Transport.Unavailable);
+        bool licence = role == Transport.LicenseStatus || role == Transport.SessionViewer || role == 18 || role == 19;
+        // A Free request, for the status or for a session, learns only that this profile is not
+        // enrolled, so the client offers e-mail verification, which is refused in turn; an
+        // activation code, for the status or for a session, is not recognized.
+        bool free = role == Transport.FreeStatus || role == Transport.FreeSessionViewer;
+        stream.WriteByte(free ? Transport.FreeEnrollmentRequired : licence ? Transport.LicenseUnknown : Transport.Unavailable);
         stream.Flush();
         // The rest of the request is read and dropped, so closing does not reset the connection
         // before the client has read the answer.

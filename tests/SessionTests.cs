@@ -43,14 +43,28 @@ public class SessionTests
     static readonly UiThread Ui = new UiThread();
     static readonly X509Certificate2 HostIdentity = Transport.CreateIdentity("Host", TimeSpan.FromDays(1));
     static readonly string HostCode = Transport.DeviceCode(Transport.Fingerprint(HostIdentity));
+    static int approvals;
 
     // A host on the relay stand-in that answers every approval request with the given choice.
     static HostSession StartHost(UiThread ui, ApprovalChoice choice, AutoResetEvent ready = null)
     {
         ready = ready ?? new AutoResetEvent(false);
-        var host = new HostSession(Ui.Form, HostIdentity, PrivilegedDesktop.Start(), (name, withdrawn) => choice, (text, running) => { if (text == "Ready for connections") ready.Set(); });
+        var host = new HostSession(Ui.Form, HostIdentity, PrivilegedDesktop.Start(), (name, withdrawn) => { Interlocked.Increment(ref approvals); return choice; }, (text, running) => { if (text == "Ready for connections") ready.Set(); });
         Assert.True(ready.WaitOne(20000));
         return host;
+    }
+
+    // The stand-in grants no licence: a viewer's session is entered at the step that follows a
+    // grant, through the relay's plain route, which pairs without one.
+    static Func<Stream, byte> PlainRoute(string code)
+    {
+        return relay => { Transport.Route(relay, Transport.Viewer, code); return Transport.ReadByte(relay); };
+    }
+
+    // A viewer that has no password to give and asks nothing of the user.
+    static ViewerSession Viewer(X509Certificate2 identity, string code)
+    {
+        return new ViewerSession(Ui.Form, identity, code, name => null, session => delegate { }, entry => { });
     }
 
     static void WaitFor(Func<bool> condition)
@@ -105,7 +119,7 @@ public class SessionTests
         try
         {
             var ready = new AutoResetEvent(false);
-                        using (StartHost(Ui, ApprovalChoice.Denied, ready))
+            using (StartHost(Ui, ApprovalChoice.Denied, ready))
             using (X509Certificate2 viewer = Transport.CreateIdentity("Viewer", TimeSpan.FromDays(1)))
             {
                 SslStream peer;
@@ -151,12 +165,12 @@ public class SessionTests
     [Fact]
     public void ViewerConnectsToAnApprovingHostShowsItAndSendsInput()
     {
-                using (StartHost(Ui, ApprovalChoice.Allowed))
+        using (StartHost(Ui, ApprovalChoice.Allowed))
         using (X509Certificate2 identity = Transport.CreateIdentity("Viewer", TimeSpan.FromDays(1)))
         {
             RecentConnection partner = null;
             var viewer = new ViewerSession(Ui.Form, identity, HostCode, name => null, session => delegate { }, entry => partner = entry);
-            Task<string> run = Task.Run(() => viewer.Run());
+            Task<string> run = Task.Run(() => viewer.Run(PlainRoute(HostCode)));
             WaitFor(() => Ui.Run(() => Application.OpenForms.OfType<ViewerWindow>().Any()));
             Assert.Equal(HostCode, partner.Code);
             Assert.Equal(Transport.Hex(Transport.Fingerprint(HostIdentity)), partner.Fingerprint);
@@ -173,12 +187,32 @@ public class SessionTests
     [Fact]
     public void ViewerTellsAnUnknownCodeAndARefusalApart()
     {
-                using (X509Certificate2 identity = Transport.CreateIdentity("Viewer", TimeSpan.FromDays(1)))
+        using (X509Certificate2 identity = Transport.CreateIdentity("Viewer", TimeSpan.FromDays(1)))
         {
-            Assert.StartsWith("The partner is not available.", new ViewerSession(Ui.Form, identity, "000000000", name => null, session => delegate { }, entry => { }).Run());
+            Assert.StartsWith("The partner is not available.", Viewer(identity, "000000000").Run(PlainRoute("000000000")));
             using (StartHost(Ui, ApprovalChoice.Denied))
                 Assert.Equal(ViewerSession.Refusal(Transport.Deny, false),
-                    new ViewerSession(Ui.Form, identity, HostCode, name => null, session => delegate { }, entry => { }).Run());
+                    Viewer(identity, HostCode).Run(PlainRoute(HostCode)));
+        }
+    }
+
+    [Fact]
+    public void ViewerReachesThePartnerOnlyUnderThisProfilesLicence()
+    {
+        using (StartHost(Ui, ApprovalChoice.Denied))
+        using (X509Certificate2 identity = Transport.CreateIdentity("Viewer", TimeSpan.FromDays(1)))
+        {
+            int asked = approvals;
+            Assert.Equal(ViewerSession.LicenseRefusal(Transport.FreeEnrollmentRequired, true),
+                Viewer(identity, HostCode).Run());
+            ClientStore.SaveLicenseToken(new byte[Transport.LicenseTokenBytes]);
+            try
+            {
+                Assert.Equal(ViewerSession.LicenseRefusal(Transport.LicenseUnknown, false),
+                    Viewer(identity, HostCode).Run());
+            }
+            finally { ClientStore.RemoveLicenseToken(); }
+            Assert.Equal(asked, approvals);
         }
     }
 
