@@ -223,8 +223,10 @@ internal sealed class ClipboardSync : IDisposable
     {
         if (stopped.IsCancellationRequested) return;
         // Cancellation is checked again on the UI thread because it may have happened while the
-        // call was queued.
-        ui.Invoke((Action)(() => { if (!stopped.IsCancellationRequested) action(); }));
+        // call was queued. The wait also ends on cancellation, so a Dispose on the UI thread,
+        // which joins this worker, never waits for a call that waits for the UI thread.
+        IAsyncResult call = ui.BeginInvoke((Action)(() => { if (!stopped.IsCancellationRequested) action(); }));
+        if (WaitHandle.WaitAny(new[] { call.AsyncWaitHandle, stopped.Token.WaitHandle }) == 0) ui.EndInvoke(call);
     }
     private void Notice(string text) { OnUi(() => status(text)); }
     private void Fail(Exception error)
