@@ -179,13 +179,14 @@ sealed class CursorCapture : IDisposable
         ushort cachedShapeId=info.Handle==IntPtr.Zero?(ushort)0:currentShapeId;
         bool metadataChanged=!sent||revision != layout.Revision||visible != isVisible
             ||previousEmbedded != embedded||hasUnsentShape;
+        CachedShape shape=null;
         if (hasUnsentShape)
         {
-            CachedShape shape=GetOrEncodeShape(info.Handle);
+            shape=GetOrEncodeShape(info.Handle);
             hotX = shape.HotX; hotY = shape.HotY; cachedShapeId=shape.ShapeId;
             // In cached mode a shape's PNG goes out once per slot; later packets name only the
             // slot id.
-            if(!useShapeCache||!shape.SentToViewer) { png = shape.Png; if(useShapeCache)shape.SentToViewer=true; }
+            if(!useShapeCache||!shape.SentToViewer) png = shape.Png;
         }
         RemoteCursor update = new RemoteCursor {
             Revision = layout.Revision, X = currentX, Y = currentY, Visible = isVisible,Embedded=embedded,
@@ -195,8 +196,9 @@ sealed class CursorCapture : IDisposable
         // such packets when any metadata differs.
         Stream target=metadataChanged||!useShapeCache||unreliablePositionStream==null?controlStream:unreliablePositionStream;
         update.Write(target, useShapeCache);
-        // This state is updated only after a successful write, so a failed write repeats the
-        // packet on the next call.
+        // This state, and a slot's sent mark, is updated only after a successful write, so a
+        // failed write repeats the packet, with its PNG, on the next call.
+        if(useShapeCache&&png!=null)shape.SentToViewer=true;
         previousHandle = info.Handle; currentShapeId=cachedShapeId; revision = layout.Revision; x = currentX; y = currentY;
         visible = isVisible; previousEmbedded=embedded; previousShapeCache=useShapeCache; sent = true;
     }

@@ -1,3 +1,4 @@
+using System;
 using System.Drawing;
 using System.IO;
 using Xunit;
@@ -24,6 +25,21 @@ public class DesktopTests
         Assert.False(desktop.Show(first, "Default"));
         Assert.True(desktop.Show(desktop.Layout, "Winlogon"));
         Assert.True(desktop.InputBlocked);
+    }
+
+    [Fact]
+    public void CachedCursorShapeGoesOutAgainWhenItsFirstPacketWasNotWritten()
+    {
+        var layout = new DisplayLayout(1, new[] { new Display { Bounds = System.Windows.Forms.Screen.PrimaryScreen.Bounds, Primary = true, Device = "A" } }, 0);
+        using (var cursor = new CursorCapture())
+        {
+            Assert.Throws<NotSupportedException>(() => cursor.Write(new MemoryStream(new byte[0], false), layout, false, false, true));
+            var stream = new MemoryStream();
+            cursor.Write(stream, layout, false, false, true);
+            stream.Position = 1;
+            // The viewer knows no slot yet, so the packet must carry the shape.
+            Assert.True(new ReceivedCursorState().Accept(RemoteCursor.Read(stream, true)));
+        }
     }
 
     [Fact]
