@@ -141,7 +141,8 @@ static class RtcLink {
 				try {
 					// The host also waits for the viewer's verdict before deciding; the viewer
 					// decides on its own state, writes its verdict, then combines it with the
-					// host's verdict.
+					// host's verdict. A host that decides early still reads up to the viewer's
+					// verdict below, so no reader is left on the relay or the peer.
 					ready = started && description.Task.Wait(ConnectTimeout, stopped)
 						&& description.Task.Result && peer.WaitOpen(ConnectTimeout)
 						&& (viewer || receive.GetAwaiter().GetResult());
@@ -151,7 +152,7 @@ static class RtcLink {
 					send.GetAwaiter().GetResult();
 					stopped.ThrowIfCancellationRequested();
 					WriteTrickleVerdict(relay, ready);
-					if (viewer) ready = receive.GetAwaiter().GetResult() && ready;
+					ready = receive.GetAwaiter().GetResult() && ready;
 				} catch {
 					// On any failure every blocking party is torn down (sender, peer, relay) so
 					// both background tasks finish before the exception leaves.
