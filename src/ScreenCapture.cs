@@ -45,6 +45,9 @@ internal sealed class ScreenCapture:IDisposable{
     private readonly Stopwatch videoClock=new Stopwatch(),gpuRetry=new Stopwatch(),gpuLostClock=new Stopwatch();
     private int videoRefinements;
     private bool gpuLost,videoLosslessRefinement,videoLosslessPending;
+    // Text frames read the GPU into the pixel buffers, not into full, which then holds an older
+    // screen or none at all.
+    private bool fullStale;
     private Size outputSize,sourceSize;
     internal long FrameAcquiredAt;
     internal ScreenCapture(){SetQuality(95);}                            
@@ -141,9 +144,9 @@ internal sealed class ScreenCapture:IDisposable{
         if(gpuCapture!=null){
             try{
                 var frame=gpuCapture.Acquire(acquireTimeout,out captureWaitMilliseconds);
-                // A bounded GPU wait elapsed without a complete frame. The
+                // A bounded GPU wait elapsed without a complete frame. Nothing is sent, and the
                 // caller may attend to control work before retrying.
-                if(frame==CaptureResult.Unavailable)return false;
+                if(frame==CaptureResult.Unavailable)return true;
                 if(frame==CaptureResult.Captured)FrameAcquiredAt=Stopwatch.GetTimestamp();
                 // A GPU frame that reports no change still lets a pending video refinement
                 // through, but not before a first frame has set the reference.
@@ -198,14 +201,16 @@ internal sealed class ScreenCapture:IDisposable{
                 }
                 if(text&&sourceSize==outputSize){
                     WriteTextFromGpu(target,stage,out area);
+                    fullStale=true;
                     return true;
                 }
                 EnsureImages();
-                if(frame==CaptureResult.Captured||first){
-                    if(!first&&sourceSize==outputSize&&gpuCapture.TryGetDirtyRects(dxgiDirty)&&
+                if(frame==CaptureResult.Captured||first||fullStale){
+                    if(!first&&!fullStale&&sourceSize==outputSize&&gpuCapture.TryGetDirtyRects(dxgiDirty)&&
                        TotalArea(dxgiDirty)<(long)sourceSize.Width*sourceSize.Height/2){
                         for(int i=0;i<dxgiDirty.Count;i++)gpuCapture.ReadbackRect(dxgiDirty[i],full);
                     }else gpuCapture.Readback(full);
+                    fullStale=false;
                 }
                 changed=true;
             }catch(VideoException exception){
