@@ -195,9 +195,9 @@ sealed class VideoPresenter : IDisposable
             {
                 throw new ObjectDisposedException("DecodedVideoFrame");
             }
-            // BGRA presenters are not tied to a device, so only a missing instance or a new window
-            // rebuilds; a presenter left in hardware mode is also reused.
-            if (instance == IntPtr.Zero || target != window)
+            // BGRA presenters are not tied to a device, so a missing instance, a presenter left in
+            // hardware mode or a new window rebuilds.
+            if (instance == IntPtr.Zero || !bgraMode || target != window)
             {
                 Dispose();
                 VideoNative.Check(VideoNative.PresenterCreateBgra(target, out instance));
