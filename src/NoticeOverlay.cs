@@ -80,14 +80,13 @@ internal sealed class NoticeOverlay : NativeWindow, System.IDisposable
 
     internal void BringToFront()
     {
-        // A zero alpha means the window is hidden or fading to nothing, and SWP_SHOWWINDOW would
-        // make it visible again.
+        // A zero alpha means the window is hidden or fading to nothing. Only the z-order changes
+        // here: Present alone shows the window, so one it hid stays hidden.
         if (disposed || Handle == IntPtr.Zero || currentAlpha == 0)
             return;
         CursorNative.SetWindowPos(
             Handle, IntPtr.Zero, 0, 0, 0, 0,
-            0x0001 /*SWP_NOSIZE*/ | 0x0002 /*SWP_NOMOVE*/ | 0x0010 /*SWP_NOACTIVATE*/
-            | 0x0040 /*SWP_SHOWWINDOW*/);
+            0x0001 /*SWP_NOSIZE*/ | 0x0002 /*SWP_NOMOVE*/ | 0x0010 /*SWP_NOACTIVATE*/);
     }
 
     private void OnFadeTick(object sender, System.EventArgs args)
@@ -175,12 +174,12 @@ internal sealed class NoticeOverlay : NativeWindow, System.IDisposable
         // but never made narrower than 200. At 144 DPI the scale is 1.5, so the range is 300..960.
         int maxWidth = System.Math.Min((int)(640 * scale), parentSize.Width - (int)(32 * scale));
         maxWidth = System.Math.Max((int)(200 * scale), maxWidth);
-        // The cached bitmap is rebuilt when the width cap shrinks below it, or when the cap grows
-        // and the last render was clipped by the old cap, because the text may then fit untrimmed.
+        // The cached bitmap is rebuilt when the width cap shrinks below it, or when the cap grows,
+        // because text wrapped or trimmed at the old cap may then fit on fewer lines.
         if (bitmapDirty || dc == IntPtr.Zero
             || System.Math.Abs(cachedScale - scale) > 0.01f
             || cachedSize.Width > maxWidth
-            || (cachedMaxWidth < maxWidth && cachedSize.Width >= cachedMaxWidth))
+            || cachedMaxWidth < maxWidth)
             RenderBitmap(scale, maxWidth);
 
         int left = System.Math.Max(0, (parentSize.Width - cachedSize.Width) / 2);

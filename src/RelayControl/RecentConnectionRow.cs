@@ -215,7 +215,8 @@ namespace RelayControl
             }
         }
 
-        protected override void OnMouseEnter(EventArgs e) { base.OnMouseEnter(e); SetHot(true); }
+        // The tooltip's last-connected age is worked out again on each hover, as the row paints it.
+        protected override void OnMouseEnter(EventArgs e) { tip.SetToolTip(this, ToolTipText()); base.OnMouseEnter(e); SetHot(true); }
         protected override void OnMouseLeave(EventArgs e) { base.OnMouseLeave(e); SetHot(false); }
         protected override void OnGotFocus(EventArgs e) { base.OnGotFocus(e); Invalidate(); }
         protected override void OnLostFocus(EventArgs e) { base.OnLostFocus(e); Invalidate(); }
