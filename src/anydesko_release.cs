@@ -259,8 +259,10 @@ internal sealed class ClipboardSync : IDisposable
             {
                 if (receiver != null) receiver.GetAwaiter().GetResult();
             }
+            // The listener goes on the UI thread without waiting for it, since that thread may
+            // be waiting for this one.
             if (listener != null && !ui.IsDisposed && ui.IsHandleCreated)
-                ui.Invoke((Action)(() => listener.Dispose()));
+                ui.BeginInvoke((Action)(() => listener.Dispose()));
         }
         finally
         {

@@ -297,15 +297,16 @@ public class SessionTests
                 Assert.Equal(1, reader.ReadByte());
                 Assert.Equal("copied on the host", Ui.Run(() => Clipboard.GetText()));
                 Assert.True(sync.CanPasteRemotely);
-                // A viewer window closing ends the sync on the UI thread while the receiver waits
-                // for that thread to show the next transfer.
+                // The UI thread waits for the sync to end, as the main window waits for its host,
+                // while the receiver waits for that thread to show the next transfer.
+                bool ended = false;
                 IAsyncResult closed = Ui.Form.BeginInvoke(new Action(delegate
                 {
                     writer.Write((byte)1); writer.Write(2L); writer.Write((byte)1); writer.Write((long)text.Length); writer.Write(text);
                     Thread.Sleep(1000);
-                    sync.Dispose();
+                    ended = Task.Run(() => sync.Dispose()).Wait(10000);
                 }));
-                Assert.True(closed.AsyncWaitHandle.WaitOne(10000));
+                Assert.True(closed.AsyncWaitHandle.WaitOne(20000) && ended);
             }
         }
     }
