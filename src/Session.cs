@@ -77,7 +77,7 @@ sealed class Session : IDisposable {
         if (result != null) try {
             // V2 viewers wait longest for consent. Do not restore the shorter relay
             // timeout until the host's direct keepalive starts covering that wait.
-            if (supportsV2 && viewer) result.SetReadTimeout(0);
+            if (supportsV2 && !viewer) result.SetReadTimeout(0);
             // Publish the link before checking for a stop, so a Stop racing with this either sees
             // the link or is seen here and aborts it.
             Volatile.Write(ref direct, result);

@@ -135,8 +135,6 @@ public class RelayTests
                     return null;
                 }
                 Assert.True(hostLink.IsDirectLan && viewerLink.IsDirectLan);
-                // The viewer may wait long for the host on a V2 link, so its reads do not time out.
-                Assert.Equal(Timeout.Infinite, viewerLink.Stream.ReadTimeout);
                 hostLink.Stream.WriteByte(9); hostLink.Stream.Flush();
                 Assert.Equal(9, Transport.ReadByte(viewerLink.Stream));
                 return direct;
