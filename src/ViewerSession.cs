@@ -201,7 +201,7 @@ internal sealed class ViewerSession
         new Thread(delegate ()
         {
             try { while (true) Handle(Transport.ReadByte(stream), stream); }
-            catch (Exception error) { if (!session.IsDirectInterruption(error)) session.Fail(error.Message); }
+            catch (Exception error) { if (!session.Stopped.IsCancellationRequested && !session.IsDirectInterruption(error)) session.Fail(error.Message); }
         }) { IsBackground = true }.Start();
     }
 
@@ -223,7 +223,8 @@ internal sealed class ViewerSession
         }
         catch (OperationCanceledException) { }
         catch (ObjectDisposedException) { }
-        catch (Exception error) { session.Fail("The connection was lost: " + error.GetBaseException().Message); }
+        // After a stop, a write fails only because the stop closed the stream.
+        catch (Exception error) { if (!session.Stopped.IsCancellationRequested) session.Fail("The connection was lost: " + error.GetBaseException().Message); }
     }
 
     void Send(params byte[] packet)
