@@ -15,6 +15,9 @@ public sealed class RelayFixture : IDisposable
     public RelayFixture()
     {
         RelayConfig.Host = "127.0.0.1"; RelayConfig.Port = Relay.Port; RelayConfig.Pin = Relay.Pin;
+        // Host, viewer and relay share this process, and Mono adds pool threads too slowly for
+        // their blocking waits: a direct link's connect would run out of time before it is served.
+        ThreadPool.SetMinThreads(16, 16);
     }
     public void Dispose() { Relay.Dispose(); }
 }
