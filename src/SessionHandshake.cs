@@ -88,8 +88,7 @@ static class ControllerProof {
         statisticsSupported = capabilities.HasValue && (capabilities.Value & 2) != 0;
         clipboardSupported = capabilities.HasValue && (capabilities.Value & 4) != 0;
         localControlSupported = capabilities.HasValue && (capabilities.Value & 8) != 0;
-        // The direct bit has the value 16, the same number as the marker offset constant.
-        directSupported = capabilities.HasValue && (capabilities.Value & DirectMarkerOffset) != 0;
+        directSupported = capabilities.HasValue && (capabilities.Value & 16) != 0;
         return Transport.Hex(controllerDigest);
       }
     }
@@ -135,7 +134,7 @@ static class ControllerProof {
     for (int i = 0; i < DirectMarker.Length; i++) directSupported &= challenge[DirectMarkerOffset + i] == DirectMarker[i];
     // A host without VideoMarker gets no capabilities byte, and the signature is sent in the older
     // field format it can parse.
-    byte? capabilities = hostSupportsVideo ? (byte?)((videoSupported ? 1 : 0) | (statisticsSupported ? 2 : 0) | (clipboardSupported ? 4 : 0) | (localControlSupported ? 8 : 0) | (directSupported ? DirectMarkerOffset : 0)) : null;
+    byte? capabilities = hostSupportsVideo ? (byte?)((videoSupported ? 1 : 0) | (statisticsSupported ? 2 : 0) | (clipboardSupported ? 4 : 0) | (localControlSupported ? 8 : 0) | (directSupported ? 16 : 0)) : null;
     using (RSA privateKey = controller.GetRSAPrivateKey()) {
       byte[] signature = privateKey.SignData(Transcript(challenge, hostFingerprint, Transport.Fingerprint(controller), capabilities), HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
       // The certificate goes first and the signature second, which is the order Authenticate reads
@@ -269,22 +268,22 @@ sealed class PasswordAccess {
   long nextAttempt;
 
   internal AccessMode Begin(Stream peer, AccessPassword password) {
-    // Byte 6 opens a password request, and any other value is answered with 2. Reply 9 means the
-    // peer is still inside the pacing window.
-    if (Transport.ReadByte(peer) != 6) {
-      peer.WriteByte(2);
+    // RequestWithPassword opens a password request, and any other value is answered with Deny.
+    // PasswordThrottled means the peer is still inside the pacing window.
+    if (Transport.ReadByte(peer) != Transport.RequestWithPassword) {
+      peer.WriteByte(Transport.Deny);
       return AccessMode.Refused;
     }
     if (Stopwatch.GetTimestamp() < nextAttempt) {
-      peer.WriteByte(9);
+      peer.WriteByte(Transport.PasswordThrottled);
       return AccessMode.Refused;
     }
     // Every accepted request starts a two-second pause before the next one, so guesses are limited
     // to about one per two seconds.
     PaceAttempts();
-    // A reply of 10 means no password is set and the local user must approve. A reply of 7 asks
-    // for the password.
-    peer.WriteByte(password == null ? (byte)10 : (byte)7);
+    // ApprovalRequired means no password is set and the local user must approve.
+    // PasswordRequired asks for the password.
+    peer.WriteByte(password == null ? Transport.ApprovalRequired : Transport.PasswordRequired);
     return password == null ? AccessMode.Approval : AccessMode.Password;
   }
 
@@ -356,15 +355,15 @@ sealed class ClipboardChannel : IDisposable {
         // Without a license ticket, the relay route is keyed by a device code derived from the
         // fresh certificate fingerprint. With a ticket, the host code and ticket are used, and the
         // fingerprint is sent afterwards.
-        if (parent.LicenseTicket == null) Transport.Route(channel.relay, 1, Transport.DeviceCode(id), id);
+        if (parent.LicenseTicket == null) Transport.Route(channel.relay, Transport.Host, Transport.DeviceCode(id), id);
         else {
-          Transport.Route(channel.relay, 16, hostCode, parent.LicenseTicket); channel.relay.Write(id, 0, id.Length);
+          Transport.Route(channel.relay, Transport.ClipboardHost, hostCode, parent.LicenseTicket); channel.relay.Write(id, 0, id.Length);
         }
-        if (Transport.ReadByte(channel.relay) != 1) throw new IOException("The relay server did not enable clipboard sharing.");
+        if (Transport.ReadByte(channel.relay) != Transport.Ready) throw new IOException("The relay server did not enable clipboard sharing.");
         // The fingerprint and nonce travel over the already authenticated desktop stream. This
         // lets the controller pin the relay certificate and prove it belongs to this session.
-        desktop.WriteByte(13); desktop.Write(id, 0, id.Length); desktop.Write(nonce, 0, nonce.Length);
-        if (Transport.ReadByte(channel.relay) != 2) throw new IOException("Could not connect the clipboard channel.");
+        desktop.WriteByte(Transport.ClipboardChannel); desktop.Write(id, 0, id.Length); desktop.Write(nonce, 0, nonce.Length);
+        if (Transport.ReadByte(channel.relay) != Transport.Paired) throw new IOException("Could not connect the clipboard channel.");
         channel.Peer = Transport.OpenServer(channel.relay, channel.identity);
         // The nonce must come back inside TLS, so a relay peer that never saw the desktop stream
         // cannot complete the channel.
@@ -372,13 +371,13 @@ sealed class ClipboardChannel : IDisposable {
         channel.Peer.WriteByte(1);
         Array.Clear(nonce, 0, nonce.Length);
       } else {
-        if (Transport.ReadByte(desktop) != 13) throw new InvalidDataException("Missing clipboard channel negotiation.");
+        if (Transport.ReadByte(desktop) != Transport.ClipboardChannel) throw new InvalidDataException("Missing clipboard channel negotiation.");
         byte[] id = Transport.Read(desktop, 32), nonce = Transport.Read(desktop, 32);
-        if (parent.LicenseTicket == null) Transport.Route(channel.relay, 2, Transport.DeviceCode(id), null);
+        if (parent.LicenseTicket == null) Transport.Route(channel.relay, Transport.Viewer, Transport.DeviceCode(id), null);
         else {
-          Transport.Route(channel.relay, 17, hostCode, parent.LicenseTicket);
+          Transport.Route(channel.relay, Transport.ClipboardViewer, hostCode, parent.LicenseTicket);
         }
-        if (Transport.ReadByte(channel.relay) != 2) throw new IOException("The remote clipboard channel is unavailable.");
+        if (Transport.ReadByte(channel.relay) != Transport.Paired) throw new IOException("The remote clipboard channel is unavailable.");
         // The relay must echo the same fingerprint the host announced on the desktop stream, or
         // the TLS pin below would check a different certificate.
         if (!Transport.Matches(id, Transport.Read(channel.relay, 32))) throw new AuthenticationException("Clipboard relay identity mismatch.");
@@ -433,11 +432,11 @@ static class DirectLink {
 
   static List<Tuple<IPAddress, int>> LocalNetworks() {
     var result = new List<Tuple<IPAddress, int>>();
-    foreach (NetworkInterface cable in NetworkInterface.GetAllNetworkInterfaces()) {
-      if (cable.OperationalStatus != OperationalStatus.Up ||
-          cable.NetworkInterfaceType == NetworkInterfaceType.Loopback ||
-          cable.NetworkInterfaceType == NetworkInterfaceType.Tunnel) continue;
-      foreach (UnicastIPAddressInformation address in cable.GetIPProperties().UnicastAddresses) {
+    foreach (NetworkInterface adapter in NetworkInterface.GetAllNetworkInterfaces()) {
+      if (adapter.OperationalStatus != OperationalStatus.Up ||
+          adapter.NetworkInterfaceType == NetworkInterfaceType.Loopback ||
+          adapter.NetworkInterfaceType == NetworkInterfaceType.Tunnel) continue;
+      foreach (UnicastIPAddressInformation address in adapter.GetIPProperties().UnicastAddresses) {
         IPAddress value = address.Address;
         if (value.AddressFamily != AddressFamily.InterNetwork || IPAddress.IsLoopback(value)) continue;
         byte[] bytes = value.GetAddressBytes();
