@@ -51,9 +51,9 @@ static class RtcLink {
 				Transport.SetTimeout(socket, TurnFetchTimeout);
 				using (var stream = Transport.OpenClient(socket.GetStream(), RelayConfig.Host,
 					Transport.ParseHex(RelayConfig.Pin))) {
-					Transport.Route(stream, 5, code, null);
+					Transport.Route(stream, Transport.HostTurnGrant, code, null);
 					stream.Flush();
-					if (Transport.ReadByte(stream) != 1) return null;
+					if (Transport.ReadByte(stream) != Transport.Ready) return null;
 					Transport.AnswerRelayChallenge(stream, hostIdentity, "Almetia TURN host grant v1", Transport.RouteId(code), null);
 					return TurnCredential.Read(stream);
 				}
@@ -240,17 +240,17 @@ static class RtcLink {
 		relay.Flush();
 	}
 
-	static void WriteTrickleCandidate(Stream relay, string mid, string cand) {
-		var bytes1 = System.Text.Encoding.ASCII.GetBytes(mid ?? "");
-		var bytes2 = System.Text.Encoding.ASCII.GetBytes(cand ?? "");
+	static void WriteTrickleCandidate(Stream relay, string mid, string candidate) {
+		var midBytes = System.Text.Encoding.ASCII.GetBytes(mid ?? "");
+		var candidateBytes = System.Text.Encoding.ASCII.GetBytes(candidate ?? "");
 		// Layout: kind, mid length, mid, candidate length, candidate; 5 is the kind byte plus two
 		// 2-byte lengths.
-		var message = new byte[5 + bytes1.Length + bytes2.Length];
+		var message = new byte[5 + midBytes.Length + candidateBytes.Length];
 		message[0] = SignalCandidate;
-		Buffer.BlockCopy(BitConverter.GetBytes(checked((ushort)bytes1.Length)), 0, message, 1, 2);
-		Buffer.BlockCopy(bytes1, 0, message, 3, bytes1.Length);
-		Buffer.BlockCopy(BitConverter.GetBytes(checked((ushort)bytes2.Length)), 0, message, 3 + bytes1.Length, 2);
-		Buffer.BlockCopy(bytes2, 0, message, 5 + bytes1.Length, bytes2.Length);
+		Buffer.BlockCopy(BitConverter.GetBytes(checked((ushort)midBytes.Length)), 0, message, 1, 2);
+		Buffer.BlockCopy(midBytes, 0, message, 3, midBytes.Length);
+		Buffer.BlockCopy(BitConverter.GetBytes(checked((ushort)candidateBytes.Length)), 0, message, 3 + midBytes.Length, 2);
+		Buffer.BlockCopy(candidateBytes, 0, message, 5 + midBytes.Length, candidateBytes.Length);
 		relay.Write(message, 0, message.Length);
 		relay.Flush();
 	}
@@ -416,14 +416,14 @@ sealed class DirectListener : IDisposable {
 			};
 			using (var payload = new MemoryStream()) {
 				// Payload: address count, then per address 4 IPv4 bytes and a byte whose low bits
-				// hold the prefix value and whose top bits (224) flag the first entry; then port,
-				// certificate fingerprint and secret.
+				// hold the prefix value and whose top bits carry the offer flags on the first entry;
+				// then port, certificate fingerprint and secret.
 				payload.WriteByte((byte)addresses.Count);
 				for (int i = 0; i < addresses.Count; i++) {
 					var address = addresses[i];
 					payload.Write(address.Item1.GetAddressBytes(), 0, 4);
-					byte interfaceType = i == 0 ? (byte)224 : (byte)0;
-					payload.WriteByte((byte)(address.Item2 | interfaceType));
+					byte offerFlags = i == 0 ? (byte)(DirectLink.RtcFlag | DirectLink.DirectV2Flag | DirectLink.TurnGrantFlag) : (byte)0;
+					payload.WriteByte((byte)(address.Item2 | offerFlags));
 				}
 				var port = offer.listener == null ? (ushort)0 : (ushort)((IPEndPoint)offer.listener.LocalEndpoint).Port;
 				payload.Write(BitConverter.GetBytes(port), 0, 2);
@@ -483,17 +483,17 @@ sealed class DirectListener : IDisposable {
 
 	internal DirectConnection Complete(Stream desktop, out bool tryRtc, out bool v2, out bool shareTurn) {
 		var verdict = Transport.ReadByte(desktop);
-		shareTurn = verdict == 6;
-		// Verdicts 2, 4 and 6 ask for WebRTC instead; 0 and 5 decline the direct path; 1 accepts
-		// the desktop only and 3 desktop plus clipboard.
-		tryRtc = shareTurn || verdict == 2 || verdict == 4;
+		shareTurn = verdict == DirectLink.TryRtcWithTurnGrant;
+		// The TryRtc verdicts ask for WebRTC instead; the Relay ones decline the direct path;
+		// Direct accepts the desktop only and DirectV2 desktop plus clipboard.
+		tryRtc = shareTurn || verdict == DirectLink.TryRtc || verdict == DirectLink.TryRtcV2;
 		v2 = DirectLink.IsV2Verdict(verdict);
-		if (tryRtc || verdict == 0 || verdict == 5) return null;
-		if ((verdict != 1 && verdict != 3) || acceptLoop == null)
+		if (tryRtc || verdict == DirectLink.Relay || verdict == DirectLink.RelayV2) return null;
+		if ((verdict != DirectLink.Direct && verdict != DirectLink.DirectV2) || acceptLoop == null)
 			throw new InvalidDataException("Invalid direct link reply.");
 		if (!desktopAccepted.Task.Wait(5000)) throw new IOException("Direct link was not established.");
 		takenDesktop = desktopAccepted.Task.Result;
-		if (verdict == 3) {
+		if (verdict == DirectLink.DirectV2) {
 			if (!clipboardAccepted.Task.Wait(5000)) throw new IOException("Direct clipboard link was not established.");
 			takenClipboard = clipboardAccepted.Task.Result;
 			return new DirectConnection(takenDesktop.Item1, takenDesktop.Item2, takenClipboard.Item1, takenClipboard.Item2);
