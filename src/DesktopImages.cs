@@ -27,7 +27,7 @@ internal sealed class DesktopImages : IDisposable {
         // PNG signature followed by the IHDR chunk length 13 and type, so width and height are at
         // offsets 16 to 23.
         var png = new byte[] { 137, 80, 78, 71, 13, 10, 26, 10, 0, 0, 0, 13, 73, 72, 68, 82 };
-        if (data.Length < 33 || update.Area.Width > 256 || update.Area.Height > 256) throw new InvalidDataException("Invalid lossless desktop tile dimensions.");
+        if (data.Length < 33 || update.Area.Width > Transport.TextTileSize || update.Area.Height > Transport.TextTileSize) throw new InvalidDataException("Invalid lossless desktop tile dimensions.");
         for (var index = 0; index < png.Length; index++) if (data[index] != png[index]) throw new InvalidDataException("Expected a lossless PNG tile.");
         // IHDR dimensions are big-endian.
         var width = (data[16] << 24) | (data[17] << 16) | (data[18] << 8) | data[19];
@@ -41,7 +41,7 @@ internal sealed class DesktopImages : IDisposable {
         var size = new Size(BitConverter.ToUInt16(header, 0), BitConverter.ToUInt16(header, 2));
         var count = BitConverter.ToInt32(header, 4);
         // Caps at 7680x4320 and 33177600 pixels, and 1 to 510 tiles per transaction.
-        if (size.Width < 1 || size.Height < 1 || size.Width > 7680 || size.Height > 4320 || (long)size.Width * size.Height > 33177600L || count < 1 || count > 510) throw new InvalidDataException("Invalid desktop image transaction.");
+        if (size.Width < 1 || size.Height < 1 || size.Width > Transport.NativeWidth || size.Height > Transport.NativeHeight || (long)size.Width * size.Height > Transport.NativePixels || count < 1 || count > 510) throw new InvalidDataException("Invalid desktop image transaction.");
         // A first or resized image must be fully covered by tiles before Commit accepts it.
         initial = image == null || image.Size != size;
         Ensure(size);
@@ -52,7 +52,7 @@ internal sealed class DesktopImages : IDisposable {
 
     internal void Add(DesktopUpdate update, Image decoded) {
         if (InTransaction) {
-            if (remaining == 0 || image.Size != update.Desktop || decoded.RawFormat.Guid != ImageFormat.Png.Guid || update.Area.Width > 256 || update.Area.Height > 256) throw new InvalidDataException("Invalid lossless desktop tile.");
+            if (remaining == 0 || image.Size != update.Desktop || decoded.RawFormat.Guid != ImageFormat.Png.Guid || update.Area.Width > Transport.TextTileSize || update.Area.Height > Transport.TextTileSize) throw new InvalidDataException("Invalid lossless desktop tile.");
             // Overlaps are refused so summed tile areas can prove full coverage.
             foreach (var existing in tiles) if (existing.IntersectsWith(update.Area)) throw new InvalidDataException("Overlapping lossless desktop tiles.");
             tiles.Add(update.Area);

@@ -14,8 +14,8 @@ internal sealed class DesktopUpdate
     internal static void WriteHeader(
         byte[] target, Size desktop, Rectangle area, int length, bool video)
     {
-        // Kind 10 marks video frames and kind 1 still images.
-        WriteHeaderKind(target, desktop, area, length, video ? (byte)10 : (byte)1);
+        // VideoFrame marks video frames and Frame still images.
+        WriteHeaderKind(target, desktop, area, length, video ? Transport.VideoFrame : Transport.Frame);
     }
 
     internal static void WriteHeaderKind(
@@ -37,7 +37,7 @@ internal sealed class DesktopUpdate
         byte[] packet, int payloadLength, bool video = false)
     {
         SendPacketKind(stream, desktop, area, packet, payloadLength,
-            video ? (byte)10 : (byte)1);
+            video ? Transport.VideoFrame : Transport.Frame);
     }
 
     internal static void SendPacketKind(
@@ -46,7 +46,7 @@ internal sealed class DesktopUpdate
     {
         // The payload must sit between 1 byte and 2 MiB, and packet must have HeaderSize bytes in
         // front of the payload already filled in.
-        if (payloadLength < 1 || payloadLength > 2 * 1024 * 1024)
+        if (payloadLength < 1 || payloadLength > Transport.FrameLimit)
             throw new System.IO.InvalidDataException("Desktop update exceeds the protocol limit.");
         WriteHeaderKind(packet, desktop, area, payloadLength, kind);
         stream.Write(packet, 0, HeaderSize + payloadLength);
@@ -58,7 +58,7 @@ internal sealed class DesktopUpdate
         byte[] staging = null)
     {
         SendKind(stream, desktop, area, image,
-            video ? (byte)10 : (byte)1, staging);
+            video ? Transport.VideoFrame : Transport.Frame, staging);
     }
 
     internal static void SendKind(
@@ -68,7 +68,7 @@ internal sealed class DesktopUpdate
         // checked makes a stream over 2 GB throw an overflow instead of wrapping into a length
         // that might pass the range check.
         int imageLength = checked((int)image.Length);
-        if (imageLength < 1 || imageLength > 2 * 1024 * 1024)
+        if (imageLength < 1 || imageLength > Transport.FrameLimit)
             throw new System.IO.InvalidDataException("Desktop update exceeds the protocol limit.");
 
         int packetLength = HeaderSize + imageLength;
@@ -97,12 +97,12 @@ internal sealed class DesktopUpdate
             System.BitConverter.ToUInt16(header, 8),
             System.BitConverter.ToUInt16(header, 10));
         int imageLength = System.BitConverter.ToInt32(header, 12);
-        if (desktop.Width < 1 || desktop.Width > (modern ? 7680 : 1920)
-            || desktop.Height < 1 || desktop.Height > (modern ? 4320 : 1080)
-            || (long)desktop.Width * desktop.Height > 33177600
+        if (desktop.Width < 1 || desktop.Width > (modern ? Transport.NativeWidth : Transport.DesktopWidth)
+            || desktop.Height < 1 || desktop.Height > (modern ? Transport.NativeHeight : Transport.DesktopHeight)
+            || (long)desktop.Width * desktop.Height > Transport.NativePixels
             || area.Width < 1 || area.Height < 1
             || !new Rectangle(Point.Empty, desktop).Contains(area)
-            || imageLength < 1 || imageLength > 2 * 1024 * 1024)
+            || imageLength < 1 || imageLength > Transport.FrameLimit)
             throw new System.IO.InvalidDataException("Invalid desktop update.");
 
         return new DesktopUpdate {

@@ -145,8 +145,8 @@ internal sealed class VideoEncoder : IDisposable
     /// The first 17 bytes are left free in front of the encoded payload, which is written at offset
     /// 17 with a capacity of 2 MiB.
     /// </summary>
-    internal readonly byte[] PacketBuffer = new byte[2097152 + 17];
-    private readonly System.Diagnostics.Stopwatch clock = System.Diagnostics.Stopwatch.StartNew();
+    internal readonly byte[] PacketBuffer = new byte[Transport.FrameLimit + DesktopUpdate.HeaderSize];
+    private readonly Stopwatch clock = Stopwatch.StartNew();
     internal bool Hardware { get; private set; }
     internal bool CaptureLinked { get; private set; }
     internal VideoCodec Codec { get; private set; }
@@ -179,9 +179,9 @@ internal sealed class VideoEncoder : IDisposable
         int length;
         try
         {
-            IntPtr payload = IntPtr.Add(output.AddrOfPinnedObject(), 17);
+            IntPtr payload = IntPtr.Add(output.AddrOfPinnedObject(), DesktopUpdate.HeaderSize);
             // Timestamps and durations are in 100 ns ticks: an interval of 33 ms becomes 330000.
-            VideoNative.Check(VideoNative.Encode(instance, data.Scan0, data.Stride, clock.Elapsed.Ticks, (long)interval * 10000, bitrate, payload, 2097152, out length));
+            VideoNative.Check(VideoNative.Encode(instance, data.Scan0, data.Stride, clock.Elapsed.Ticks, (long)interval * 10000, bitrate, payload, Transport.FrameLimit, out length));
         }
         finally { output.Free(); frame.UnlockBits(data); }
         return ValidateLength(length);
@@ -192,8 +192,8 @@ internal sealed class VideoEncoder : IDisposable
         int length;
         try
         {
-            IntPtr payload = IntPtr.Add(output.AddrOfPinnedObject(), 17);
-            VideoNative.Check(VideoNative.EncodeCapture(instance, capture.Handle, clock.Elapsed.Ticks, (long)interval * 10000, bitrate, payload, 2097152, out length));
+            IntPtr payload = IntPtr.Add(output.AddrOfPinnedObject(), DesktopUpdate.HeaderSize);
+            VideoNative.Check(VideoNative.EncodeCapture(instance, capture.Handle, clock.Elapsed.Ticks, (long)interval * 10000, bitrate, payload, Transport.FrameLimit, out length));
         }
         finally { output.Free(); }
         return ValidateLength(length);
@@ -202,7 +202,7 @@ internal sealed class VideoEncoder : IDisposable
     {
         // A zero or over-capacity length is rejected so callers never send an empty or overrun
         // packet.
-        if (length < 1 || length > 2097152) throw new InvalidDataException("Invalid encoded frame length.");
+        if (length < 1 || length > Transport.FrameLimit) throw new InvalidDataException("Invalid encoded frame length.");
         EncodedLength = length;
         return length;
     }
@@ -259,7 +259,7 @@ internal sealed class BitmapPool : IDisposable
                 // One bulk copy only when both strides equal the packed row width; otherwise each
                 // row is copied separately to skip padding.
                 if (from.Stride == into.Stride && from.Stride == rowBytes)
-                    CopyMemory(into.Scan0, from.Scan0, new UIntPtr((ulong)(uint)rowBytes * (ulong)(uint)source.Height));
+                    CopyMemory(into.Scan0, from.Scan0, new UIntPtr((ulong)rowBytes * (ulong)source.Height));
                 else for (int y = 0; y < source.Height; y++)
                     CopyMemory(IntPtr.Add(into.Scan0, y * into.Stride), IntPtr.Add(from.Scan0, y * from.Stride), (UIntPtr)(uint)rowBytes);
             }
