@@ -18,12 +18,12 @@ internal sealed class ScreenCapture:IDisposable{
     private bool patchFrame,patchRefinement;
     internal double CaptureMilliseconds,EncodeMilliseconds;
     private double captureWaitMilliseconds;
-    private byte[] sendBuffer=new byte[17+65536];
+    private byte[] sendBuffer=new byte[DesktopUpdate.HeaderSize+65536];
     /// <summary>
     /// The buffer doubles as it grows but is capped at a 17-byte header plus 2 MiB, the largest
     /// payload the encoders let through.
     /// </summary>
-    private byte[] EnsureSendBuffer(int payloadLength){if(sendBuffer.Length<17+payloadLength)sendBuffer=new byte[Math.Min(17+(1<<21),Math.Max(17+payloadLength,sendBuffer.Length*2))];return sendBuffer;}
+    private byte[] EnsureSendBuffer(int payloadLength){if(sendBuffer.Length<DesktopUpdate.HeaderSize+payloadLength)sendBuffer=new byte[Math.Min(DesktopUpdate.HeaderSize+Transport.FrameLimit,Math.Max(DesktopUpdate.HeaderSize+payloadLength,sendBuffer.Length*2))];return sendBuffer;}
     private const int Cell=64,MaxPatches=48,RefinementTiles=12,MaxTransactionTiles=510;
     private const int VideoRefinementFrames=6,VideoLosslessIdleMs=600;
     private const int AccessLost=unchecked((int)0x887A0026);
@@ -83,7 +83,7 @@ internal sealed class ScreenCapture:IDisposable{
             // Each retry lowers quality by 5 down to 60; a frame above 2 MiB at quality 60 returns
             // false, and the lowered quality stays until SetQuality runs again.
             output.SetLength(0);frame.Save(output,jpeg,quality);
-            if(output.Length<=2097152)return true;
+            if(output.Length<=Transport.FrameLimit)return true;
             if(jpegQuality<=60)return false;
             SetQuality(Math.Max(60,jpegQuality-5));
         }
@@ -246,7 +246,7 @@ internal sealed class ScreenCapture:IDisposable{
                 EnsureImages();
                 capture.CopyFromScreen(bounds.Location,Point.Empty,bounds.Size,CopyPixelOperation.SourceCopy);
             }
-        }catch(System.ComponentModel.Win32Exception exception){
+        }catch(Win32Exception exception){
             Trace.TraceWarning("Windows screen capture is temporarily unavailable: "+exception.Message);
             // An empty desktop and a false result tell the caller the desktop cannot be written,
             // and the caller resets the reference.
@@ -272,7 +272,7 @@ internal sealed class ScreenCapture:IDisposable{
         }
         png.Write(current,target.Width,new Rectangle(Point.Empty,target),output);
         // The idle PNG counts only when it is non-empty and within the 2 MiB payload limit.
-        return output.Length>0&&output.Length<=2097152;
+        return output.Length>0&&output.Length<=Transport.FrameLimit;
     }
     private void EnsurePixelBuffers(Size size){
         int pixels=size.Width*size.Height;
@@ -366,8 +366,8 @@ internal sealed class ScreenCapture:IDisposable{
     private static System.Collections.Generic.IEnumerable<Rectangle> LosslessTiles(Rectangle area){
         // Edge tiles are cut to the area, so a 1920x1080 area gives 8x5 tiles with a 128x56 corner
         // tile.
-        for(int iy=area.Top;iy<area.Bottom;iy+=256)for(int ix=area.Left;ix<area.Right;ix+=256)
-            yield return new Rectangle(ix,iy,Math.Min(256,area.Right-ix),Math.Min(256,area.Bottom-iy));
+        for(int iy=area.Top;iy<area.Bottom;iy+=Transport.TextTileSize)for(int ix=area.Left;ix<area.Right;ix+=Transport.TextTileSize)
+            yield return new Rectangle(ix,iy,Math.Min(Transport.TextTileSize,area.Right-ix),Math.Min(Transport.TextTileSize,area.Bottom-iy));
     }
     private void ReadPixels(Bitmap frame){
         EnsurePixelBuffers(frame.Size);
@@ -385,9 +385,9 @@ internal sealed class ScreenCapture:IDisposable{
             resize=Graphics.FromImage(scaled);resize.InterpolationMode=System.Drawing.Drawing2D.InterpolationMode.HighQualityBilinear;}
     }
     private void SendLosslessFrame(Stream stream,FrameWindow window,Size size,MemoryStream encoded,CancellationToken stopped){
-        // The lossless frame is bracketed by kind 17 (width, height, tile count) and a closing 18
-        // byte, so the viewer can present all tiles together.
-        byte[] header=new byte[9];header[0]=17;
+        // The lossless frame is bracketed by ImageBegin (width, height, tile count) and a closing
+        // ImageCommit byte, so the viewer can present all tiles together.
+        byte[] header=new byte[9];header[0]=Transport.ImageBegin;
         Buffer.BlockCopy(BitConverter.GetBytes((ushort)size.Width),0,header,1,2);
         Buffer.BlockCopy(BitConverter.GetBytes((ushort)size.Height),0,header,3,2);
         Buffer.BlockCopy(BitConverter.GetBytes(patches.Count),0,header,5,4);
@@ -400,15 +400,15 @@ internal sealed class ScreenCapture:IDisposable{
             // Workers read previous, which already holds the newest frame after the swap in the
             // write step.
             int[] pixels=previous;
-            var workerEncoder=new System.Threading.ThreadLocal<PngEncoder>(()=>new PngEncoder());
-            var workerStream=new System.Threading.ThreadLocal<MemoryStream>(()=>new MemoryStream(MaxUiPatchBytes),true);
+            var workerEncoder=new ThreadLocal<PngEncoder>(()=>new PngEncoder());
+            var workerStream=new ThreadLocal<MemoryStream>(()=>new MemoryStream(MaxUiPatchBytes),true);
             try{
                 System.Threading.Tasks.Parallel.For(0,patches.Count,i=>{
                     Rectangle area=patches[i];MemoryStream local=workerStream.Value;
                     workerEncoder.Value.Write(pixels,size.Width,area,local);
-                    int bytes=checked((int)local.Length);var packet=new byte[17+bytes];
+                    int bytes=checked((int)local.Length);var packet=new byte[DesktopUpdate.HeaderSize+bytes];
                     DesktopUpdate.WriteHeader(packet,size,area,bytes,false);
-                    Buffer.BlockCopy(local.GetBuffer(),0,packet,17,bytes);
+                    Buffer.BlockCopy(local.GetBuffer(),0,packet,DesktopUpdate.HeaderSize,bytes);
                     packets[i]=packet;lengths[i]=bytes;
                 });
             }finally{
@@ -420,11 +420,11 @@ internal sealed class ScreenCapture:IDisposable{
             for(int i=0;i<patches.Count;i++){
                 // The last tile is flagged complete so the window can close the frame.
                 window.Reserve(lengths[i],stopped,i==patches.Count-1,true);
-                stream.Write(packets[i],0,17+lengths[i]);
+                stream.Write(packets[i],0,DesktopUpdate.HeaderSize+lengths[i]);
             }                                   
         }else for(int i=0;i<patches.Count;i++)
             SendLosslessTile(stream,window,size,patches[i],encoded,stopped,i==patches.Count-1);
-        stream.WriteByte(18);
+        stream.WriteByte(Transport.ImageCommit);
     }
     private void SendLosslessTile(Stream stream,FrameWindow window,Size size,Rectangle tile,MemoryStream encoded,CancellationToken stopped,bool complete){
         Stopwatch stage=Stopwatch.StartNew();
@@ -610,7 +610,7 @@ internal sealed class ScreenCapture:IDisposable{
                 else if(CanSendIdleVideoPng(allowVideo,false,allowLosslessRefinement)){
                     png.Write(previous,desktop.Width,bounds,output);
                     videoLosslessPending=false;
-                    if(output.Length>0&&output.Length<=2097152){
+                    if(output.Length>0&&output.Length<=Transport.FrameLimit){
                         area=bounds;refinement=videoLosslessRefinement=true;
                     }
                 }
@@ -648,7 +648,7 @@ internal sealed class ScreenCapture:IDisposable{
                 // A whole frame that cannot fit even at minimum JPEG quality
                 // is sent as exact 256px tiles, but only in modern mode;
                 // legacy first frames keep their whole-frame JPEG contract.
-                if(!adaptive.Modern)throw new System.IO.InvalidDataException("Desktop image exceeds the protocol limit at minimum quality.");
+                if(!adaptive.Modern)throw new InvalidDataException("Desktop image exceeds the protocol limit at minimum quality.");
                 patches.Clear();foreach(Rectangle tile in LosslessTiles(bounds))patches.Add(tile);
                 Array.Clear(lossy,0,lossy.Length);area=bounds;needsRefinement=false;
                 losslessFrame=true;return;
@@ -696,7 +696,7 @@ internal sealed class ScreenCapture:IDisposable{
                 // switches displays.
                 if(!ReferenceEquals(layout,sent))capture.ResetReference();
                 // Until a size is known, the bitrate is computed for 1920x1080.
-                window.SetInterval(transmission.IntervalMilliseconds,transmission.VideoBitrate(capture.outputSize.IsEmpty?new Size(1920,1080):capture.outputSize));
+                window.SetInterval(transmission.IntervalMilliseconds,transmission.VideoBitrate(capture.outputSize.IsEmpty?new Size(Transport.DesktopWidth,Transport.DesktopHeight):capture.outputSize));
                 work.Restart();window.WaitForRoom(stopped);
                 double separation=work.Elapsed.TotalMilliseconds;
                 work.Restart();
@@ -718,16 +718,16 @@ internal sealed class ScreenCapture:IDisposable{
                     sent=layout;
                 }
                 if(shouldObserveTransmission&&writable&&layout!=null){
-                    // The 21 byte is written once per stream to announce the modern transport.
-                    if(!transportPending){control.WriteByte(21);transportPending=true;}
+                    // StreamReady is written once per stream to announce the modern transport.
+                    if(!transportPending){control.WriteByte(Transport.StreamReady);transportPending=true;}
                     cursor.Write(control,layout,false,
                         capture.gpuCapture!=null&&capture.gpuCapture.CursorEmbedded,
                         window.CursorCacheAllowed,cursorStream);
                 }
-                // Flag bits: 1 is not writable, 2 is input blocked, 4 is local control.
-                byte next=(byte)((writable?0:1)|(desktop.InputBlocked?2:0)|
-                    (withLocalControl&&desktop.LocalControl?4:0));
-                if(withDisplays&&next!=flags){control.Write(new byte[]{9,next},0,2);flags=next;}
+                // Flag bits: DesktopPaused when not writable, InputBlocked and LocalControl.
+                byte next=(byte)((writable?0:Transport.DesktopPaused)|(desktop.InputBlocked?Transport.InputBlocked:0)|
+                    (withLocalControl&&desktop.LocalControl?Transport.LocalControl:0));
+                if(withDisplays&&next!=flags){control.Write(new byte[]{Transport.DesktopStatus,next},0,2);flags=next;}
                 if(!area.IsEmpty){
                     work.Restart();
                     double encode=capture.EncodeMilliseconds;
@@ -735,11 +735,11 @@ internal sealed class ScreenCapture:IDisposable{
                     else if(capture.patchFrame)capture.SendPatches(stream,window,desktopSize,encoded,stopped);
                     else if(capture.videoLosslessRefinement){
                         int bytes=checked((int)encoded.Length);window.Reserve(bytes,stopped,true,false);
-                        DesktopUpdate.SendKind(stream,desktopSize,area,encoded,27,
+                        DesktopUpdate.SendKind(stream,desktopSize,area,encoded,Transport.VideoRefinement,
                             capture.EnsureSendBuffer(bytes));
                     }else if(video){
                         int bytes=capture.videoEncoder.EncodedLength;
-                        byte kind=capture.videoEncoder.Codec==VideoCodec.Hevc?(byte)24:(byte)10;
+                        byte kind=capture.videoEncoder.Codec==VideoCodec.Hevc?Transport.HevcFrame:Transport.VideoFrame;
                         window.Reserve(bytes,stopped,true,true);
                         DesktopUpdate.SendPacketKind(stream,desktopSize,area,
                             capture.videoEncoder.PacketBuffer,bytes,kind);
@@ -762,9 +762,8 @@ internal sealed class ScreenCapture:IDisposable{
                     }
                     keepAlive.Restart();
                 }else if(keepAlive.ElapsedMilliseconds>=2000){
-                    // When nothing was sent for two seconds, a 6 byte goes on each stream as a
-                    // keepalive.
-                    control.WriteByte(6);if(!ReferenceEquals(control,stream))stream.WriteByte(6);keepAlive.Restart();
+                    // When nothing was sent for two seconds, a KeepAlive byte goes on each stream.
+                    control.WriteByte(Transport.KeepAlive);if(!ReferenceEquals(control,stream))stream.WriteByte(Transport.KeepAlive);keepAlive.Restart();
                 }
                 if(withStatistics&&writable&&(!statisticsInterval.IsRunning||statisticsInterval.ElapsedMilliseconds>=1000)){
                     new StreamStatistics{Encoder=(byte)(capture.videoEncoder==null?0:
@@ -776,7 +775,7 @@ internal sealed class ScreenCapture:IDisposable{
                     // Append the capture and encode split after the core
                     // statistics for modern receivers.
                     if(shouldObserveTransmission){
-                        byte[] payload=new byte[5];payload[0]=19;
+                        byte[] payload=new byte[5];payload[0]=Transport.StreamTimings;
                         // Times are sent in tenths of a millisecond, capped at 65535, that is
                         // 6553.5 ms.
                         Buffer.BlockCopy(BitConverter.GetBytes((ushort)Math.Min(65535,capture.CaptureMilliseconds*10)),0,payload,1,2);
