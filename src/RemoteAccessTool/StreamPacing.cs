@@ -62,12 +62,12 @@ namespace RemoteAccessTool
         {
             get
             {
-                return (Volatile.Read(ref capabilities) & 1) != 0 &&
+                return (Volatile.Read(ref capabilities) & Transport.CapHevc) != 0 &&
                     Volatile.Read(ref hevcDisabled) == 0;
             }
         }
-        internal bool CursorCacheAllowed { get { return (Volatile.Read(ref capabilities) & 2) != 0; } }
-        internal bool VideoRefinementAllowed { get { return (Volatile.Read(ref capabilities) & 4) != 0; } }
+        internal bool CursorCacheAllowed { get { return (Volatile.Read(ref capabilities) & Transport.CapCursorCache) != 0; } }
+        internal bool VideoRefinementAllowed { get { return (Volatile.Read(ref capabilities) & Transport.CapVideoRefinement) != 0; } }
         internal void DisableHevc()
         {
             Volatile.Write(ref hevcDisabled, 1);
@@ -260,7 +260,7 @@ namespace RemoteAccessTool
             if (modern) return bitrate;
             // Area is relative to 1920x1080. There, quality 60 gives 2000000 bps and quality 95
             // gives 2000000 * 16 = 32000000 bps.
-            double area = size.Width * size.Height / 2073600.0;
+            double area = size.Width * size.Height / (double)(Transport.DesktopWidth * Transport.DesktopHeight);
             return Math.Max(500000, (int)(2000000 * area *
                 Math.Pow(16, (Quality - MinimumQuality) / 35.0)));
         }
@@ -274,7 +274,7 @@ namespace RemoteAccessTool
         {
             this.modern = modern;
             Quality = BestQuality;
-            FramesPerSecond = MinimumQuality;
+            FramesPerSecond = 60;
         }
         internal void StartMeasurement(double now, long acknowledgedBytes)
         {
@@ -287,13 +287,13 @@ namespace RemoteAccessTool
         {
             // The text profile ignores resolution levels and keeps detail up to 7680x4320.
             if (modern && profile == StreamProfile.Text)
-                return StreamSizing.Fit(source, new Size(7680, 4320), false);
+                return StreamSizing.Fit(source, new Size(Transport.NativeWidth, Transport.NativeHeight), false);
             // Each resolution level scales by 0.82, e.g. 1920x1080 becomes about 1574x885 at level
             // 1 and 1291x726 at level 2. Each side stays at least 2.
             double scale = modern ? Math.Pow(.82, ResolutionLevel) : 1;
-            Size maximum = modern && profile == StreamProfile.NativeVideo ? new Size(7680, 4320) :
+            Size maximum = modern && profile == StreamProfile.NativeVideo ? new Size(Transport.NativeWidth, Transport.NativeHeight) :
                 modern && profile == StreamProfile.Motion ? new Size(1280, 720) :
-                new Size(1920, 1080);
+                new Size(Transport.DesktopWidth, Transport.DesktopHeight);
             Size cap = StreamSizing.Fit(source, maximum, true);
             return StreamSizing.Fit(cap, new Size(Math.Max(2, (int)(cap.Width * scale)),
                 Math.Max(2, (int)(cap.Height * scale))), true);
@@ -326,18 +326,18 @@ namespace RemoteAccessTool
                 averageBlocked, averageDelay, frameBudget);
             // Allows about 900 ms of work per second: 30 ms of work per frame permits 30, within
             // 10..60.
-            int maximumQuality = Math.Max(10, Math.Min(MinimumQuality,
+            int maximumFramesPerSecond = Math.Max(10, Math.Min(60,
                 (int)(900 / Math.Max(1, averageWork))));
             if (modern)
             {
                 if (receiver != null)
                 {
-                    maximumQuality = Math.Min(maximumQuality,
+                    maximumFramesPerSecond = Math.Min(maximumFramesPerSecond,
                         Math.Max(10, (int)(900 / Math.Max(1, receiver.Decode + receiver.Paint))));
                     // A deep viewer queue or many dropped frames pull the rate 5 below the current
                     // one, but never under 10.
                     if (receiver.Queue > 40 || receiver.Dropped > Math.Max(2, receiver.Presented / 4))
-                        maximumQuality = Math.Min(maximumQuality, Math.Max(10, FramesPerSecond - 5));
+                        maximumFramesPerSecond = Math.Min(maximumFramesPerSecond, Math.Max(10, FramesPerSecond - 5));
                 }
                 if (pressure)
                 {
@@ -368,9 +368,9 @@ namespace RemoteAccessTool
                         FramesPerSecond = Math.Max(10, FramesPerSecond * 4 / 5);
                     lastPressure = now;
                 }
-                if (FramesPerSecond > maximumQuality)
+                if (FramesPerSecond > maximumFramesPerSecond)
                 {
-                    FramesPerSecond = maximumQuality;
+                    FramesPerSecond = maximumFramesPerSecond;
                     lastPressure = now;
                 }
                 // Recovery needs 1.5 s without pressure, and each recovery resets the clock, so
@@ -379,7 +379,7 @@ namespace RemoteAccessTool
                 {
                     bitrate = Math.Min(32000000, bitrate + Math.Max(300000, bitrate / 4));
                     Quality = Math.Min(BestQuality, Quality + 2);
-                    FramesPerSecond = Math.Min(maximumQuality, FramesPerSecond + 5);
+                    FramesPerSecond = Math.Min(maximumFramesPerSecond, FramesPerSecond + 5);
                     // Resolution restores at 1800000 bps from level 1 and 1200000 from level 2,
                     // above the step-down thresholds, so the level does not swing back and forth
                     // at one bitrate. Restores are at least 5 s apart.
@@ -401,14 +401,14 @@ namespace RemoteAccessTool
                 else FramesPerSecond = Math.Max(10, FramesPerSecond * 4 / 5);
                 lastPressure = now;
             }
-            else if (FramesPerSecond > maximumQuality)
+            else if (FramesPerSecond > maximumFramesPerSecond)
             {
-                FramesPerSecond = maximumQuality;
+                FramesPerSecond = maximumFramesPerSecond;
                 lastPressure = now;
             }
             else if (now - lastPressure >= 2000)
             {
-                FramesPerSecond = Math.Min(maximumQuality, FramesPerSecond + 5);
+                FramesPerSecond = Math.Min(maximumFramesPerSecond, FramesPerSecond + 5);
                 Quality = Math.Min(BestQuality, Quality + 2);
                 lastPressure = now;
             }
@@ -441,9 +441,9 @@ namespace RemoteAccessTool
         internal void Write(Stream stream)
         {
             byte[] result = new byte[14];
-            // Leading byte 12 is followed by 13 payload bytes. Read takes only those 13, so its
-            // offsets are one less than Write's.
-            result[0] = 12;
+            // The leading StreamStatistics byte is followed by 13 payload bytes. Read takes only
+            // those 13, so its offsets are one less than Write's.
+            result[0] = Transport.StreamStatistics;
             result[1] = Encoder;
             result[2] = Quality;
             result[3] = FramesPerSecond;
