@@ -27,7 +27,7 @@ sealed class RemoteCursor
         // 1+1+4+4+4+2+2+4 = 22 bytes; the cached format inserts a 2-byte ShapeId before the
         // length, giving 24.
         int head = useCachedFormat ? 24 : 22;
-        byte[] bytes = new byte[head + length]; bytes[0] = (byte)(useCachedFormat ? 26 : 14);
+        byte[] bytes = new byte[head + length]; bytes[0] = useCachedFormat ? Transport.CursorCached : Transport.Cursor;
         // Only bits 0 to 2 are defined, and Read rejects any other bit.
         bytes[1] = (byte)((Visible ? 1 : 0) | (Png != null ? 2 : 0) | (Embedded ? 4 : 0));
         Buffer.BlockCopy(BitConverter.GetBytes(Revision), 0, bytes, 2, 4); Buffer.BlockCopy(BitConverter.GetBytes(X), 0, bytes, 6, 4);
@@ -149,8 +149,8 @@ sealed class ReceivedCursorState
 sealed class CursorCapture : IDisposable
 {
     sealed class CachedShape { internal IntPtr Handle; internal ushort ShapeId; internal int HotX,HotY; internal byte[] Png; internal bool SentToViewer; }
-    readonly System.Collections.Generic.LinkedList<CachedShape> shapeCache=new System.Collections.Generic.LinkedList<CachedShape>();
-    readonly System.Collections.Generic.Dictionary<IntPtr,System.Collections.Generic.LinkedListNode<CachedShape>> byHandle=new System.Collections.Generic.Dictionary<IntPtr,System.Collections.Generic.LinkedListNode<CachedShape>>();
+    readonly LinkedList<CachedShape> shapeCache=new LinkedList<CachedShape>();
+    readonly Dictionary<IntPtr,LinkedListNode<CachedShape>> byHandle=new Dictionary<IntPtr,LinkedListNode<CachedShape>>();
     ushort nextSlot=1;
     IntPtr previousHandle;
     ushort currentShapeId;
@@ -205,7 +205,7 @@ sealed class CursorCapture : IDisposable
 
     CachedShape GetOrEncodeShape(IntPtr handle)
     {
-        System.Collections.Generic.LinkedListNode<CachedShape> cachedNode;
+        LinkedListNode<CachedShape> cachedNode;
         if(byHandle.TryGetValue(handle,out cachedNode))
         {
             // Moving the hit to the front keeps the list in most-recently-used order for eviction.
@@ -252,7 +252,7 @@ sealed class CursorCapture : IDisposable
         // entry starts unsent, so the viewer receives its PNG and overwrites that slot.
         if(shapeCache.Count>=RemoteCursor.MaxShapeSlots)
         {
-            System.Collections.Generic.LinkedListNode<CachedShape> oldest=shapeCache.Last;
+            LinkedListNode<CachedShape> oldest=shapeCache.Last;
             shapeId=oldest.Value.ShapeId; shapeCache.RemoveLast(); byHandle.Remove(oldest.Value.Handle);
         }
         else shapeId=nextSlot++;
