@@ -366,7 +366,7 @@ static class PresenceProbe
         Dictionary<string, PeerPresence> result = new Dictionary<string, PeerPresence>();
         // At most 32 devices are queried, so the count fits the single length byte at request[3];
         // later entries get no presence.
-        int count = Math.Min(entries.Count, 32);
+        int count = Math.Min(entries.Count, Transport.MaxPresenceQuery);
         if (count == 0)
         {
             return result;
@@ -377,7 +377,7 @@ static class PresenceProbe
         byte[] request = new byte[4 + count * PairLength];
         request[0] = 65;
         request[1] = 2;
-        request[2] = 3;
+        request[2] = Transport.Presence;
         request[3] = (byte)count;
         for (int i = 0; i < count; i++)
         {
@@ -394,10 +394,10 @@ static class PresenceProbe
             byte[] reply = Transport.Read(tls, count);
             for (int i = 0; i < count; i++)
             {
-                // Any state byte other than 1 or 2 is shown as offline.
+                // Any state byte other than available or busy is shown as offline.
                 result[entries[i].Code] =
-                    reply[i] == 1 ? PeerPresence.Available :
-                    reply[i] == 2 ? PeerPresence.Busy :
+                    reply[i] == Transport.PresenceAvailable ? PeerPresence.Available :
+                    reply[i] == Transport.PresenceBusy ? PeerPresence.Busy :
                     PeerPresence.Offline;
             }
         }
