@@ -13,8 +13,8 @@ using System.Threading.Tasks;
 using System.Windows.Forms;
 
 sealed class Session : IDisposable {
-    internal readonly System.Net.Sockets.TcpClient Socket =
-        new System.Net.Sockets.TcpClient();
+    internal readonly TcpClient Socket =
+        new TcpClient();
     internal readonly CancellationTokenSource Stopped =
         new CancellationTokenSource();
     internal readonly OutboundInput Input = new OutboundInput();
@@ -102,8 +102,8 @@ sealed class Session : IDisposable {
             int read = await relay.ReadAsync(command, 0, 1).ConfigureAwait(false);
             // A clean relay close means no failover is possible; the direct link is left running.
             if (read == 0) return false;
-            // Only byte 22 is the failover marker, the same byte TryResumeOnRelay sends.
-            if (command[0] != 22)
+            // Only the Failover byte is the marker, the same byte TryResumeOnRelay sends.
+            if (command[0] != Transport.Failover)
                 throw new InvalidDataException("Invalid relay failover marker.");
             // Stop DTLS first, but do not synchronously join the detached worker here.
             link.Abort();
@@ -120,7 +120,7 @@ sealed class Session : IDisposable {
     internal bool TryResumeOnRelay(Stream relay) {
         if (relayFailover == null || Stopped.IsCancellationRequested) return false;
         try {
-            relay.WriteByte(22);
+            relay.WriteByte(Transport.Failover);
             relay.Flush();
             // Failover counts only if the watcher finishes first and reports success; the 25
             // second delay or a stop yields false.
@@ -129,7 +129,7 @@ sealed class Session : IDisposable {
                 relayFailover && relayFailover.GetAwaiter().GetResult();
             if (!ready) return false;
             // Back on relay, the normal 10 second read timeout applies again.
-            Transport.SetTimeout(Socket, 10000);
+            Transport.SetTimeout(Socket, Transport.HandshakeTimeout);
             Volatile.Write(ref direct, null);
             ClipboardBudget.ConfigureRoute(null);
             return true;
@@ -181,7 +181,7 @@ sealed class Session : IDisposable {
         // Detect dead pairs without breaking a live session whose peer is waiting.
         Buffer.BlockCopy(new uint[]{1, 20000, 10000}, 0, keepAlive, 0, keepAlive.Length);
         Socket.Client.IOControl(IOControlCode.KeepAliveValues, keepAlive, null);
-        Transport.SetTimeout(Socket, 10000);
+        Transport.SetTimeout(Socket, Transport.HandshakeTimeout);
         // The server certificate is pinned to this hex hash rather than trusted through a chain
         // alone.
         return Transport.OpenClient(Socket.GetStream(), RelayConfig.Host,

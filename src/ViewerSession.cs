@@ -150,7 +150,7 @@ internal sealed class ViewerSession
             finally { owner.BeginInvoke(close); }
         }
         if (answer != Transport.Allow) throw new AuthenticationException(Refusal(answer, password));
-        Transport.SetTimeout(session.Socket, 10000);
+        Transport.SetTimeout(session.Socket, Transport.HandshakeTimeout);
         connected(new RecentConnection { Code = code, Name = name, Fingerprint = Transport.Hex(fingerprint), LastConnected = DateTimeOffset.UtcNow.ToUnixTimeSeconds() });
         using (DirectConnection link = direct ? session.NegotiateDirect(peer, true) : null)
         {
