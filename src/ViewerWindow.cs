@@ -35,8 +35,8 @@ internal sealed class ViewerWindow : Form, IMessageFilter {
     private const byte PointerWheel = 3;
     private const byte PointerHorizontalWheel = 4;
 
-    private const byte KeyUp = 1;
-    private const byte KeyExtended = 2;
+    private const byte KeyUpFlag = 1;
+    private const byte KeyExtendedFlag = 2;
 
     private const int EncoderJpeg = 0;
     private const int EncoderHardware = 1;
@@ -458,8 +458,8 @@ internal sealed class ViewerWindow : Form, IMessageFilter {
     }
     internal void Display(DesktopUpdate update, Image frame, string mode = "JPEG/PNG") {
         if (layout == null) throw new InvalidDataException("Missing display layout.");
-        // The 17 extra bytes are counted per update as well as the image bytes.
-        Interlocked.Add(ref receivedBytes, update.Image.Length + 17);
+        // The header bytes are counted per update as well as the image bytes.
+        Interlocked.Add(ref receivedBytes, update.Image.Length + DesktopUpdate.HeaderSize);
         Interlocked.Increment(ref receivedUpdates);
         receivedSize = update.Desktop;
         streamMode = mode;
@@ -829,7 +829,7 @@ internal sealed class ViewerWindow : Form, IMessageFilter {
         long lparam = Platform.KeyData(message.LParam.ToInt64());
         // F11 is checked before the focus test so full screen can be toggled even when input is
         // unavailable. Bit 0 of the message id is clear for both key-down messages.
-        if (key == Keys.F11 && HandleFullScreenKey(((uint)message.Msg & 1) == 0, lparam)) return true;
+        if (key == Keys.F11 && HandleFullScreenKey((message.Msg & 1) == 0, lparam)) return true;
         if (!mayCapture) return false;
         // Alt+F4 always goes to the local window so the viewer can still be closed while it
         // captures keys.
@@ -840,7 +840,7 @@ internal sealed class ViewerWindow : Form, IMessageFilter {
         // Bit 0 of the message id is 1 for both key-up messages, so it becomes the key-up flag.
         // lParam bit 24 is the extended-key bit, and shifting it right by 23 lands it on bit 1,
         // the extended flag.
-        byte flags = (byte)(((uint)message.Msg & 1) | ((int)(lparam >> 23) & 2));
+        byte flags = (byte)((message.Msg & 1) | ((int)(lparam >> 23) & 2));
         ForwardKey(key, scan, flags, ModifierKeys);
         return true;
     }
@@ -871,8 +871,8 @@ internal sealed class ViewerWindow : Form, IMessageFilter {
         // The extended flag (2) is shifted left by 7 to bit 8, so a scan code and its extended
         // twin become different identities. For example, scan 0x1D gives 0x1D, and extended 0x1D
         // gives 0x11D.
-        int identity = scan | ((flags & KeyExtended) << 7);
-        bool down = (flags & KeyUp) == 0;
+        int identity = scan | ((flags & KeyExtendedFlag) << 7);
+        bool down = (flags & KeyUpFlag) == 0;
         bool forwarding = CanInput && surface.Focused && ShortcutCapture.GetForegroundWindow() == Handle &&
             !session.Stopped.IsCancellationRequested;
         // A key-up is swallowed only when its key-down was swallowed. The release is forwarded
@@ -932,7 +932,7 @@ internal sealed class ViewerWindow : Form, IMessageFilter {
             (key == Keys.Insert && (modifiers & Keys.Shift) != 0);
         // Only the key-down of a paste is refused, and the method returns false so the caller does
         // not track the key as forwarded.
-        if ((flags & KeyUp) == 0 && pasteShortcut && !ClipboardCanPaste()) {
+        if ((flags & KeyUpFlag) == 0 && pasteShortcut && !ClipboardCanPaste()) {
             BeginInvoke(new Action(delegate {
                 SetClipboardStatus("Paste was blocked while the remote clipboard was busy. Wait until it is ready, then paste again. If the transfer failed, copy again.");
             }));
@@ -1221,20 +1221,18 @@ internal sealed class ViewerWindow : Form, IMessageFilter {
             bool actual = scale == ViewScale.Original && !frame.IsEmpty &&
                 client.Width > 0 && client.Height > 0;
             // Each scrollbar takes space from the other axis, so the width test is repeated after
-            // the horizontal decision.
-            bool needsVertical = actual && frame.Width > client.Width;
-            bool needsHorizontal = actual && frame.Height > client.Height - (needsVertical ? horizontal.Height : 0);
-            needsVertical = actual && frame.Width > client.Width - (needsHorizontal ? vertical.Width : 0);
+            // the vertical decision.
+            bool needsHorizontal = actual && frame.Width > client.Width;
+            bool needsVertical = actual && frame.Height > client.Height - (needsHorizontal ? horizontal.Height : 0);
+            needsHorizontal = actual && frame.Width > client.Width - (needsVertical ? vertical.Width : 0);
             viewport = new Rectangle(0, 0,
-                Math.Max(0, client.Width - (needsHorizontal ? vertical.Width : 0)),
-                Math.Max(0, client.Height - (needsVertical ? horizontal.Height : 0)));
+                Math.Max(0, client.Width - (needsVertical ? vertical.Width : 0)),
+                Math.Max(0, client.Height - (needsHorizontal ? horizontal.Height : 0)));
             horizontal.SetBounds(0, viewport.Bottom, viewport.Width, horizontal.Height);
             vertical.SetBounds(viewport.Right, 0, vertical.Width, viewport.Height);
             if (gpu != null) gpu.Bounds = viewport;
-            // Note that the bar named horizontal is shown by needsVertical, and vertical by
-            // needsHorizontal.
-            UpdateScrollBar(horizontal, needsVertical, frame.Width, viewport.Width);
-            UpdateScrollBar(vertical, needsHorizontal, frame.Height, viewport.Height);
+            UpdateScrollBar(horizontal, needsHorizontal, frame.Width, viewport.Width);
+            UpdateScrollBar(vertical, needsVertical, frame.Height, viewport.Height);
             PositionImage();
         }
 
