@@ -6,7 +6,7 @@ using System.Drawing.Imaging;
 using System.Runtime.InteropServices;
 using System.Windows.Forms;
 
-internal sealed class NoticeOverlay : NativeWindow, System.IDisposable
+internal sealed class NoticeOverlay : NativeWindow, IDisposable
 {
     /// <summary>
     /// Per-tick alpha changes at a 16 ms interval: 0 to 255 takes about seven ticks going in and
@@ -37,7 +37,7 @@ internal sealed class NoticeOverlay : NativeWindow, System.IDisposable
     internal NoticeOverlay(Control parent)
     {
         if (parent == null)
-            throw new System.ArgumentNullException("parent");
+            throw new ArgumentNullException("parent");
         this.parent = parent;
         parent.HandleDestroyed += OnParentHandleDestroyed;
         parent.SizeChanged += OnParentLayoutChanged;
@@ -62,7 +62,7 @@ internal sealed class NoticeOverlay : NativeWindow, System.IDisposable
             return;
         }
 
-        bool changed = !string.Equals(currentText, requested, System.StringComparison.Ordinal)
+        bool changed = !string.Equals(currentText, requested, StringComparison.Ordinal)
             || currentTone != tone;
         currentText = requested;
         currentTone = tone;
@@ -86,10 +86,10 @@ internal sealed class NoticeOverlay : NativeWindow, System.IDisposable
             return;
         CursorNative.SetWindowPos(
             Handle, IntPtr.Zero, 0, 0, 0, 0,
-            0x0001 /*SWP_NOSIZE*/ | 0x0002 /*SWP_NOMOVE*/ | 0x0010 /*SWP_NOACTIVATE*/);
+            CursorNative.NoSize | CursorNative.NoMove | CursorNative.NoActivate);
     }
 
-    private void OnFadeTick(object sender, System.EventArgs args)
+    private void OnFadeTick(object sender, EventArgs args)
     {
         if (disposed) {
             fadeTimer.Stop();
@@ -119,13 +119,13 @@ internal sealed class NoticeOverlay : NativeWindow, System.IDisposable
     /// The child window dies with the parent's handle; dropping it here lets Present create a new
     /// one under the next parent handle.
     /// </summary>
-    private void OnParentHandleDestroyed(object sender, System.EventArgs args)
+    private void OnParentHandleDestroyed(object sender, EventArgs args)
     {
         if (Handle != IntPtr.Zero)
             Platform.DestroyHandle(this);
     }
 
-    private void OnParentLayoutChanged(object sender, System.EventArgs args)
+    private void OnParentLayoutChanged(object sender, EventArgs args)
     {
         if (disposed)
             return;
@@ -138,7 +138,7 @@ internal sealed class NoticeOverlay : NativeWindow, System.IDisposable
     private void HideWindow()
     {
         if (Handle != IntPtr.Zero)
-            CursorNative.ShowWindow(Handle, 0 /*SW_HIDE*/);
+            CursorNative.ShowWindow(Handle, CursorNative.SwHide);
     }
 
     private void Present()
@@ -160,10 +160,10 @@ internal sealed class NoticeOverlay : NativeWindow, System.IDisposable
             CreateParams create = new CreateParams {
                 ClassName = "STATIC", Caption = "",
                 Parent = parent.Handle,
-                Style = unchecked((int)0x40000000) /*WS_CHILD*/,
-                ExStyle = 0x80000 /*WS_EX_LAYERED*/
-                    | 0x08000000 /*WS_EX_NOACTIVATE*/
-                    | 0x20 /*WS_EX_TRANSPARENT*/,
+                Style = CursorNative.WsChild,
+                ExStyle = CursorNative.ExLayered
+                    | CursorNative.ExNoActivate
+                    | CursorNative.ExTransparent,
                 Width = 1, Height = 1
             };
             CreateHandle(create);
@@ -172,33 +172,33 @@ internal sealed class NoticeOverlay : NativeWindow, System.IDisposable
         float scale = Platform.DeviceDpi(parent) / 96.0f;
         // The pill is capped at 640 logical pixels and at the parent width less a 32 px margin,
         // but never made narrower than 200. At 144 DPI the scale is 1.5, so the range is 300..960.
-        int maxWidth = System.Math.Min((int)(640 * scale), parentSize.Width - (int)(32 * scale));
-        maxWidth = System.Math.Max((int)(200 * scale), maxWidth);
+        int maxWidth = Math.Min((int)(640 * scale), parentSize.Width - (int)(32 * scale));
+        maxWidth = Math.Max((int)(200 * scale), maxWidth);
         // The cached bitmap is rebuilt when the width cap shrinks below it, or when the cap grows,
         // because text wrapped or trimmed at the old cap may then fit on fewer lines.
         if (bitmapDirty || dc == IntPtr.Zero
-            || System.Math.Abs(cachedScale - scale) > 0.01f
+            || Math.Abs(cachedScale - scale) > 0.01f
             || cachedSize.Width > maxWidth
             || cachedMaxWidth < maxWidth)
             RenderBitmap(scale, maxWidth);
 
-        int left = System.Math.Max(0, (parentSize.Width - cachedSize.Width) / 2);
-        int top = System.Math.Max(0, (int)System.Math.Round(12 * scale));
+        int left = Math.Max(0, (parentSize.Width - cachedSize.Width) / 2);
+        int top = Math.Max(0, (int)Math.Round(12 * scale));
         Point destination = new Point(left, top);
         Point source = Point.Empty;
         Size size = cachedSize;
         CursorNative.Blend blend = new CursorNative.Blend {
             Alpha = currentAlpha,
-            Format = 0x01 /*AC_SRC_ALPHA*/
+            Format = CursorNative.AlphaFormat
         };
         // With a null destination DC, UpdateLayeredWindow takes the screen pixels from the
         // selected DIB and applies the per-pixel alpha times blend.Alpha.
         CursorNative.Check(CursorNative.UpdateLayeredWindow(
             Handle, IntPtr.Zero, ref destination, ref size, dc, ref source, 0,
-            ref blend, 0x00000002 /*ULW_ALPHA*/), "Update status overlay");
+            ref blend, CursorNative.UlwAlpha), "Update status overlay");
         CursorNative.Check(CursorNative.SetWindowPos(
             Handle, IntPtr.Zero, 0, 0, 0, 0,
-            0x0001 /*SWP_NOSIZE*/ | 0x0002 /*SWP_NOMOVE*/ | 0x0010 /*SWP_NOACTIVATE*/
+            CursorNative.NoSize | CursorNative.NoMove | CursorNative.NoActivate
             | 0x0040 /*SWP_SHOWWINDOW*/), "Show status overlay");
     }
 
@@ -211,15 +211,15 @@ internal sealed class NoticeOverlay : NativeWindow, System.IDisposable
             : currentTone == NoticeTone.Warning
                 ? Color.FromArgb(245, 158, 11)
                 : Color.FromArgb(0x38, 0xBD, 0xF8);
-        int shadow = System.Math.Max(4, (int)System.Math.Round(6 * scale));
-        int leftPad = (int)System.Math.Round(14 * scale);
-        int rightPad = (int)System.Math.Round(16 * scale);
-        int dotGap = (int)System.Math.Round(8 * scale);
-        int dot = System.Math.Max(6, (int)System.Math.Round(8 * scale));
-        int textGap = (int)System.Math.Round(10 * scale);
+        int shadow = Math.Max(4, (int)Math.Round(6 * scale));
+        int leftPad = (int)Math.Round(14 * scale);
+        int rightPad = (int)Math.Round(16 * scale);
+        int dotGap = (int)Math.Round(8 * scale);
+        int dot = Math.Max(6, (int)Math.Round(8 * scale));
+        int textGap = (int)Math.Round(10 * scale);
         // The text is never narrower than 80 px, even when the chrome exceeds the cap, so the pill
         // can overflow maxPillWidth. Present then clamps left to 0.
-        int textMaxWidth = System.Math.Max(80, maxPillWidth - shadow * 2
+        int textMaxWidth = Math.Max(80, maxPillWidth - shadow * 2
             - leftPad - dot - textGap - rightPad);
 
         using (Font font = new Font("Segoe UI Semibold", 9.5f,
@@ -238,16 +238,16 @@ internal sealed class NoticeOverlay : NativeWindow, System.IDisposable
                     }
                 }
 
-                int textWidth = System.Math.Max(1, (int)System.Math.Ceiling(measured.Width));
-                int textHeight = System.Math.Max(1, (int)System.Math.Ceiling(measured.Height));
+                int textWidth = Math.Max(1, (int)Math.Ceiling(measured.Width));
+                int textHeight = Math.Max(1, (int)Math.Ceiling(measured.Height));
                 int pillWidth = leftPad + dot + textGap + textWidth + rightPad;
-                int pillHeight = System.Math.Max((int)System.Math.Round(34 * scale),
+                int pillHeight = Math.Max((int)Math.Round(34 * scale),
                     textHeight + dotGap * 2);
                 int contentWidth = pillWidth + shadow * 2;
                 // The extra 2 logical pixels leave room below the pill for the glow, which is
                 // drawn offset downward.
                 int contentHeight = pillHeight + shadow * 2
-                    + (int)System.Math.Round(2 * scale);
+                    + (int)Math.Round(2 * scale);
 
                 using (Bitmap image = new Bitmap(contentWidth, contentHeight,
                     PixelFormat.Format32bppPArgb)) {
@@ -259,10 +259,10 @@ internal sealed class NoticeOverlay : NativeWindow, System.IDisposable
 
                         Rectangle pill = new Rectangle(shadow, shadow,
                             pillWidth - 1, pillHeight - 1);
-                        int radius = System.Math.Min(pillHeight,
-                            (int)System.Math.Round(34 * scale));
+                        int radius = Math.Min(pillHeight,
+                            (int)Math.Round(34 * scale));
                         Rectangle glowBounds = new Rectangle(pill.X - 1,
-                            pill.Y + (int)System.Math.Round(2 * scale),
+                            pill.Y + (int)Math.Round(2 * scale),
                             pill.Width + 2, pill.Height + 2);
                         using (GraphicsPath glowPath = AppTheme.RoundedRectangle(glowBounds, radius))
                         using (SolidBrush glow = new SolidBrush(
@@ -270,7 +270,7 @@ internal sealed class NoticeOverlay : NativeWindow, System.IDisposable
                             graphics.FillPath(glow, glowPath);
                         }
                         Rectangle shadowBounds = new Rectangle(pill.X,
-                            pill.Y + (int)System.Math.Round(1 * scale),
+                            pill.Y + (int)Math.Round(1 * scale),
                             pill.Width, pill.Height + 1);
                         using (GraphicsPath shadowPath = AppTheme.RoundedRectangle(shadowBounds, radius))
                         using (SolidBrush shade = new SolidBrush(
@@ -280,7 +280,7 @@ internal sealed class NoticeOverlay : NativeWindow, System.IDisposable
                         using (GraphicsPath path = AppTheme.RoundedRectangle(pill, radius))
                         using (SolidBrush fill = new SolidBrush(Color.FromArgb(234, 0x16, 0x1A, 0x23)))
                         using (Pen stroke = new Pen(Color.FromArgb(165, accent),
-                            System.Math.Max(1, scale))) {
+                            Math.Max(1, scale))) {
                             graphics.FillPath(fill, path);
                             graphics.DrawPath(stroke, path);
                         }
