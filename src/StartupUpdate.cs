@@ -20,7 +20,7 @@ internal static class StartupUpdate
     static readonly Assembly ClientAssembly = typeof(StartupUpdate).Assembly;
     internal static readonly Version InstalledVersion = ClientAssembly.GetName().Version;
 
-    static readonly string UploadUri = UpdateConfig.BaseUrl;
+    static readonly string UpdateUri = UpdateConfig.BaseUrl;
     const string RestartArgument = "--after-update";
     const int MaximumExecutableBytes = 32 * 1024 * 1024;
 
@@ -29,13 +29,13 @@ internal static class StartupUpdate
 
     /// <summary>True for the process that an update restart started from its exact write-protected location.</summary>
     internal static bool IsRestart(string[] args, bool atSignIn) =>
-        args.Length == (atSignIn ? 2 : 1) && args[0] == RestartArgument && UploadUri.Length > 0 &&
+        args.Length == (atSignIn ? 2 : 1) && args[0] == RestartArgument && UpdateUri.Length > 0 &&
         string.Equals(Path.GetDirectoryName(ClientAssembly.Location), InstallDirectory, StringComparison.OrdinalIgnoreCase);
 
     /// <summary>Runs the check without a window at sign-in, otherwise behind a dialog that stays open while the check is in flight.</summary>
     internal static bool AllowStartup(bool atSignIn)
     {
-        if (UploadUri.Length == 0) return true;
+        if (UpdateUri.Length == 0) return true;
         if (atSignIn)
         {
             // Task.Run keeps the awaits in CheckAsync off any synchronization context, so blocking
@@ -105,7 +105,7 @@ internal static class StartupUpdate
     /// <summary>Downloads, verifies, installs, and starts the newest signed release when it is newer than the current one.</summary>
     static async Task<bool> CheckAsync(Action<Version> downloading, CancellationToken cancellation, bool atSignIn)
     {
-        Uri remote = new Uri(UploadUri);
+        Uri remote = new Uri(UpdateUri);
         byte[] manifest =
             await DownloadAsync(new Uri(remote, "latest.txt"), 2048, 8, cancellation);
         cancellation.ThrowIfCancellationRequested();
