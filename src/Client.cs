@@ -29,11 +29,11 @@ static class Client {
         Application.EnableVisualStyles();
         Application.SetCompatibleTextRenderingDefault(false);
         try {
-            string event_name;
+            string eventName;
             using (WindowsIdentity identity = WindowsIdentity.GetCurrent())
-                event_name = "Local\\Almetia.Open." + Platform.Sid(identity);
+                eventName = "Local\\Almetia.Open." + Platform.Sid(identity);
             EventWaitHandle existing;
-            if (Platform.TryOpenEvent(event_name, out existing)) {
+            if (Platform.TryOpenEvent(eventName, out existing)) {
                 // Signalling the existing event asks the running instance to show itself.
                 using (existing) if (!signIn) existing.Set();
                 return;
@@ -42,7 +42,7 @@ static class Client {
             // already passed it.
             if (!update && !StartupUpdate.AllowStartup(signIn)) return;
             bool first;
-            using (EventWaitHandle open = Platform.CreateEvent(event_name, out first)) {
+            using (EventWaitHandle open = Platform.CreateEvent(eventName, out first)) {
                 // Another instance may create the event between the open attempt and this call, so
                 // the creation flag is checked again.
                 if (!first) {

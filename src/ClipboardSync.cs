@@ -86,24 +86,24 @@ internal sealed class ClipboardSync : IDisposable
         // capture, so a remote update that arrives during a slow capture can supersede it. Any
         // unsent pending payload is dropped because only the newest copy matters.
         long version; lock (gate) { version = currentVersion = clock = checked(clock + 1); currentHost = host; if (pending != null) { pending.Dispose(); pending = null; } }
-        ClipboardPayload pretransferred = null;
+        ClipboardPayload captured = null;
         try
         {
-            pretransferred = ClipboardPayload.Capture();
-            if (pretransferred == null) { status("Unsupported clipboard format"); return; }
+            captured = ClipboardPayload.Capture();
+            if (captured == null) { status("Unsupported clipboard format"); return; }
             lock (gate)
             {
                 // Capture runs outside the lock, so the version is checked again. If a newer local
                 // copy or a remote update won meanwhile, the captured payload is discarded by the
                 // finally block.
                 if (version != currentVersion || currentHost != host) return;
-                pending = pretransferred; pendingVersion = version; pretransferred = null;
+                pending = captured; pendingVersion = version; captured = null;
             }
             status("Preparing clipboard transfer…");
             outgoing.Set();
         }
         catch (Exception error) { status("Could not send clipboard data: " + error.Message); }
-        finally { if (pretransferred != null) pretransferred.Dispose(); }
+        finally { if (captured != null) captured.Dispose(); }
     }
     private void Send()
     {

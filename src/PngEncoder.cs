@@ -30,16 +30,16 @@ internal sealed class PngEncoder {
             // Cost counts each byte as its distance from zero, a guess at how well deflate
             // compresses it.
             for (var i = 0; i < bytesPerRow; i++) up += cost[(byte)(row[i] - above[i])];
-            var filter = 2; var tempCost = up;
+            var filter = 2; var bestCost = up;
             // A zero Up cost means the row repeats the one above, so Up is kept unchanged.
-            if (tempCost != 0) {
+            if (bestCost != 0) {
                 var sub = cost[row[0]] + cost[row[1]] + cost[row[2]];
                 // Sub stops summing once it can no longer win, likewise None below.
-                for (var i = 3; i < bytesPerRow && sub < tempCost; i++) sub += cost[(byte)(row[i] - row[i - 3])];
-                if (sub < tempCost) { tempCost = sub; filter = 1; }
+                for (var i = 3; i < bytesPerRow && sub < bestCost; i++) sub += cost[(byte)(row[i] - row[i - 3])];
+                if (sub < bestCost) { bestCost = sub; filter = 1; }
                 var none = 0;
-                for (var i = 0; i < bytesPerRow && none < tempCost; i++) none += cost[row[i]];
-                if (none < tempCost) filter = 0;
+                for (var i = 0; i < bytesPerRow && none < bestCost; i++) none += cost[row[i]];
+                if (none < bestCost) filter = 0;
             }
             raw[offset++] = (byte)filter;
             if (filter == 2) for (var i = 0; i < bytesPerRow; i++) raw[offset + i] = (byte)(row[i] - above[i]);

@@ -179,8 +179,8 @@ internal static class WindowsStartup
         foreach (FileSystemAccessRule rule in
             security.GetAccessRules(true, true, typeof(SecurityIdentifier)))
         {
-            if (rule.IdentityReference != (IdentityReference)Administrators &&
-                rule.IdentityReference != (IdentityReference)LocalSystem)
+            if (rule.IdentityReference != Administrators &&
+                rule.IdentityReference != LocalSystem)
                 throw new UnauthorizedAccessException(
                     "The Remoto startup path has unexpected permissions.");
         }
