@@ -1,6 +1,5 @@
 using System;
 using System.Diagnostics;
-using System.Drawing.Imaging;
 
 internal sealed class DesktopAcknowledgementTimeoutException : TimeoutException
 {

@@ -1,18 +1,13 @@
 using System;
-using System.Drawing.Imaging;
 using System.Globalization;
 using System.IO;
-using System.IO.Compression;
-using System.Linq;
 using System.Net.Security;
 using System.Net.Sockets;
 using System.Security.Authentication;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
-using System.ServiceProcess;
 using System.Text;
 using System.Threading;
-using System.Windows.Forms;
 
 // ALMETIA_RELAY_HOST, ALMETIA_RELAY_PORT and ALMETIA_RELAY_PIN (the hex SHA-256 of the relay's
 // certificate) point a run at another relay, such as the stand-in on this machine.

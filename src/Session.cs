@@ -1,16 +1,11 @@
 using System;
-using System.Drawing.Imaging;
 using System.IO;
-using System.IO.Compression;
 using System.Net.Sockets;
 using System.Net.Security;
-using System.Runtime.CompilerServices;
-using System.Runtime.Serialization.Json;
 using System.Security.Authentication;
 using System.Security.Cryptography.X509Certificates;
 using System.Threading;
 using System.Threading.Tasks;
-using System.Windows.Forms;
 
 sealed class Session : IDisposable {
     internal readonly TcpClient Socket =
