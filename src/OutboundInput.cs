@@ -75,8 +75,8 @@ internal sealed class OutboundInput : IDisposable {
                     // once so later input is not delayed behind it.
                     if (!IsMovement(first) || pending.Count != 1 || lastMovement == 0L) break;
                     // Example: last move 3 ms ago leaves 8 - 3 = 5 ms to wait.
-                    var remaining = (MovementIntervalMilliseconds - (Stopwatch.GetTimestamp() - lastMovement) * 1000.0 / Stopwatch.Frequency);
-                    if (!(remaining > 0)) break;
+                    var remaining = MovementIntervalMilliseconds - (Stopwatch.GetTimestamp() - lastMovement) * 1000.0 / Stopwatch.Frequency;
+                    if (remaining <= 0) break;
                     // Waits at least 1 ms so a sub-millisecond remainder does not become a
                     // zero-timeout busy loop; a new packet pulses the gate early.
                     Monitor.Wait(gate, Math.Max(1, (int)Math.Ceiling(remaining)));
@@ -117,7 +117,7 @@ internal sealed class OutboundInput : IDisposable {
                 }
                 var next = pending.First.Value;
                 if (IsMovement(next) && pending.Count == 1 && lastMovement != 0L) {
-                    var remaining = (MovementIntervalMilliseconds - (Stopwatch.GetTimestamp() - lastMovement) * 1000.0 / Stopwatch.Frequency);
+                    var remaining = MovementIntervalMilliseconds - (Stopwatch.GetTimestamp() - lastMovement) * 1000.0 / Stopwatch.Frequency;
                     if (remaining > 0) { Monitor.Wait(gate, Math.Max(1, (int)Math.Ceiling(remaining))); continue; }
                 }
                 pending.RemoveFirst();
@@ -128,9 +128,9 @@ internal sealed class OutboundInput : IDisposable {
     }
 
     /// <summary>
-    /// A movement packet is 12 bytes with type 0x03 and zero at offset 5.
+    /// A movement packet is 12 bytes with type Mouse and zero at offset 5.
     /// </summary>
-    private static bool IsMovement(byte[] packet) { return packet.Length == 12 && packet[0] == 0x03 && packet[5] == 0x00; }
+    private static bool IsMovement(byte[] packet) { return packet.Length == 12 && packet[0] == Transport.Mouse && packet[5] == 0x00; }
 
     /// <summary>
     /// Bytes 1 to 4 must match for a newer move to replace an older one.
