@@ -9,12 +9,12 @@ internal sealed class ViewerFeedback {
     internal int Dropped;
 
     /// <summary>
-    /// Eleven bytes: type 0x10, then five little-endian UInt16 values in tenths, clamped to
-    /// 0..65535.
+    /// Eleven bytes: type ViewerFeedback, then five little-endian UInt16 values in tenths, clamped
+    /// to 0..65535.
     /// </summary>
     internal byte[] Packet() {
         var packet = new byte[11];
-        packet[0] = 0x10;
+        packet[0] = Transport.ViewerFeedback;
         // Counts are divided by 10 so the shared times-ten step leaves them unscaled; 37 presented
         // is sent as 37.
         var values = new[] { Decode, Queue, Paint, Presented / 10.0, Dropped / 10.0 };
