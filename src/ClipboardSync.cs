@@ -11,7 +11,6 @@ using System.Threading.Tasks;
 using System.Windows.Forms;
 using Microsoft.Win32.SafeHandles;
 
-#region Clipboard Sync
 internal sealed class ClipboardSync : IDisposable
 {
     private readonly object gate = new object();
@@ -403,4 +402,3 @@ internal sealed class SessionWakeLock : IDisposable
             throw new InvalidOperationException("Windows could not restore the remote PC's sleep behavior.");
     }
 }
-#endregion Clipboard Sync
