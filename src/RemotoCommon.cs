@@ -46,7 +46,7 @@ static class Transport {
   internal const byte DesktopPaused = 1, InputBlocked = 2, LocalControl = 4;
   internal const int ProofBytes = 32;
   internal const int FrameLimit = 2 * 1024 * 1024;
-  internal const int DesktopWidth = 1920, DesktopHeight = 1080, NativeWidth = 7680, NativeHeight = 4320, NativePixels = 7680 * 4320, TextTileSize = 256;
+  internal const int DesktopWidth = 1920, DesktopHeight = 1080, NativeWidth = 7680, NativeHeight = 4320, NativePixels = NativeWidth * NativeHeight, TextTileSize = 256;
   internal const int HandshakeTimeout = 10000;
 
   internal static X509Certificate2 CreateIdentity(string name, TimeSpan lifetime) {
