@@ -212,8 +212,8 @@ static class ClientStore
     {
         return Locked(delegate
         {
-            String path = Path.Combine(DirectoryPath, "broker-failure.log");
-            Byte[] bytes = Encoding.UTF8.GetBytes(report);
+            string path = Path.Combine(DirectoryPath, "broker-failure.log");
+            byte[] bytes = Encoding.UTF8.GetBytes(report);
             WriteAtomic(path, delegate(FileStream file) { file.Write(bytes, 0, bytes.Length); });
             return path;
         });

@@ -196,7 +196,7 @@ internal sealed class RtcStream : Stream
     set
     {
       // Zero and negative values are rejected except Timeout.Infinite (-1).
-      if (value <= 0 && value != System.Threading.Timeout.Infinite)
+      if (value <= 0 && value != Timeout.Infinite)
         throw new ArgumentOutOfRangeException("value");
       readTimeout = value;
     }

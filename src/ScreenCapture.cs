@@ -75,7 +75,7 @@ internal sealed class ScreenCapture:IDisposable{
         // Equal quality is skipped so the encoder parameter is not rebuilt on every frame.
         if(jpegQuality==value)return;
         if(quality.Param[0]!=null)quality.Param[0].Dispose();
-        quality.Param[0]=new EncoderParameter(System.Drawing.Imaging.Encoder.Quality,value);
+        quality.Param[0]=new EncoderParameter(Encoder.Quality,value);
         jpegQuality=value;
     }
     private bool TryEncodeJpeg(Bitmap frame,MemoryStream output){

@@ -538,7 +538,7 @@ static class DirectLink {
       Task connecting = client.ConnectAsync(target, port);
       // A connection attempt gets 1.5 seconds. GetResult then surfaces a failed connect as its own
       // exception.
-      if (!connecting.Wait(ConnectTimeout)) throw new System.TimeoutException();
+      if (!connecting.Wait(ConnectTimeout)) throw new TimeoutException();
       connecting.GetAwaiter().GetResult();
       Tune(client);
       // The TLS and secret exchange must finish within four seconds, or the next target is tried.
@@ -551,7 +551,7 @@ static class DirectLink {
     } catch (Exception error) {
       // Network trouble means try the next path; programming errors keep their stack.
       if (!(error is IOException) && !(error is SocketException) &&
-          !(error is System.TimeoutException) && !(error is AuthenticationException) &&
+          !(error is TimeoutException) && !(error is AuthenticationException) &&
           !(error is AggregateException)) throw;
       Trace.TraceInformation("Direct link to " + target + " failed: " + error.Message);
       if (stream != null) stream.Dispose();
