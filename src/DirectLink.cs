@@ -452,7 +452,7 @@ sealed class DirectListener : IDisposable {
 			SslStream channel = null;
 			try {
 				DirectLink.Tune(candidate);
-				Transport.SetTimeout(candidate, 4000);
+				Transport.SetTimeout(candidate, DirectLink.LinkHandshakeTimeout);
 				channel = Transport.OpenServer(candidate.GetStream(), identity);
 				var reply = Transport.Read(channel, secret.Length);
 				// Each secret is accepted only once; a replayed desktop secret after the desktop

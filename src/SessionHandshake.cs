@@ -405,7 +405,7 @@ static class DirectLink {
   internal const byte RtcFlag = 0x80;
   internal const byte DirectV2Flag = 0x40, TurnGrantFlag = 0x20;
   const int MaxCandidates = 8, MaxAttempts = 3, ConnectTimeout = 1500;
-  const int LinkHandshakeTimeout = 4000;
+  internal const int LinkHandshakeTimeout = 4000;
   const string Name = "AnyDesko Direct";
   internal static bool IsV2Verdict(int verdict) {
     return verdict == DirectV2 || verdict == TryRtcV2 || verdict == RelayV2 ||
