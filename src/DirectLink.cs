@@ -41,12 +41,12 @@ static class RtcLink {
 		var socket = new TcpClient();
 		try {
 			using (stopped.Register(() => { try { socket.Close(); } catch { } })) {
-				var client = socket.ConnectAsync(RelayConfig.Host, RelayConfig.Port);
+				var connecting = socket.ConnectAsync(RelayConfig.Host, RelayConfig.Port);
 				// Returns null on timeout so the session continues STUN-only instead of failing;
 				// cancellation also ends the delay and closes the socket.
-				if (Task.WhenAny(client, Task.Delay(TurnFetchTimeout, stopped)).GetAwaiter().GetResult() != client)
+				if (Task.WhenAny(connecting, Task.Delay(TurnFetchTimeout, stopped)).GetAwaiter().GetResult() != connecting)
 					return null;
-				client.GetAwaiter().GetResult();
+				connecting.GetAwaiter().GetResult();
 				DirectLink.Tune(socket);
 				Transport.SetTimeout(socket, TurnFetchTimeout);
 				using (var stream = Transport.OpenClient(socket.GetStream(), RelayConfig.Host,
