@@ -8,7 +8,7 @@ internal static class CursorNative
     internal const int CursorShowing = 0x1, SwHide = 0;
     internal const int WsChild = 0x40000000, ExLayered = 0x80000, ExTransparent = 0x20, ExNoActivate = 0x8000000;
     internal const byte AlphaFormat = 0x1;
-    internal const uint UlwAlpha = 0x2, NoSize = 0x1, NoMove = 0x2, NoActivate = 0x10;
+    internal const uint UlwAlpha = 0x2, NoSize = 0x1, NoMove = 0x2, NoActivate = 0x10, SwpShowWindow = 0x40;
 
     internal struct CursorInfo
     {

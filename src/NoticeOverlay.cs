@@ -199,7 +199,7 @@ internal sealed class NoticeOverlay : NativeWindow, IDisposable
         CursorNative.Check(CursorNative.SetWindowPos(
             Handle, IntPtr.Zero, 0, 0, 0, 0,
             CursorNative.NoSize | CursorNative.NoMove | CursorNative.NoActivate
-            | 0x0040 /*SWP_SHOWWINDOW*/), "Show status overlay");
+            | CursorNative.SwpShowWindow), "Show status overlay");
     }
 
     private void RenderBitmap(float scale, int maxPillWidth)

@@ -288,7 +288,6 @@ sealed class CursorView : IDisposable
 
     sealed class CursorOverlay : NativeWindow, IDisposable
     {
-        const uint SwpShowWindow = 0x40;
         IntPtr dc, bitmap, oldBitmap;
         Rectangle cachedDraw;
         Size cachedSize;
@@ -345,7 +344,7 @@ sealed class CursorView : IDisposable
                 dc, ref sourcePoint, 0, ref blend, CursorNative.UlwAlpha), "Update cursor overlay");
             CursorNative.Check(CursorNative.SetWindowPos(Handle, IntPtr.Zero, 0, 0, 0, 0,
                 CursorNative.NoSize | CursorNative.NoMove | CursorNative.NoActivate
-                    | SwpShowWindow), "Show cursor overlay");
+                    | CursorNative.SwpShowWindow), "Show cursor overlay");
         }
 
         protected override void WndProc(ref Message message)
